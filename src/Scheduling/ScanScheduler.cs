@@ -1,0 +1,140 @@
+using System;
+using Microsoft.Win32.TaskScheduler;
+using System.Windows.Forms;
+using System.Globalization;
+using TordaVel.Utils.TaskScheduler;
+using TordaVel.Helper;
+
+namespace TordaVel.Scheduling
+{
+    public class ScanScheduler
+    {
+        public static string getValueFromXML = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
+
+        #region fields
+        const string TaskSettings = "DriverWhiz_ScheduledScan";
+        const string TaskAutorun = "DriverWhiz_AutorunOnStartup";
+        const string DailyHiddenScan = "DriverWhiz_DailyScan";
+        const string Format = "dd/mm/yyyy hh:mm";
+        #endregion
+
+        #region constructors
+        private ScanScheduler()
+        {
+        }
+        public static ScanScheduler GetInstance()
+        {
+            if (_this != null)
+            {
+                return _this;
+            }
+            return _this = new ScanScheduler();
+        }
+        #endregion
+
+        #region publics
+        public void Apply(UserSettings.ScheduleType type, UserSettings.DateAndTime datetime, UserSettings.DaysOfTheWeek days)
+        {
+            string myFormat = "dd/MM/yyyy hh:mm tt";
+            Scheduler.RemoveTask(TaskSettings);
+            DateTime depart = System.DateTime.Now;
+            string[] percente = datetime.Date.Value.Split('/');           
+            if (percente.Length == 3)
+            {
+                if (percente[0].Length < 2)
+                    percente[0] = ("0") + percente[0];
+                if (percente[1].Length < 2)
+                    percente[1] = ("0") + percente[1];
+                datetime.Date.Value = percente[0] + "/" + percente[1] + "/" + percente[2];
+            }
+          
+            string percente2 = datetime.Date.Value + " " + datetime.Time.Value;
+            if (!DateTime.TryParseExact(percente2,
+                myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out depart))
+            {
+                MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", getValueFromXML)+Environment.NewLine+
+                    Language.translate.getLangString("Please make sure they follow this format: ", getValueFromXML) +Format, "TordaVel");
+                return;
+            }
+            Trigger trigger = null;
+            switch (type.Id.Value)
+            {
+                case "option1":
+                    trigger = new TimeTrigger {StartBoundary = depart, Enabled = true};
+                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled scan", getValueFromXML), trigger, TaskType.Both, true);
+                    break;
+                case "option2":
+                    trigger = new DailyTrigger(1) {StartBoundary = depart};
+                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled daily scan", getValueFromXML), trigger, TaskType.Both, true);
+                    break;
+                case "option3":
+                    trigger = new WeeklyTrigger((DaysOfTheWeek)(short)days.GetFlags(), 1) {StartBoundary = depart};
+                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled weekly scan", getValueFromXML), trigger, TaskType.Both, true);
+                    break;
+            }
+           
+        }
+
+        public void DailyTask(UserSettings.DateAndTime datetime, bool add)
+        {
+            Scheduler.RemoveTask(DailyHiddenScan);
+
+            if (!add)
+                return;
+
+            
+          
+            string myFormat = "dd/MM/yyyy hh:mm tt";
+            DateTime depart = DateTime.Now;
+            string[] percente = datetime.Date.Value.Split('/');
+
+            if (percente.Length == 3)
+            {
+                if (percente[0].Length < 2)
+                    percente[0] = ("0") + percente[0];
+                if (percente[1].Length < 2)
+                    percente[1] = ("0") + percente[1];
+                datetime.Date.Value = percente[0] + "/" + percente[1] + "/" + percente[2];
+            }
+
+            string percente2 = datetime.Date.Value + " " + datetime.Time.Value;
+            if (!DateTime.TryParseExact(percente2,
+                myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out depart))
+            {
+                MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", getValueFromXML) + Environment.NewLine +
+                    Language.translate.getLangString("Please make sure they follow this format: ", getValueFromXML) + Format, "TordaVel");
+                return;
+            }
+
+            Trigger trigger = new DailyTrigger(1) { StartBoundary = depart };
+            Scheduler.CreateTask(DailyHiddenScan, Application.ExecutablePath, "-dailyScan", Language.translate.getLangString("Driver Whiz scheduled daily scan", getValueFromXML), trigger, TaskType.Both, true);
+        }
+
+        public void OnStartup(bool add)
+        {
+            if (add)
+            {
+                var trigger = new LogonTrigger { Delay = new TimeSpan(0, 0, 30) };
+                Scheduler.CreateTask(TaskAutorun, Application.ExecutablePath, "-boot", Language.translate.getLangString("Launches Driver Whiz after Windows Boot", getValueFromXML), trigger, TaskType.External, true);
+            }
+            else
+            {
+                Scheduler.RemoveTask(TaskAutorun);
+            }
+        }
+
+        public void RemoveAll()
+        {
+            Scheduler.RemoveTask(TaskAutorun);
+            Scheduler.RemoveTask(TaskSettings);
+            Scheduler.RemoveTask(DailyHiddenScan);
+        }
+        #endregion
+
+        #region statics
+
+        private static ScanScheduler _this = null;
+
+        #endregion
+    }
+}

@@ -1,0 +1,46 @@
+namespace TordaVel.UserSettings {
+    using Newtonsoft.Json;
+    using Newtonsoft.Json.Linq;
+    using TordaVel.Settings;
+    using System;
+
+    /// <summary>
+    /// The defaults are taken from the clock when the instance is first built, and apply only where
+    /// nothing is stored yet.
+    /// </summary>
+    public class DateAndTime
+    {
+        private static DateAndTime _this;
+
+        public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("MM/dd/yyyy"));
+        /// <summary>
+        /// "hh" is a 12-hour hour with no AM/PM marker, so 14:30 and 02:30 both become "02:30".
+        /// </summary>
+        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm"));
+
+        private DateAndTime()
+        {
+        }
+
+        public static DateAndTime GetInstance()
+        {
+            if (_this != null) {
+                return _this;
+            }
+            return _this = new DateAndTime();
+        }
+
+        public void parseJSON(string json)
+        {
+            JObject stuff = (JObject)JsonConvert.DeserializeObject(json);
+            // ToString() throws when the key is missing, rather than storing null.
+            this.Date.Value = stuff["Date"].ToString();
+            this.Time.Value = stuff["Time"].ToString();
+        }
+
+        public string toJSON()
+        {
+            return JsonConvert.SerializeObject(this);
+        }
+    }
+}
