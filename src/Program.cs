@@ -1,13 +1,8 @@
 using TordaVel.AppMutex;
 using TordaVel.Language;
-using TordaVel.Legal;
 using TordaVel.Licensing;
-using TordaVel.Logging;
 using TordaVel.Scheduling;
-using TordaVel.SecurityApps;
 using TordaVel.SystemTray;
-using TordaVel.UI.Display_Windows;
-using TordaVel.UI.Main_Window;
 using TordaVel.UserSettings;
 using TordaVel.Utils;
 using System;
@@ -41,8 +36,8 @@ namespace TordaVel
                     return;
                 }
 
-                CommandLineArgs commandLineArgs = CmdLineParser.Parse(args);
-                Logger.Report("Main", "Application Launched", noCommunicate: true);
+                CommandLineArgs commandLineArgs = ProcessCommandLineArgs(args);
+                Logger.Report("Main", "Application Launched", true);
 
                 // Must run before any tray context is created, because on a duplicate or uninstall
                 // launch it ends the process with Environment.Exit and the context is never built.

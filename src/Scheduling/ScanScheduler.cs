@@ -3,7 +3,6 @@ using Microsoft.Win32.TaskScheduler;
 using System.Windows.Forms;
 using System.Globalization;
 using TordaVel.Utils.TaskScheduler;
-using TordaVel.Helper;
 
 namespace TordaVel.Scheduling
 {

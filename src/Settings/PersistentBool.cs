@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using TordaVel.Helper;
 using TordaVel.Utils;
 using TordaVel.Utils.Helpers;
 

@@ -6,7 +6,6 @@ using System.Net;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
-using TordaVel.Helper;
 using TordaVel.Utils;
 using TordaVel.Scanner;
 using System.Windows.Forms;

@@ -959,8 +959,8 @@ namespace TordaVel.GUI.Forms
 
         public bool islicenceStatusValid()
         {
-            // Any status other than ErrorCode_Success counts as invalid.
-            if (_presenter.getLicense().Status != Utils.Helpers.Services.ServicesDataManager.RequestReturnCodes.ErrorCode_Success)
+            // Any status other than Valid counts as invalid.
+            if (_presenter.getLicense().Status != Licensing.LicenseStatus.Valid)
             {
                 return false;
             }

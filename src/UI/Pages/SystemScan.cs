@@ -758,7 +758,7 @@ namespace TordaVel.UI.Pages
         /// The progress animation is paused while the modal box is open and restarted afterwards,
         /// even if it was not running before.
         /// </summary>
-        public static DialogResult ShowMessageBox(String message, String title, MessageBoxButtons messageBoxButtons)
+        public static DialogResult ShowMessageBox(String message, String title, MessageBoxButtons messageBoxButtons = MessageBoxButtons.OK)
         {
             StopProgressAnimation();
             var result = MessageBox.Show(message, title, messageBoxButtons);

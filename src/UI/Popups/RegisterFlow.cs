@@ -2,7 +2,7 @@ using System;
 
 using TordaVel.Trackers;
 using TordaVel.Utils;
-using TordaVel.Utils.SystemInfo;
+using static TordaVel.Utils.SystemInfo;
 using TordaVel.Scanner;
 using TordaVel.MVP;
 using TordaVel.UI.Pages;
@@ -52,7 +52,7 @@ namespace TordaVel.UI.Popups
 
             // The popup is skipped for NotActivated, but the first-scan flag is still cleared
             // below.
-            if (_license.Status != License.State.NotActivated)
+            if (_license.Status != LicenseStatus.NotActivated)
             {
                 Load(LoadOn.ScanCompleted, DetermineWhatDriverToShowInLightBox());
             }

@@ -1,7 +1,6 @@
 using System.Windows.Forms;
 using System.Net.Mail;
 
-using TordaVel.UI.Components;
 using TordaVel.MVP;
 using TordaVel.Utils;
 using TordaVel.Licensing;
@@ -49,7 +48,7 @@ namespace TordaVel.UI.Popups
             _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, ShowMethod, JsonConvert.SerializeObject(state));
         }
 
-        public static void ShowWaitCursor(bool show)
+        public static void ShowWaitCursor(bool show = true)
         {
             // bool.ToString sends "True" or "False", with capitals.
             _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, ShowWaitCursorMethod, show.ToString());

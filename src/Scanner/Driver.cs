@@ -1,0 +1,19 @@
+namespace TordaVel.Scanner
+{
+    /// <summary>
+    /// One device and its driver as the scan found it; serialised as it is to the pages.
+    /// </summary>
+    public class Driver
+    {
+        public string Name { get; set; }
+        public DriverCategory Category { get; set; }
+        public string LandingPageCategory { get; set; }
+        public string WindowsHardwareIdentifier { get; set; }
+        public bool Ignore { get; set; }
+        public DriverScanState ScanState { get; set; }
+        public DriverFixState FixState { get; set; }
+        public bool IsDetectedUSBDevice { get; set; }
+        public string ImagePath { get; set; }
+        public string LandingImagePath { get; set; }
+    }
+}

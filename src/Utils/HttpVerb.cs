@@ -1,0 +1,8 @@
+namespace TordaVel.Utils
+{
+    public enum HttpVerb
+    {
+        GET,
+        POST
+    }
+}
