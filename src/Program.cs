@@ -42,6 +42,7 @@ namespace TordaVel
                 // Must run before any tray context is created, because on a duplicate or uninstall
                 // launch it ends the process with Environment.Exit and the context is never built.
                 ExitIfDuplicateOrUninstalling(commandLineArgs);
+                Optimization.SetIE8EmulationMode();
 
                 CustomApplicationContext context = new CustomApplicationContext(commandLineArgs.SilentMode, commandLineArgs.IsLaunchOnBoot
                                                                                 , commandLineArgs.IsScheduled, commandLineArgs.IsDailyScan);

@@ -35,6 +35,8 @@ namespace TordaVel.Scanner
         public void StopScan() { }
         public void StopFix() { }
         public void IgnoreDriver(Driver driver) { }
+        public void FixDriver(Driver driver) { }
+        public void SendFeedback(Driver driver, DriverFeedbackType feedbackType, string comment) { }
         public void Log(Exception ex) { }
 
         public static List<string> DumpTrackers()
