@@ -1,0 +1,34 @@
+# Sourced by stubs/run, tests/run and .ci/run (not part of the program): the environment the
+# program runs in here, and the local server (stubs/server/server.py, reached through http_proxy).
+#   standin_env STATE_DIR   registry (MONO_REGISTRY_PATH, HKLM), HOME (HKCU) under STATE_DIR,
+#                           MONO_IOMAP, LD_LIBRARY_PATH and HOME/.mono/config (the native
+#                           user32/kernel32, stubs/native), http_proxy
+#   start_server STATE_DIR  starts the server on $STANDIN_PORT (18080) unless one answers there;
+#                           sets STARTED_SERVER to its pid when this call started it
+ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
+STANDIN_PORT="${STANDIN_PORT:-18080}"
+export STANDIN_PORT
+
+standin_env() {
+    mkdir -p "$1/registry" "$1/home"
+    export MONO_IOMAP=all
+    export MONO_REGISTRY_PATH="$1/registry"
+    export HOME="$1/home"
+    mkdir -p "$HOME/.mono" && cp "$ROOT/stubs/native/mono.config" "$HOME/.mono/config"
+    export LD_LIBRARY_PATH="$ROOT/out/native${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+    export http_proxy="http://127.0.0.1:$STANDIN_PORT" HTTP_PROXY="http://127.0.0.1:$STANDIN_PORT"
+    export no_proxy="" NO_PROXY=""
+}
+
+server_up() { (exec 3<>"/dev/tcp/127.0.0.1/$STANDIN_PORT") 2>/dev/null; }
+
+STARTED_SERVER=""
+start_server() {
+    server_up && return 0
+    mkdir -p "$1"
+    STANDIN_STATE="$1" python3 "$ROOT/stubs/server/server.py" "$STANDIN_PORT" >>"$1/server.out" 2>&1 &
+    STARTED_SERVER=$!
+    for _ in $(seq 50); do server_up && return 0; sleep 0.1; done
+    echo "the server did not start on port $STANDIN_PORT (see $1/server.out)" >&2
+    return 1
+}
