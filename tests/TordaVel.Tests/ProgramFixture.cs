@@ -24,7 +24,8 @@ namespace TordaVel.Tests
     /// </summary>
     public class ProgramFixture
     {
-        public Exception StartupError { get; private set; }
+        /// <summary>What the program threw out of Program.Main or on its UI thread.</summary>
+        public readonly List<Exception> Errors = new List<Exception>();
         readonly Thread _ui;
 
         public ProgramFixture()
@@ -32,29 +33,30 @@ namespace TordaVel.Tests
             Devices.Seed();
             var log = new StreamWriter(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "standin.log"), false) { AutoFlush = true };
             StandIn.Install(log, false);
+            AppDomain.CurrentDomain.UnhandledException += (s, e) => StandIn.WriteLine("error: unhandled on a thread of the program: " + e.ExceptionObject);
             _ui = new Thread(() =>
             {
-                Application.ThreadException += (s, e) => { StartupError = StartupError ?? e.Exception; StandIn.WriteLine("error: " + e.Exception); };
+                Application.ThreadException += (s, e) => { lock (Errors) Errors.Add(e.Exception); StandIn.WriteLine("error: " + e.Exception); };
                 try
                 {
                     typeof(Presenter).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "-silent" } });
                 }
                 catch (Exception ex)
                 {
-                    StartupError = ex.InnerException ?? ex;
-                    StandIn.WriteLine("error: " + StartupError);
+                    lock (Errors) Errors.Add(ex.InnerException ?? ex);
+                    StandIn.WriteLine("error: " + (ex.InnerException ?? ex));
                 }
             }) { IsBackground = true, Name = "program UI" };
             _ui.SetApartmentState(ApartmentState.STA);
             _ui.Start();
-            if (!WaitFor(() => StartupError != null || (Form != null && Form.IsHandleCreated && Form.Presenter != null && StandIn.Loads.Count > 0), 60000))
+            if (!WaitFor(() => Errors.Count > 0 || (Form != null && Form.IsHandleCreated && Form.Presenter != null && StandIn.Loads.Count > 0), 60000))
                 throw new TimeoutException("The program did not start within a minute (see standin.log).");
             // The program's tray context kills the process when finalized, and Mono finalizes
             // everything when the runner exits: that is kept from ending the runner early.
             if (StandIn.TrayContext != null) GC.SuppressFinalize(StandIn.TrayContext);
-            if (StartupError != null)
-                throw new Exception("The program did not start (see standin.log): " + StartupError.Message + " after "
-                    + string.Join(" | ", Boxes.Select(b => b.Caption + ": " + b.Text)), StartupError);
+            if (Errors.Count > 0)
+                throw new Exception("The program did not start (see standin.log): " + Errors[0].Message + " after "
+                    + string.Join(" | ", Boxes.Select(b => b.Caption + ": " + b.Text)), Errors[0]);
         }
 
         public WebForm Form { get { return StandIn.MainForm; } }
@@ -69,6 +71,9 @@ namespace TordaVel.Tests
         public List<Box> Boxes { get { lock (StandIn.Boxes) return StandIn.Boxes.ToList(); } }
         public void ClearBoxes() { lock (StandIn.Boxes) StandIn.Boxes.Clear(); }
         public void Answer(DialogResult result) { lock (StandIn.Answers) StandIn.Answers.Enqueue(result); }
+
+        /// <summary>The exit codes the program ended with (Environment.Exit throws in the tests).</summary>
+        public List<int> Exits { get { lock (StandIn.Exits) return StandIn.Exits.ToList(); } }
 
         /// <summary>Runs code on the program's UI thread and waits for it.</summary>
         public void Ui(Action action) { Form.Invoke(action); }
