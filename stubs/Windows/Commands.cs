@@ -73,14 +73,13 @@ namespace TordaVel.StandIns
             var args = words.Skip(1).ToArray();
             foreach (var browser in StandIn.LiveBrowsers())
             {
-                object target = null;
-                browser.Invoke(new Action(() => target = browser.ObjectForScripting));
+                object target = browser.ObjectForScripting;
                 var method = target?.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance)
                     .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == args.Length);
                 if (method == null) continue;
                 var parameters = method.GetParameters();
                 var values = args.Select((a, i) => ConvertTo(a, parameters[i].ParameterType)).ToArray();
-                string page = browser.Url != null ? System.IO.Path.GetFileName(browser.Url.LocalPath) : "?";
+                string page = StandIn.PageName(browser);
                 browser.BeginInvoke(new Action(() =>
                 {
                     try

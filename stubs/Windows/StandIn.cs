@@ -209,6 +209,12 @@ namespace TordaVel.StandIns
             }
         }
 
+        /// <summary>The file name of the page the browser shows.</summary>
+        public static string PageName(WebBrowser browser)
+        {
+            return PageOf(browser).Name;
+        }
+
         static bool NavigateString(WebBrowser __instance, string __0)
         {
             Navigate(__instance, __0);
@@ -235,7 +241,9 @@ namespace TordaVel.StandIns
             if (q >= 0) { query = path.Substring(q); path = path.Substring(0, q); }
             if (path.StartsWith("file://")) path = new Uri(path).LocalPath;
             var url = new Uri(new Uri(path).AbsoluteUri + query);
-            bool found = File.Exists(path);
+            if (!url.IsFile) path = url.AbsolutePath;
+            bool web = url.Scheme == Uri.UriSchemeHttp || url.Scheme == Uri.UriSchemeHttps;
+            bool found = !web && File.Exists(path);
             if (found) File.ReadAllText(path);
             page.Url = url;
             page.Name = Path.GetFileName(path);
@@ -246,12 +254,19 @@ namespace TordaVel.StandIns
                 if (browser.IsDisposed) return;
                 page.State = WebBrowserReadyState.Complete;
                 lock (Loads) Loads.Add(url);
-                WriteLine(page.Name + " loaded " + url + (found ? "" : " (no such file: error page)"));
-                typeof(WebBrowser).GetMethod("OnDocumentCompleted", BindingFlags.Instance | BindingFlags.NonPublic)
-                    .Invoke(browser, new object[] { new WebBrowserDocumentCompletedEventArgs(url) });
-                var external = browser.ObjectForScripting;
-                var onLoad = found && external != null ? external.GetType().GetMethod("OnCompleteLoading", new[] { typeof(string) }) : null;
-                if (onLoad != null) onLoad.Invoke(external, new object[] { url.ToString() });
+                WriteLine(page.Name + " loaded " + url + (found || web ? "" : " (no such file: error page)"));
+                try
+                {
+                    typeof(WebBrowser).GetMethod("OnDocumentCompleted", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(browser, new object[] { new WebBrowserDocumentCompletedEventArgs(url) });
+                    var external = browser.ObjectForScripting;
+                    var onLoad = found && external != null ? external.GetType().GetMethod("OnCompleteLoading", new[] { typeof(string) }) : null;
+                    if (onLoad != null) onLoad.Invoke(external, new object[] { url.ToString() });
+                }
+                catch (TargetInvocationException e)
+                {
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                }
             };
             var context = SynchronizationContext.Current;
             if (context is WindowsFormsSynchronizationContext)
