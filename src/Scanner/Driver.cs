@@ -1,7 +1,10 @@
+using System;
+
 namespace TordaVel.Scanner
 {
     /// <summary>
-    /// One device and its driver as the scan found it; serialised as it is to the pages.
+    /// One device and its driver as the scan found it; serialised as it is to the pages (only the
+    /// public members; the internal ones are what the scanner keeps for the fix).
     /// </summary>
     public class Driver
     {
@@ -15,5 +18,11 @@ namespace TordaVel.Scanner
         public bool IsDetectedUSBDevice { get; set; }
         public string ImagePath { get; set; }
         public string LandingImagePath { get; set; }
+
+        internal string DeviceInstancePath { get; set; }
+        internal string InstalledVersion { get; set; }
+        internal DateTime? InstalledDate { get; set; }
+        internal string LatestVersion { get; set; }
+        internal string PackageUrl { get; set; }
     }
 }
