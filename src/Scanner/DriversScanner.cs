@@ -309,7 +309,7 @@ namespace TordaVel.Scanner
             }
             foreach (Driver driver in scanned.Values.SelectMany(drivers => drivers))
             {
-                all.RemoveAll(old => old.DeviceInstancePath == driver.DeviceInstancePath);
+                all.RemoveAll(old => String.Equals(old.DeviceInstancePath, driver.DeviceInstancePath, StringComparison.OrdinalIgnoreCase));
                 all.Add(driver);
             }
             return all.OrderBy(driver => driver.Category).GroupBy(driver => driver.Category).ToDictionary(group => group.Key, group => group.ToList());

@@ -26,6 +26,7 @@ namespace TordaVel.StandIns
 
         public static void Seed()
         {
+            ExitCodes.Apply();
             JObject data = JObject.Parse(File.ReadAllText(DataFile));
             using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
