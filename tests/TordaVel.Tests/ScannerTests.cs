@@ -43,7 +43,7 @@ namespace TordaVel.Tests
         /// <summary>
         /// Starts the job off the test's synchronization context and waits for its end event.
         /// </summary>
-        private static RunWorkerCompletedEventArgs Run(DriversScanner scanner, Action start, bool fix = false)
+        private static RunWorkerCompletedEventArgs Run(DriversScanner scanner, Action start, bool fix = false, bool fails = false)
         {
             var done = new ManualResetEventSlim();
             EventArgs result = null;
@@ -55,7 +55,7 @@ namespace TordaVel.Tests
             if (fix) { scanner.FixCompleted -= handler; scanner.FixAborted -= handler; }
             else { scanner.ScanCompleted -= handler; scanner.ScanAborted -= handler; }
             var args = (RunWorkerCompletedEventArgs)result;
-            Assert.Null(args.Error);
+            if (!fails) Assert.Null(args.Error);
             return args;
         }
 
@@ -289,7 +289,16 @@ namespace TordaVel.Tests
             var device = new DeviceInfo { Name = "Unknown", HardwareIds = new[] { @"PCI\VEN_FFFF&DEV_0001" }, DriverVersion = "1.0.0.0" };
             Assert.Equal(DriverScanState.Unknown, DriversScanner.CreateDriver(device, answer).ScanState);
             device.DriverVersion = null;
-            Assert.Equal(DriverScanState.Missing, DriversScanner.CreateDriver(device, answer).ScanState);
+            Driver missing = DriversScanner.CreateDriver(device, answer);
+            Assert.Equal(DriverScanState.Missing, missing.ScanState);
+
+            // With no package to install, the fix ends aborted with the scanner's own error.
+            DriversScanner scanner = NewScanner();
+            RunWorkerCompletedEventArgs aborted = Run(scanner, () => scanner.FixDriver(missing), true, true);
+            Assert.IsType<DRException>(aborted.Error);
+            Assert.Equal(ScannerStatus.FixAborted, scanner.ScannerStatus);
+            Assert.Equal(DriverFixState.Failed, missing.FixState);
+            Assert.Equal(DriverScanState.Missing, missing.ScanState);
         }
 
         [Fact]
