@@ -18,6 +18,7 @@ namespace TordaVel.MVP
         void InvokeObjectMethodOnIFrameDomain(string domain, string objectName, string method, string json);
         void NavigateToTab(string tabName, string urlParams = null);
         void ShowWindowInFront(bool force = true);
+        void Minimize();
         void Exit();
     }
 }
