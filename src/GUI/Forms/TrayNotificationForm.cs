@@ -50,6 +50,14 @@ namespace TordaVel.GUI.Forms
             webBrowser1.Navigate(new Uri(page));
         }
 
+        /// <summary>
+        /// A toaster appears without taking the focus from the window the user works in.
+        /// </summary>
+        protected override bool ShowWithoutActivation
+        {
+            get { return true; }
+        }
+
         #region Called from page script
 
         /// <summary>

@@ -106,9 +106,9 @@ namespace TordaVel.UI.Popups
                     return;
                 }
                 Driver driver = _scanner.DetectedDrivers[(DriverCategory)Convert.ToInt16(category)].Find(drv => drv.Name == name);
-                // Set before the fix starts, so the scan page can name it while it runs.
+                // Set before the fix starts, so the scan page and the popup can name it while it
+                // runs; the popup opens on the scanner's FixStarted.
                 DriverUnderUpdate = driver;
-                SetState(States.Updating, driver);
                 _scanner.FixDriver(driver);
             }
             catch (Exception ex)
