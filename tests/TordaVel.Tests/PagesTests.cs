@@ -15,6 +15,35 @@ namespace TordaVel.Tests
     /// </summary>
     public class PagesTests
     {
+        #region Rules
+
+        /// <summary>
+        /// A dismissed driver is known again in the next scan's new Driver object by its hardware
+        /// id, once only, in the stored settings; other drivers are still offered.
+        /// </summary>
+        [Fact]
+        public void DismissedDriverIsKnownByItsHardwareIdAndStored()
+        {
+            var stored = UserSettings.GeneralSettings.GetInstance().DismissedDrivers;
+            string before = stored.Value;
+            try
+            {
+                stored.Value = "";
+                Toasters.Dismissed.Instance.Dismiss(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0825" });
+                Toasters.Dismissed.Instance.Dismiss(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0825" });
+
+                Assert.True(Toasters.Dismissed.Instance.IsDismissed(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0825" }));
+                Assert.False(Toasters.Dismissed.Instance.IsDismissed(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0826" }));
+                Assert.Equal("[\"USB\\\\VID_046D&PID_0825\"]", stored.Value);
+            }
+            finally
+            {
+                stored.Value = before;
+            }
+        }
+
+        #endregion
+
         #region The views
 
         static readonly string WebUI = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WebUI", "en");
