@@ -459,7 +459,7 @@ namespace TordaVel.Updates
             var buildDate = DateTime.Now;         
             try
             {
-                buildDate = DateTime.ParseExact(TordaVel.UserSettings.GeneralSettings.GetInstance().BuildDate.Value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+                buildDate = DateTime.ParseExact(TordaVel.UserSettings.GeneralSettings.GetInstance().BuildDate.Value, "yyyy MMMM dd", System.Globalization.CultureInfo.CurrentCulture);
                 var currDate = DateTime.Now;
                 var installedMoreThan30Days = currDate.Subtract(buildDate).Days < 30;
 

@@ -49,9 +49,10 @@ class Handler(BaseHTTPRequestHandler):
         length = int(self.headers.get("Content-Length") or 0)
         body = self.rfile.read(length) if length else b""
         req = Request(self.command, self.path, self.headers, body)
+        length = []
         try:
             module = importlib.import_module(req.host.replace(".", "_").replace("-", "_"))
-            status, ctype, data = module.handle(req)
+            status, ctype, data, *length = module.handle(req)
         except ModuleNotFoundError:
             status, ctype, data = 404, "text/plain", b"unknown host"
         except Exception as e:  # a fault of a host module is an answer, not a dead server
@@ -59,7 +60,10 @@ class Handler(BaseHTTPRequestHandler):
         record(req, status)
         self.send_response(status)
         self.send_header("Content-Type", ctype)
-        self.send_header("Content-Length", str(len(data)))
+        # A host may announce a length other than its body's (a transfer cut short): the
+        # connection is then closed after the body.
+        self.send_header("Content-Length", str(length[0] if length else len(data)))
+        self.close_connection = self.close_connection or bool(length)
         self.end_headers()
         if self.command != "HEAD":
             self.wfile.write(data)
