@@ -1,20 +1,279 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using HarmonyLib;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
 using TordaVel.GUI.Forms;
+using TordaVel.Licensing;
+using TordaVel.MVP;
+using TordaVel.Scanner;
+using TordaVel.StandIns;
+using TordaVel.UI.Pages;
+using TordaVel.UI.Popups;
+using TordaVel.UserSettings;
 using Xunit;
+using Dismissed = TordaVel.Toasters.Dismissed;
 
 namespace TordaVel.Tests
 {
     /// <summary>
-    /// The pages, popups and toasters: the jobs run through the program (fixture), then the rules
-    /// they rest on, then what the HTML views must hold for the C# that calls them.
+    /// The pages, popups and toasters: the jobs through the running program (fixture), then the
+    /// rules they rest on, then what the HTML views must hold for the C# that calls them.
     /// </summary>
+    [Collection("Program")]
     public class PagesTests
     {
+        const string ValidAnswer = "{\"status\":\"valid\",\"expirationDate\":\"2030-01-31\",\"type\":\"Annual\"}";
+        const string Receiver = @"\\?\USB#VID_046D&PID_C52B#5&1a2b3c&0&2#{a5dcbf10-6530-11d2-901f-00c04fb951ed}";
+        const string GraphicsId = @"PCI\VEN_8086&DEV_5917&SUBSYS_20688086&REV_07";
+        const string GraphicsInstance = GraphicsId + @"\3&11583659&0&10";
+        readonly ProgramFixture _program;
+
+        public PagesTests(ProgramFixture program)
+        {
+            _program = program;
+        }
+
+        #region Helpers
+
+        static DriversScanner TheScanner
+        {
+            get { return (DriversScanner)typeof(Presenter).GetProperty("Scanner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
+        /// <summary>The data of the last call of the model's method, on any page; null if none.</summary>
+        JToken Model(string objectName, string method = "set", string page = null)
+        {
+            ScriptCall call = _program.Calls.LastOrDefault(c => c.Name.StartsWith("callObjectMethod") && (string)c.Args[1] == objectName
+                                                                && (string)c.Args[2] == method && (page == null || c.Page == page));
+            return call == null ? null : JToken.Parse((string)call.Args[3] ?? "null");
+        }
+
+        /// <summary>Runs start on the UI thread and waits for the scan it starts to end.</summary>
+        void Scan(Action start)
+        {
+            var done = new ManualResetEventSlim();
+            EventHandler<EventArgs> ended = (sender, e) => done.Set();
+            TheScanner.ScanCompleted += ended;
+            try
+            {
+                _program.Ui(start);
+                Assert.True(done.Wait(60000), "the scan did not end");
+                _program.Ui(() => { });
+            }
+            finally
+            {
+                TheScanner.ScanCompleted -= ended;
+            }
+        }
+
+        TrayNotificationForm Toaster()
+        {
+            return _program.Ui(() => Application.OpenForms.OfType<TrayNotificationForm>().LastOrDefault());
+        }
+
+        /// <summary>Runs body with a valid licence (from an answer given to the licence's own member).</summary>
+        static void Licensed(Action body)
+        {
+            string stored = GeneralSettings.GetInstance().RegistrationKey.Value;
+            Assert.True(License.GetInstance().ApplyAnswer("TEST-PAGES", ValidAnswer));
+            try
+            {
+                body();
+            }
+            finally
+            {
+                License.GetInstance().ApplyAnswer("TEST-PAGES", "{\"status\":\"invalid\"}");
+                GeneralSettings.GetInstance().RegistrationKey.Value = stored;
+            }
+        }
+
+        static int _exitThreads;
+        static bool ExitThreadCalled() { _exitThreads++; return false; }
+
+        #endregion
+
+        #region Jobs
+
+        /// <summary>
+        /// The close button: without a licence the register flow on quit; with one, the tray or
+        /// the end of the program's thread, as MinimizeToTrayOnClose says.
+        /// </summary>
+        [Fact]
+        public void CloseLeadsToTheRegisterFlowTheTrayOrTheExit()
+        {
+            var minimize = GeneralSettings.GetInstance().MinimizeToTrayOnClose;
+            bool before = minimize.Value;
+            var harmony = new Harmony("PagesTests.ExitThread");
+            harmony.Patch(typeof(Application).GetMethod("ExitThread", Type.EmptyTypes), prefix: new HarmonyMethod(typeof(PagesTests).GetMethod(nameof(ExitThreadCalled), BindingFlags.NonPublic | BindingFlags.Static)));
+            try
+            {
+                _exitThreads = 0;
+                Scan(() => _program.Presenter.StartButtonClicked());
+                _program.ClearCalls();
+                _program.Ui(() => _program.Form.MainPageClicked(Main.Buttons.CloseApplication));
+                Assert.True((bool)Model("RegistrationFlowModel")["IsOnQuit"]);
+
+                Licensed(() =>
+                {
+                    minimize.Value = true;
+                    _program.ClearCalls();
+                    _program.Ui(() => { ((IMainView)_program.Form).Visible = true; _program.Form.MainPageClicked(Main.Buttons.CloseApplication); });
+                    Assert.Null(Model("RegistrationFlowModel"));
+                    Assert.False(_program.Ui(() => _program.Form.Visible));
+                    Assert.Equal(0, _exitThreads);
+
+                    minimize.Value = false;
+                    _program.Ui(() => _program.Form.MainPageClicked(Main.Buttons.CloseApplication));
+                    Assert.Equal(1, _exitThreads);
+                });
+            }
+            finally
+            {
+                harmony.UnpatchAll("PagesTests.ExitThread");
+                minimize.Value = before;
+            }
+        }
+
+        /// <summary>
+        /// A connected device with a newer driver is offered in the InstallAvailable toaster at the
+        /// bottom right; Dismiss closes it, and the dismissed driver is not offered again even
+        /// when it is no longer ignored.
+        /// </summary>
+        [Fact]
+        public void DeviceScanOffersItsDriverInAToasterUntilDismissed()
+        {
+            string dismissed = GeneralSettings.GetInstance().DismissedDrivers.Value, ignored = DriversScanner.IgnoredDrivers.Value;
+            try
+            {
+                GeneralSettings.GetInstance().DismissedDrivers.Value = "";
+                DriversScanner.IgnoredDrivers.Value = "";
+                _program.ClearCalls();
+                Scan(() => Commands.Run("device " + Receiver));
+                Assert.True(ProgramFixture.WaitFor(() => Model("InstallAvailableModel", page: "installavailable.html") != null));
+                Assert.Equal("Logitech USB Unifying Receiver", (string)Model("InstallAvailableModel")["Name"]);
+                TrayNotificationForm toaster = Toaster();
+                Rectangle area = Screen.PrimaryScreen.WorkingArea;
+                Assert.True(ProgramFixture.WaitFor(() => _program.Ui(() => toaster.Visible && toaster.Bounds.Bottom == area.Bottom && toaster.Bounds.Right == area.Right)));
+
+                _program.Ui(() => toaster.ButtonClicked(2, ""));
+                Assert.True(toaster.IsDisposed);
+                Driver receiver = TheScanner.DetectedDrivers[DriverCategory.Usb].Single(d => d.IsDetectedUSBDevice);
+                Assert.True(Dismissed.Instance.IsDismissed(receiver));
+
+                DriversScanner.IgnoredDrivers.Value = "";
+                _program.ClearCalls();
+                Scan(() => Commands.Run("device " + Receiver));
+                Assert.False(TheScanner.DetectedDrivers[DriverCategory.Usb].Single(d => d.IsDetectedUSBDevice).Ignore);
+                Assert.Null(Model("InstallAvailableModel"));
+                Assert.Null(Toaster());
+            }
+            finally
+            {
+                GeneralSettings.GetInstance().DismissedDrivers.Value = dismissed;
+                DriversScanner.IgnoredDrivers.Value = ignored;
+            }
+        }
+
+        /// <summary>
+        /// The daily scan offers every driver to update in the UpdatesAvailable toaster, but none
+        /// dismissed before; Not now closes it.
+        /// </summary>
+        [Fact]
+        public void DailyScanOffersTheUpdatesButNotTheDismissedDrivers()
+        {
+            string dismissed = GeneralSettings.GetInstance().DismissedDrivers.Value;
+            try
+            {
+                GeneralSettings.GetInstance().DismissedDrivers.Value = "";
+                Dismissed.Instance.Dismiss(new Driver { WindowsHardwareIdentifier = GraphicsId });
+                _program.ClearCalls();
+                Scan(() => _program.Presenter.StartScanOnLaunch(true));
+                Assert.True(ProgramFixture.WaitFor(() => Model("UpdatesAvailableModel", page: "UpdatesAvailable.html") != null));
+                var offered = Model("UpdatesAvailableModel").Select(d => (string)d["Name"]).ToList();
+                var expected = TheScanner.DetectedDrivers.Values.SelectMany(l => l)
+                    .Where(d => !d.Ignore && d.ScanState != DriverScanState.UpToDate && d.WindowsHardwareIdentifier != GraphicsId).Select(d => d.Name);
+                Assert.Equal(expected, offered);
+                Assert.DoesNotContain("Intel(R) UHD Graphics 620", offered);
+
+                TrayNotificationForm toaster = Toaster();
+                _program.Ui(() => toaster.ButtonClicked(1, "0"));
+                Assert.True(toaster.IsDisposed);
+            }
+            finally
+            {
+                GeneralSettings.GetInstance().DismissedDrivers.Value = dismissed;
+            }
+        }
+
+        /// <summary>
+        /// A licensed update shows its progress in the popup from the fix events; a second update
+        /// asked for while it runs is refused with a box naming the one under update.
+        /// </summary>
+        [Fact]
+        public void UpdateDriversRefusesASecondUpdateWhileOneRuns()
+        {
+            Scan(() => _program.Presenter.StartButtonClicked());
+            Driver graphics = TheScanner.DetectedDrivers[DriverCategory.Display].Single(d => d.WindowsHardwareIdentifier == GraphicsId);
+            Driver audio = TheScanner.DetectedDrivers[DriverCategory.Sound].Single();
+            try
+            {
+                Licensed(() =>
+                {
+                    _program.ClearCalls();
+                    _program.ClearBoxes();
+                    _program.Ui(() =>
+                    {
+                        SystemScan.UpdateDriverClicked(graphics.Name, ((int)graphics.Category).ToString());
+                        SystemScan.UpdateDriverClicked(audio.Name, ((int)audio.Category).ToString());
+                    });
+                    Assert.Contains("busy updating your Intel(R) UHD Graphics 620 device", _program.Boxes.Single().Text);
+                    Assert.Equal(0, (int)Model("UpdateDriversModel")["State"]);
+                    Assert.Equal(graphics.Name, (string)Model("UpdateDriversModel")["Driver"]["Name"]);
+                    Assert.True(ProgramFixture.WaitFor(() => (int)Model("UpdateDriversModel")["State"] != 0, 60000));
+                    Assert.Equal((int)UpdateDrivers.States.Completed, (int)Model("UpdateDriversModel")["State"]);
+                    Assert.Null(UpdateDrivers.GetInstance().DriverUnderUpdate);
+                    Assert.Equal(DriverScanState.OutOfDate, audio.ScanState);
+                });
+            }
+            finally
+            {
+                using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                {
+                    string path = @"SYSTEM\CurrentControlSet\Enum\" + GraphicsInstance;
+                    using (RegistryKey key = machine.OpenSubKey(path))
+                    {
+                        string driver = key == null ? null : key.GetValue("Driver") as string;
+                        if (driver != null) machine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Class\" + driver, false);
+                    }
+                    machine.DeleteSubKeyTree(path, false);
+                }
+                Devices.Seed();
+            }
+        }
+
+        /// <summary>Main and Overview send their models: the licence, the version, the scan summary.</summary>
+        [Fact]
+        public void MainAndOverviewLoadsSendTheirModels()
+        {
+            _program.ClearCalls();
+            _program.Ui(() => { Main.Load(); Overview.Load(); });
+            Assert.False((bool)Model("MainModel", page: "main.html")["IsRegistered"]);
+            Assert.Equal(Utils.Logger.ApplicationVersion, (string)Model("MainModel")["ProductVersion"]);
+            JToken overview = Model("OverviewModel");
+            Assert.Equal(Utils.SystemInfo.FriendlySystemInfo.SystemType, (string)overview["SystemInfo"]["SystemType"]);
+            Assert.Equal(Overview.GetScanSummary().Missing, (string)overview["ScanSummary"]["Missing"]);
+        }
+
+        #endregion
+
         #region Rules
 
         /// <summary>
