@@ -277,6 +277,35 @@ namespace TordaVel.Tests
         #region Rules
 
         /// <summary>
+        /// While a scan runs the overview summary leaves UpToDate empty (the register flow's mark
+        /// of an incomplete scan) and leaving the scan tab is refused with a box; once the scan
+        /// has completed the summary is the scan's counts.
+        /// </summary>
+        [Fact]
+        public void WhileAScanRunsTheSummaryIsIncompleteAndTheScanTabStays()
+        {
+            SystemScan.ScanSummaryData during = null;
+            _program.ClearCalls();
+            _program.ClearBoxes();
+            Scan(() =>
+            {
+                _program.Presenter.StartButtonClicked();
+                during = Overview.GetScanSummary();
+                Main.NavigateToPage(Main.Pages.Overview);
+            });
+            Assert.Equal("", during.UpToDate);
+            Assert.True(int.TryParse(during.Missing, out _), "Missing stays a number");
+            Assert.Contains("still busy scanning", _program.Boxes.Single().Text);
+            Assert.DoesNotContain(_program.CallsNamed("navigateToTab"), c => (string)c.Args[0] == Tabs.Overview);
+
+            SystemScan.ScanSummaryData after = Overview.GetScanSummary();
+            Assert.Equal(SystemScan.GetDriversPerState().UpToDate, after.UpToDate);
+            Assert.NotEqual("", after.UpToDate);
+            _program.Ui(() => Main.NavigateToPage(Main.Pages.Overview));
+            Assert.Equal(Tabs.Overview, (string)_program.CallsNamed("navigateToTab").Last().Args[0]);
+        }
+
+        /// <summary>
         /// A dismissed driver is known again in the next scan's new Driver object by its hardware
         /// id, once only, in the stored settings; other drivers are still offered.
         /// </summary>
