@@ -2,9 +2,13 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using TordaVel.AppMutex;
+using TordaVel.MVP;
+using TordaVel.Scanner;
 using TordaVel.Scheduling;
+using TordaVel.StandIns;
 using TordaVel.UI.Pages;
 using TordaVel.UserSettings;
 using Xunit;
@@ -14,11 +18,13 @@ namespace TordaVel.Tests
     /// <summary>
     /// Scheduled scans, launch at logon, uninstall and one copy at a time. The tasks are read back
     /// from the Task Scheduler stand-in's file (stubs/TaskScheduler), put beside the tests by the
-    /// build; the tests point it at a file of their own.
+    /// build; the tests point it at a file of their own. The program runs (ProgramFixture) for
+    /// the boxes, the hand-off to its window and the automatic scan.
     /// </summary>
-    [Collection("Scheduling")]
+    [Collection("Program")]
     public class SchedulingTests : IDisposable
     {
+        readonly ProgramFixture _program;
         const string ScheduledScan = "DriverWhiz_ScheduledScan";
         const string Autorun = "DriverWhiz_AutorunOnStartup";
         const string DailyScan = "DriverWhiz_DailyScan";
@@ -26,8 +32,9 @@ namespace TordaVel.Tests
         readonly string _tasksFile = Path.Combine(Path.GetTempPath(), "tordavel-tasks-" + Guid.NewGuid().ToString("N") + ".json");
         readonly string _savedType, _savedDate, _savedTime, _savedDays;
 
-        public SchedulingTests()
+        public SchedulingTests(ProgramFixture program)
         {
+            _program = program;
             Environment.SetEnvironmentVariable("TASKSCHEDULER_STATE", _tasksFile);
             _savedType = ScheduleType.GetInstance().Id.Value;
             _savedDate = DateAndTime.GetInstance().Date.Value;
@@ -157,18 +164,87 @@ namespace TordaVel.Tests
             }
         }
 
-        // One copy at a time: while the mutex is held, a second Start is refused.
+        // A bad date or time leaves no scheduled scan (the old one is removed) and shows the box;
+        // the settings as built at start (date MM/dd/yyyy, time with no AM/PM) are not applied.
         [Fact]
-        public void ASecondStartIsRefused()
+        public void BadDateShowsItsBoxAndLeavesNoTask()
         {
-            bool first = SingleInstance.Start();
+            _program.ClearBoxes();
+            SettingsPage.InitializeSettings();
+            Assert.Empty(_program.Boxes);
+            Assert.False(File.Exists(_tasksFile));
+
+            SettingsPage.GetInstance().SettingsPageSync("set", "Scheduler", SchedulerJson("option2", "05/03/2027", "09:00 AM"));
+            Assert.NotNull(Task(ScheduledScan));
+            SettingsPage.GetInstance().SettingsPageSync("set", "Scheduler", SchedulerJson("option2", "2027-03-05", "09:00"));
+
+            Assert.Null(Task(ScheduledScan));
+            Box box = _program.Boxes.Single();
+            Assert.Equal("TordaVel", box.Caption);
+            Assert.StartsWith("Bad Date - Time values where entered!", box.Text);
+        }
+
+        static DriversScanner Scanner
+        {
+            get { return (DriversScanner)typeof(Presenter).GetProperty("Scanner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
+        /// <summary>Runs the action and waits for the scan it starts to end; the number started.</summary>
+        static int ScansStartedBy(System.Action action, int timeoutMs)
+        {
+            int started = 0, completed = 0;
+            EventHandler<EventArgs> onStart = (s, e) => started++, onEnd = (s, e) => completed++;
+            Scanner.ScanStarted += onStart;
+            Scanner.ScanCompleted += onEnd;
             try
             {
-                Assert.False(SingleInstance.Start());
+                action();
+                ProgramFixture.WaitFor(() => completed > 0, timeoutMs);
+                return started;
             }
             finally
             {
-                if (first) SingleInstance.Stop();
+                Scanner.ScanStarted -= onStart;
+                Scanner.ScanCompleted -= onEnd;
+            }
+        }
+
+        // One copy at a time: while the program runs a second Start is refused, and the launch is
+        // handed to the first copy's window (ShowFirstInstance's broadcast, delivered here in the
+        // same process): the scheduled scan shows the window, the daily scan stays hidden.
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ASecondLaunchHandsItsScanToTheFirstCopy(bool daily)
+        {
+            Assert.False(SingleInstance.Start());
+            _program.Ui(() => _program.Form.Visible = false);
+            int message = daily ? SingleInstance.WM_DAILYSECRETSCAN : SingleInstance.WM_SCHEDULEDSCAN;
+
+            Assert.Equal(1, ScansStartedBy(() => Commands.Deliver(_program.Form, message, IntPtr.Zero, IntPtr.Zero, null), 30000));
+            Assert.Equal(!daily, _program.Ui(() => _program.Form.Visible));
+        }
+
+        // The automatic scan for an unlicensed user on resume: once a day, the day kept in
+        // LastAutoPopupTime; a second resume on the same day does nothing.
+        [Fact]
+        public void ResumeStartsTheAutomaticScanOnceADay()
+        {
+            var settings = GeneralSettings.GetInstance();
+            string saved = settings.LastAutoPopupTime.Value;
+            try
+            {
+                settings.LastAutoPopupTime.Value = DateTime.Now.Date.AddDays(-1).ToString();
+                Assert.Equal(1, ScansStartedBy(() => Commands.Run("power resume"), 40000));
+                Assert.Equal(DateTime.Now.Date, DateTime.Parse(settings.LastAutoPopupTime.Value));
+
+                var watch = Stopwatch.StartNew();
+                Assert.Equal(0, ScansStartedBy(() => { Commands.Run("power resume"); _program.Ui(() => { }); }, 2000));
+                Assert.True(watch.ElapsedMilliseconds < 5000);
+            }
+            finally
+            {
+                settings.LastAutoPopupTime.Value = saved;
             }
         }
     }
