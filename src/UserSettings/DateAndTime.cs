@@ -3,6 +3,7 @@ namespace TordaVel.UserSettings {
     using Newtonsoft.Json.Linq;
     using TordaVel.Settings;
     using System;
+    using System.Globalization;
 
     /// <summary>
     /// The defaults are taken from the clock when the instance is first built, and apply only where
@@ -12,11 +13,11 @@ namespace TordaVel.UserSettings {
     {
         private static DateAndTime _this;
 
-        public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("MM/dd/yyyy"));
+        public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
         /// <summary>
-        /// "hh" is a 12-hour hour with no AM/PM marker, so 14:30 and 02:30 both become "02:30".
+        /// The defaults are in the form ScanScheduler reads ("dd/MM/yyyy" and "hh:mm tt").
         /// </summary>
-        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm"));
+        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm tt", CultureInfo.InvariantCulture));
 
         private DateAndTime()
         {

@@ -165,7 +165,7 @@ namespace TordaVel.Tests
         }
 
         // A bad date or time leaves no scheduled scan (the old one is removed) and shows the box;
-        // the settings as built at start (date MM/dd/yyyy, time with no AM/PM) are not applied.
+        // the settings built at start schedule nothing.
         [Fact]
         public void BadDateShowsItsBoxAndLeavesNoTask()
         {
