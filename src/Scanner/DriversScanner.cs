@@ -29,6 +29,8 @@ namespace TordaVel.Scanner
         private const string SilentInstallArguments = "/S";
         private const int ExitCodeSuccess = 0;
         private const int ExitCodeRebootRequired = 3010;
+        // What the fix gives when the database has no package to install.
+        private const int NoPackage = -1;
         #endregion
 
         #region Fields
@@ -389,6 +391,7 @@ namespace TordaVel.Scanner
         /// <summary>
         /// Downloads the driver's package from the drivers database into the download folder (or
         /// the temporary folder) and runs its installer silently; exit code 3010 asks for a reboot.
+        /// No package, or an installer that fails, ends the fix aborted with the driver Failed.
         /// </summary>
         public void FixDriver(Driver driver)
         {
@@ -430,7 +433,8 @@ namespace TordaVel.Scanner
             var driver = (Driver)e.Argument;
             if (String.IsNullOrEmpty(driver.PackageUrl))
             {
-                throw new DRException("The drivers database has no driver package for " + driver.Name);
+                e.Result = NoPackage;
+                return;
             }
 
             string folder = ScanAreas.GetInstance().DownloadFolder.Value;
@@ -483,14 +487,17 @@ namespace TordaVel.Scanner
                 CreateNoWindow = true,
                 WorkingDirectory = setupFolder
             };
-            using (Process setup = Process.Start(startInfo))
+            try
             {
-                setup.WaitForExit();
-                if (setup.ExitCode != ExitCodeSuccess && setup.ExitCode != ExitCodeRebootRequired)
+                using (Process setup = Process.Start(startInfo))
                 {
-                    throw new DRException(String.Format("The installer of {0} failed with exit code {1}", driver.Name, setup.ExitCode));
+                    setup.WaitForExit();
+                    e.Result = setup.ExitCode;
                 }
-                e.Result = setup.ExitCode;
+            }
+            catch (Win32Exception ex)
+            {
+                throw new DRException("The installer of " + driver.Name + " could not be started", ex);
             }
         }
 
@@ -498,7 +505,10 @@ namespace TordaVel.Scanner
         {
             Driver driver = _driverUnderFix;
             _driverUnderFix = null;
-            if (e.Cancelled || e.Error != null)
+            // No package, or an installer that failed, is a driver that cannot be installed here
+            // (the pages offer it from the vendor's web page); an error ends the fix as well.
+            int exitCode = e.Cancelled || e.Error != null ? NoPackage : (int)e.Result;
+            if (exitCode != ExitCodeSuccess && exitCode != ExitCodeRebootRequired)
             {
                 driver.FixState = e.Cancelled ? DriverFixState.Aborted : DriverFixState.Failed;
                 driver.ScanState = _scanStateBeforeFix;
@@ -511,7 +521,7 @@ namespace TordaVel.Scanner
                 return;
             }
 
-            bool rebootRequired = (int)e.Result == ExitCodeRebootRequired;
+            bool rebootRequired = exitCode == ExitCodeRebootRequired;
             driver.FixState = DriverFixState.Completed;
             driver.InstalledVersion = driver.LatestVersion;
             // Until the reboot the old driver keeps running, so the driver still shows as before.

@@ -2,12 +2,17 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
+using TordaVel.MVP;
 using TordaVel.Scanner;
 using TordaVel.StandIns;
+using TordaVel.UI.Pages;
+using TordaVel.UI.Popups;
 using TordaVel.UserSettings;
 using TordaVel.Utils;
 using Xunit;
@@ -15,60 +20,83 @@ using Xunit;
 namespace TordaVel.Tests
 {
     /// <summary>
-    /// The driver scanner over the stand-in devices (stubs/Windows/devices.json) and the drivers
-    /// database host (stubs/server/hosts/drivers_example.json), reached through http_proxy.
+    /// The driver scanner of the started program (its presenter's) over the stand-in devices
+    /// (stubs/Windows/devices.json) and the drivers database host (stubs/server/hosts/
+    /// drivers_example.json), reached through http_proxy.
     /// </summary>
+    [Collection("Program")]
     public class ScannerTests
     {
         // The device interface name Windows broadcasts when the Logitech receiver is plugged in.
         private const string ReceiverInterface = @"\\?\USB#VID_046D&PID_C52B#5&1a2b3c&0&2#{a5dcbf10-6530-11d2-901f-00c04fb951ed}";
         private const string MeiInstance = @"PCI\VEN_8086&DEV_9D3A&SUBSYS_20688086&REV_21\3&11583659&0&B0";
         private const string AudioInstance = @"HDAUDIO\FUNC_01&VEN_10EC&DEV_0256&SUBSYS_10280820&REV_1000\4&3a1f5b1&0&0001";
+        private readonly ProgramFixture _program;
+
+        public ScannerTests(ProgramFixture program)
+        {
+            _program = program;
+        }
 
         #region Helpers
-        /// <summary>
-        /// A scanner made as Presenter makes it, after the launcher's Devices.Seed().
-        /// </summary>
-        private static DriversScanner NewScanner()
+        private static DriversScanner Scanner
         {
-            Devices.Seed();
-            string os = SystemInfo.OS;
-            int start = os.IndexOf("\"Version\" : \"") + 13;
-            string osVersion = os.Substring(start, os.IndexOf("\", \"ServicePackMajorVersion\"") - start);
-            start = os.IndexOf("\"OSArchitecture\" : \"") + 20;
-            string osBit = os.Substring(start, os.IndexOf("\", \"OSLanguage\"") - start);
-            return new DriversScanner(Logger.UUID, Logger.ClickID, SystemInfo.IsLaptop(), SystemInfo.VendorName, "7", "en", "dwinternal2", osVersion, osBit);
+            get { return (DriversScanner)typeof(Presenter).GetProperty("Scanner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
+        private Presenter Presenter
+        {
+            get { return (Presenter)_program.Presenter; }
         }
 
         /// <summary>
-        /// Starts the job off the test's synchronization context and waits for its end event.
+        /// Does what starts a scan (or a fix) and waits for the event that ends it.
         /// </summary>
-        private static RunWorkerCompletedEventArgs Run(DriversScanner scanner, Action start, bool fix = false, bool fails = false)
+        private static RunWorkerCompletedEventArgs Run(Action start, bool fix = false)
         {
+            DriversScanner scanner = Scanner;
             var done = new ManualResetEventSlim();
             EventArgs result = null;
             EventHandler<EventArgs> handler = (sender, e) => { result = e; done.Set(); };
             if (fix) { scanner.FixCompleted += handler; scanner.FixAborted += handler; }
             else { scanner.ScanCompleted += handler; scanner.ScanAborted += handler; }
-            Task.Run(start).Wait();
-            Assert.True(done.Wait(60000), "the scanner did not finish");
-            if (fix) { scanner.FixCompleted -= handler; scanner.FixAborted -= handler; }
-            else { scanner.ScanCompleted -= handler; scanner.ScanAborted -= handler; }
+            try
+            {
+                start();
+                Assert.True(done.Wait(60000), "the scanner did not finish");
+            }
+            finally
+            {
+                if (fix) { scanner.FixCompleted -= handler; scanner.FixAborted -= handler; }
+                else { scanner.ScanCompleted -= handler; scanner.ScanAborted -= handler; }
+            }
             var args = (RunWorkerCompletedEventArgs)result;
-            if (!fails) Assert.Null(args.Error);
+            Assert.Null(args.Error);
             return args;
         }
 
-        private static int[] Counts(DriversScanner scanner)
+        private void Scan()
         {
-            List<Driver> drivers = scanner.DetectedDrivers.Values.SelectMany(list => list).Where(driver => !driver.Ignore).ToList();
-            return new[] { DriverScanState.Missing, DriverScanState.OutOfDate, DriverScanState.UpToDate }
-                .Select(state => drivers.Count(driver => driver.ScanState == state)).ToArray();
+            Run(() => _program.Ui(() => Presenter.StartButtonClicked()));
         }
 
-        private static Driver Find(DriversScanner scanner, string name)
+        /// <summary>
+        /// Missing, out of date, up to date, as the scan page counts them.
+        /// </summary>
+        private string[] Counts()
         {
-            return scanner.DetectedDrivers.Values.SelectMany(list => list).Single(driver => driver.Name == name);
+            SystemScan.ScanSummaryData summary = _program.Ui(() => SystemScan.GetDriversPerState());
+            return new[] { summary.Missing, summary.OutOfDate, summary.UpToDate };
+        }
+
+        private static Driver Find(string name)
+        {
+            return Scanner.DetectedDrivers.Values.SelectMany(list => list).Single(driver => driver.Name == name);
+        }
+
+        private static string CategoryNumber(DriverCategory category)
+        {
+            return ((int)category).ToString();
         }
 
         /// <summary>
@@ -92,68 +120,73 @@ namespace TordaVel.Tests
 
         #region Jobs
         [Fact]
-        public void FullScanFindsEachDeviceState()
+        public void ScanOnLaunchCountsEachState()
         {
-            DriversScanner scanner = NewScanner();
+            _program.ClearCalls();
             int lastProgress = -1;
-            scanner.ScanProgressCallback += (sender, e) => lastProgress = Math.Max(lastProgress, e.ProgressPercentage);
-            Run(scanner, scanner.StartScan);
+            EventHandler<ProgressChangedEventArgs> progress = (sender, e) => lastProgress = Math.Max(lastProgress, e.ProgressPercentage);
+            Scanner.ScanProgressCallback += progress;
+            Run(() => _program.Ui(() => Presenter.StartScanOnLaunch(false)));
+            Scanner.ScanProgressCallback -= progress;
 
-            Assert.Equal(ScannerStatus.ScanCompleted, scanner.ScannerStatus);
-            Assert.Equal(new[] { 1, 3, 4 }, Counts(scanner));
+            Assert.Equal(ScannerStatus.ScanCompleted, Scanner.ScannerStatus);
+            Assert.Equal(new[] { "1", "3", "4" }, Counts());
             Assert.Equal(100, lastProgress);
-            Assert.Equal(DriverScanState.Missing, Find(scanner, "PCI Simple Communications Controller").ScanState);
-            Assert.Equal(DriverScanState.OutOfDate, scanner.DetectedDrivers[DriverCategory.Display].Single().ScanState);
-            Assert.Equal("http://drivers.example/images/display.png", scanner.DetectedDrivers[DriverCategory.Display].Single().ImagePath);
-            Assert.Equal("http://drivers.example/images/systems/contoso-laptop.png", scanner.SystemImagePath);
+            Assert.Equal(DriverScanState.Missing, Find("PCI Simple Communications Controller").ScanState);
+            Driver display = Scanner.DetectedDrivers[DriverCategory.Display].Single();
+            Assert.Equal(DriverScanState.OutOfDate, display.ScanState);
+            Assert.Equal("http://drivers.example/images/display.png", display.ImagePath);
+            Assert.Equal("http://drivers.example/images/systems/contoso-laptop.png", Scanner.SystemImagePath);
+            // The scan page got the counts.
+            Assert.Contains(_program.CallsNamed("callObjectMethodInIframeDomain"), call => (string)call.Args[1] == "ScanSummaryModel"
+                && JObject.Parse((string)call.Args[3])["OutOfDate"].ToString() == "3");
         }
 
         [Fact]
         public void PauseResumeAndStopMoveTheStatus()
         {
-            DriversScanner scanner = NewScanner();
             bool completed = false;
-            scanner.ScanCompleted += (sender, e) => completed = true;
-            Run(scanner, () =>
+            EventHandler<EventArgs> onCompleted = (sender, e) => completed = true;
+            Scanner.ScanCompleted += onCompleted;
+            _program.Ui(() => { Presenter.StartButtonClicked(); Presenter.PauseButtonClicked(); });
+            Assert.Equal(ScannerStatus.ScanPaused, Scanner.ScannerStatus);
+            Thread.Sleep(500);
+            Assert.False(completed);
+            Scanner.ScanCompleted -= onCompleted;
+            Run(() => _program.Ui(() =>
             {
-                scanner.StartScan();
-                scanner.PauseScan();
-                Assert.Equal(ScannerStatus.ScanPaused, scanner.ScannerStatus);
-                Thread.Sleep(500);
-                Assert.False(completed);
-                scanner.ResumeScan();
-                Assert.Equal(ScannerStatus.ScanningInProgress, scanner.ScannerStatus);
-            });
-            Assert.Equal(ScannerStatus.ScanCompleted, scanner.ScannerStatus);
+                Presenter.ResumeButtonClicked();
+                Assert.Equal(ScannerStatus.ScanningInProgress, Scanner.ScannerStatus);
+            }));
+            Assert.Equal(ScannerStatus.ScanCompleted, Scanner.ScannerStatus);
 
-            RunWorkerCompletedEventArgs aborted = Run(scanner, () =>
+            // Stop asks first (the stand-in answers Yes).
+            _program.ClearBoxes();
+            RunWorkerCompletedEventArgs aborted = Run(() => _program.Ui(() =>
             {
-                scanner.StartScan();
-                scanner.PauseScan();
-                scanner.StopScan();
-                Assert.Equal(ScannerStatus.ScanStopped, scanner.ScannerStatus);
-            });
+                Presenter.StartButtonClicked();
+                Presenter.StopButtonClicked();
+                Assert.Equal(ScannerStatus.ScanStopped, Scanner.ScannerStatus);
+            }));
             Assert.True(aborted.Cancelled);
-            Assert.Equal(ScannerStatus.ScanStopped, scanner.ScannerStatus);
-            Assert.Empty(scanner.DetectedDrivers);
+            Assert.Equal(ScannerStatus.ScanStopped, Scanner.ScannerStatus);
+            Assert.Contains(_program.Boxes, box => box.Text.Contains("Do you still want to stop the scan?"));
+            Scan();
         }
 
         [Fact]
         public void ConnectedDeviceIsScannedAlone()
         {
-            DriversScanner scanner = NewScanner();
-            Run(scanner, scanner.StartScan);
-            int found = scanner.DetectedDrivers.Values.Sum(list => list.Count);
+            Scan();
+            Run(() => Commands.Run("device " + ReceiverInterface));
 
-            Run(scanner, () => scanner.StartScan(ReceiverInterface));
-
-            Assert.True(scanner.IsSingleDeviceScan);
-            Assert.Equal(ScannerStatus.ScanCompleted, scanner.ScannerStatus);
-            Driver receiver = scanner.DetectedDrivers.Values.SelectMany(list => list).Single(driver => driver.IsDetectedUSBDevice);
+            Assert.True(Scanner.IsSingleDeviceScan);
+            Assert.Equal(ScannerStatus.ScanCompleted, Scanner.ScannerStatus);
+            Driver receiver = Scanner.DetectedDrivers.Values.SelectMany(list => list).Single(driver => driver.IsDetectedUSBDevice);
             Assert.Equal("Logitech USB Unifying Receiver", receiver.Name);
             Assert.Equal(DriverCategory.Usb, receiver.Category);
             Assert.Equal(DriverScanState.OutOfDate, receiver.ScanState);
-            Assert.Equal(found, scanner.DetectedDrivers.Values.Sum(list => list.Count));
+            Assert.Equal(new[] { "1", "3", "4" }, Counts());
         }
 
         [Fact]
@@ -162,45 +195,44 @@ namespace TordaVel.Tests
             string ignoredBefore = DriversScanner.IgnoredDrivers.Value;
             try
             {
-                DriversScanner scanner = NewScanner();
-                Run(scanner, scanner.StartScan);
-                scanner.IgnoreDriver(scanner.DetectedDrivers[DriverCategory.Display].Single());
-                Assert.Equal(new[] { 1, 2, 4 }, Counts(scanner));
+                Scan();
+                _program.Ui(() => Presenter.IgnoreDriverClicked("Intel(R) UHD Graphics 620", CategoryNumber(DriverCategory.Display)));
+                Assert.Equal(new[] { "1", "2", "4" }, Counts());
 
-                DriversScanner next = NewScanner();
-                Run(next, next.StartScan);
-                Assert.True(next.DetectedDrivers[DriverCategory.Display].Single().Ignore);
-                Assert.Equal(new[] { 1, 2, 4 }, Counts(next));
+                Scan();
+                Assert.True(Scanner.DetectedDrivers[DriverCategory.Display].Single().Ignore);
+                Assert.Equal(new[] { "1", "2", "4" }, Counts());
             }
             finally
             {
                 DriversScanner.IgnoredDrivers.Value = ignoredBefore;
+                Scan();
             }
         }
 
         [Fact]
-        public void FixInstallsTheMissingDriver()
+        public void UpdateInstallsTheMissingDriver()
         {
             try
             {
-                DriversScanner scanner = NewScanner();
-                Run(scanner, scanner.StartScan);
-                Driver mei = Find(scanner, "PCI Simple Communications Controller");
-                bool started = false;
-                scanner.FixStarted += (sender, e) => started = scanner.ScannerStatus == ScannerStatus.Fixing;
+                Scan();
+                Driver mei = Find("PCI Simple Communications Controller");
+                bool fixing = false;
+                EventHandler<EventArgs> onStarted = (sender, e) => fixing = Scanner.ScannerStatus == ScannerStatus.Fixing;
+                Scanner.FixStarted += onStarted;
+                Run(() => _program.Ui(() => UpdateDrivers.GetInstance().StartDriverUpdate(mei.Name, CategoryNumber(mei.Category))), true);
+                Scanner.FixStarted -= onStarted;
 
-                Run(scanner, () => scanner.FixDriver(mei), true);
-
-                Assert.True(started);
-                Assert.Equal(ScannerStatus.FixCompleted, scanner.ScannerStatus);
+                Assert.True(fixing);
+                Assert.Equal(ScannerStatus.FixCompleted, Scanner.ScannerStatus);
                 Assert.Equal(DriverFixState.Completed, mei.FixState);
                 Assert.Equal(DriverScanState.UpToDate, mei.ScanState);
 
-                Run(scanner, scanner.StartScan);
-                Driver installed = Find(scanner, "Intel(R) Management Engine Interface");
+                Scan();
+                Driver installed = Find("Intel(R) Management Engine Interface");
                 Assert.Equal(DriverCategory.System, installed.Category);
                 Assert.Equal(DriverScanState.UpToDate, installed.ScanState);
-                Assert.Equal(new[] { 0, 3, 5 }, Counts(scanner));
+                Assert.Equal(new[] { "0", "3", "5" }, Counts());
             }
             finally
             {
@@ -209,21 +241,25 @@ namespace TordaVel.Tests
         }
 
         [Fact]
-        public void FixNeedingARebootAsksForIt()
+        public void UpdateNeedingARebootAsksForIt()
         {
             try
             {
-                DriversScanner scanner = NewScanner();
-                Run(scanner, scanner.StartScan);
-                Driver audio = scanner.DetectedDrivers[DriverCategory.Sound].Single();
+                Scan();
+                Driver audio = Scanner.DetectedDrivers[DriverCategory.Sound].Single();
                 Driver rebootFor = null;
-                scanner.RebootRequested += (sender, e) => rebootFor = e.EventDriver;
-
-                Run(scanner, () => scanner.FixDriver(audio), true);
+                EventHandler<DriverEventArgs> onReboot = (sender, e) => rebootFor = e.EventDriver;
+                Scanner.RebootRequested += onReboot;
+                _program.ClearBoxes();
+                _program.Answer(DialogResult.No);
+                Run(() => _program.Ui(() => UpdateDrivers.GetInstance().StartDriverUpdate(audio.Name, CategoryNumber(audio.Category))), true);
+                Assert.True(ProgramFixture.WaitFor(() => rebootFor != null));
+                Scanner.RebootRequested -= onReboot;
 
                 Assert.Same(audio, rebootFor);
                 Assert.Equal(DriverFixState.Completed, audio.FixState);
                 Assert.Equal(DriverScanState.OutOfDate, audio.ScanState);
+                Assert.True(ProgramFixture.WaitFor(() => _program.Boxes.Any(box => box.Text.Contains("Realtek High Definition Audio driver install a system reboot is required"))));
             }
             finally
             {
@@ -231,6 +267,21 @@ namespace TordaVel.Tests
             }
         }
         #endregion
+    }
+
+    /// <summary>
+    /// The rules the scanner's jobs rest on.
+    /// </summary>
+    public class ScannerRuleTests
+    {
+        /// <summary>
+        /// A scanner made as Presenter makes it, after the launcher's Devices.Seed().
+        /// </summary>
+        private static DriversScanner NewScanner()
+        {
+            Devices.Seed();
+            return new DriversScanner(Logger.UUID, Logger.ClickID, SystemInfo.IsLaptop(), SystemInfo.VendorName, "7", "en", "dwinternal2", "10.0.19045", "64-bit");
+        }
 
         #region Rules
         [Theory]
@@ -292,10 +343,13 @@ namespace TordaVel.Tests
             Driver missing = DriversScanner.CreateDriver(device, answer);
             Assert.Equal(DriverScanState.Missing, missing.ScanState);
 
-            // With no package to install, the fix ends aborted with the scanner's own error.
+            // With no package to install, the fix ends aborted and the driver failed (the pages
+            // then offer it from the vendor's web page).
             DriversScanner scanner = NewScanner();
-            RunWorkerCompletedEventArgs aborted = Run(scanner, () => scanner.FixDriver(missing), true, true);
-            Assert.IsType<DRException>(aborted.Error);
+            var aborted = new ManualResetEventSlim();
+            scanner.FixAborted += (sender, e) => aborted.Set();
+            Task.Run(() => scanner.FixDriver(missing)).Wait();
+            Assert.True(aborted.Wait(10000));
             Assert.Equal(ScannerStatus.FixAborted, scanner.ScannerStatus);
             Assert.Equal(DriverFixState.Failed, missing.FixState);
             Assert.Equal(DriverScanState.Missing, missing.ScanState);
