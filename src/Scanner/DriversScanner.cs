@@ -203,6 +203,7 @@ namespace TordaVel.Scanner
             var worker = (BackgroundWorker)sender;
             string deviceUniqueId = e.Argument as string;
             var result = new ScanResult();
+            worker.ReportProgress(0);
 
             List<DeviceInfo> devices;
             if (deviceUniqueId == null)
