@@ -26,6 +26,7 @@ namespace TordaVel.StandIns
 
         public static int Main(string[] args)
         {
+            bool silent = args.Any(arg => arg.Equals("/S", StringComparison.OrdinalIgnoreCase));
             string infFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "driver.inf");
             if (!File.Exists(infFile))
             {
@@ -61,7 +62,10 @@ namespace TordaVel.StandIns
                         continue;
                     }
                     Install(machine, instancePath, classGuid, version["Class"], Resolve(model[0].Trim(), strings), provider, driverVer[1].Trim(), date);
-                    Console.WriteLine("setup: installed {0} {1} for {2}", Resolve(model[0].Trim(), strings), driverVer[1].Trim(), instancePath);
+                    if (!silent)
+                    {
+                        Console.WriteLine("setup: installed {0} {1} for {2}", Resolve(model[0].Trim(), strings), driverVer[1].Trim(), instancePath);
+                    }
                     return reboot ? ExitRebootRequired : 0;
                 }
             }

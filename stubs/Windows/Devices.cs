@@ -24,6 +24,9 @@ namespace TordaVel.StandIns
             get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "devices.json"); }
         }
 
+        /// <summary>
+        /// Also makes a driver installer's 3010 reach the program as on Windows (ExitCodes).
+        /// </summary>
         public static void Seed()
         {
             ExitCodes.Apply();
