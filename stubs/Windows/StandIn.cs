@@ -81,6 +81,12 @@ namespace TordaVel.StandIns
             foreach (var method in ProgramMethodsCalling(typeof(TordaVel.MVP.Presenter).Assembly))
                 _harmony.Patch(method, transpiler: transpiler);
 
+            // Windows starts TordaVel.exe itself: Application's product name, version and executable
+            // path are those of the program, not of the launcher or the test runner.
+            Prefix(typeof(Application).GetProperty("ProductName").GetGetMethod(), nameof(ProductName));
+            Prefix(typeof(Application).GetProperty("ProductVersion").GetGetMethod(), nameof(ProductVersion));
+            Prefix(typeof(Application).GetProperty("ExecutablePath").GetGetMethod(), nameof(ExecutablePath));
+
             // The browser engine.
             var wb = typeof(WebBrowser);
             Prefix(wb.GetMethod("Navigate", new[] { typeof(string) }), nameof(NavigateString));
@@ -164,6 +170,26 @@ namespace TordaVel.StandIns
                     instruction.operand = typeof(StandIn).GetMethod(nameof(Exit));
                 yield return instruction;
             }
+        }
+
+        static readonly Assembly ProgramAssembly = typeof(TordaVel.MVP.Presenter).Assembly;
+
+        static bool ProductName(ref string __result)
+        {
+            __result = ProgramAssembly.GetCustomAttribute<AssemblyProductAttribute>().Product;
+            return false;
+        }
+
+        static bool ProductVersion(ref string __result)
+        {
+            __result = ProgramAssembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
+            return false;
+        }
+
+        static bool ExecutablePath(ref string __result)
+        {
+            __result = ProgramAssembly.Location;
+            return false;
         }
 
         public static OperatingSystem WindowsVersion()
