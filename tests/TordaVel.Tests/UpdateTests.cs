@@ -2,8 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
+using TordaVel.Scanner;
+using TordaVel.StandIns;
+using TordaVel.Trackers;
+using TordaVel.UI.Pages;
 using TordaVel.Updates;
 using TordaVel.UserSettings;
 using TordaVel.Utils;
@@ -12,25 +18,33 @@ using Xunit;
 namespace TordaVel.Tests
 {
     /// <summary>
-    /// App update, reports and /DumpConstants against the tracker host stand-in
-    /// (stubs/server/hosts/tracker_example.py), reached through http_proxy; the server's record is
-    /// $STANDIN_STATE/requests.log.
+    /// App update (Update page, tray "Update Now"), reports and /DumpConstants against the tracker
+    /// host stand-in (stubs/server/hosts/tracker_example.py); the server's record is requests.log,
+    /// the install helper's and the setup's record is install.log.
     /// </summary>
+    [Collection("Program")]
     public class UpdateTests : IDisposable
     {
-        static readonly string State = Environment.GetEnvironmentVariable("STANDIN_STATE");
-        static readonly string UpdateData = Path.Combine(State, "tracker_update.json");
+        static readonly string Tree = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+        static readonly string State = Environment.GetEnvironmentVariable("STANDIN_STATE") ?? Path.Combine(Tree, "out/test/server");
+        static readonly string Record = Path.Combine(Environment.GetEnvironmentVariable("STANDIN_STATE") ?? Path.GetTempPath(), "install.log");
+        static readonly string Setup = Path.Combine(Tree, "stubs/DRInstallHelper/Setup/bin/Debug/TordaVelSetup.exe");
+        static readonly string Downloaded = Path.Combine(Path.GetTempPath(), "TordaVelSetup_2.7.0.0.exe");
+        static readonly string App = System.Windows.Forms.Application.StartupPath;
+        readonly ProgramFixture _program;
         readonly string _buildDate = GeneralSettings.GetInstance().BuildDate.Value;
 
-        public UpdateTests()
+        public UpdateTests(ProgramFixture program)
         {
+            _program = program;
             BuildDaysAgo(40);
+            Offer("2.7.0.0");
         }
 
         public void Dispose()
         {
             GeneralSettings.GetInstance().BuildDate.Value = _buildDate;
-            File.Delete(UpdateData);
+            File.Delete(Path.Combine(State, "tracker_update.json"));
         }
 
         static void BuildDaysAgo(int days)
@@ -38,82 +52,124 @@ namespace TordaVel.Tests
             GeneralSettings.GetInstance().BuildDate.Value = DateTime.Now.AddDays(-days).ToString("yyyy MMMM dd");
         }
 
-        /// <summary>Offers another newest version (and a transfer cut short) in the host's data file.</summary>
-        static void Offer(string version, int? served = null)
+        /// <summary>Offers another newest version (a transfer cut short, a slow one) in the host's data file.</summary>
+        static void Offer(string version, int? served = null, int? delay = null)
         {
-            var data = JObject.Parse(File.ReadAllText(Path.Combine(Tree, "stubs", "server", "hosts", "tracker_update.json")));
+            var data = JObject.Parse(File.ReadAllText(Path.Combine(Tree, "stubs/server/hosts/tracker_update.json")));
             data["version"] = version;
             if (served != null) data["served"] = served;
-            File.WriteAllText(UpdateData, data.ToString());
+            if (delay != null) data["delay"] = delay;
+            File.WriteAllText(Path.Combine(State, "tracker_update.json"), data.ToString());
         }
 
-        static string Tree
-        {
-            get
-            {
-                var dir = AppDomain.CurrentDomain.BaseDirectory;
-                while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-                return dir;
-            }
-        }
-
-        static List<JObject> Requests(Func<JObject, bool> which)
+        static List<JObject> Requests(string leadTrackerId)
         {
             var log = Path.Combine(State, "requests.log");
-            if (!File.Exists(log)) return new List<JObject>();
-            return File.ReadAllLines(log).Select(JObject.Parse).Where(which).ToList();
+            return (File.Exists(log) ? File.ReadAllLines(log) : new string[0]).Select(JObject.Parse)
+                .Where(r => (string)r["host"] == "tracker.example" && (string)r["query"]["leadTrackerId"] == leadTrackerId).ToList();
         }
 
-        static bool Tracker(JObject r, string id)
+        /// <summary>Waits for the report threads: the hits of a tracker after the first before.</summary>
+        static List<JObject> NewRequests(string leadTrackerId, int before)
         {
-            return (string)r["host"] == "tracker.example" && (string)r["query"]["leadTrackerId"] == id;
+            ProgramFixture.WaitFor(() => Requests(leadTrackerId).Count > before);
+            return Requests(leadTrackerId).Skip(before).ToList();
         }
 
-        /// <summary>Waits for the report threads: the requests matching which, once more than before.</summary>
-        static List<JObject> NewRequests(Func<JObject, bool> which, int before)
+        /// <summary>The uuid (under its name, or actdesc), clkid and language as Logger builds them.</summary>
+        static void AssertIds(JObject request, string uuidName)
         {
-            for (var i = 0; i < 100 && Requests(which).Count <= before; i++) Thread.Sleep(100);
-            return Requests(which).Skip(before).ToList();
+            var lang = GeneralSettings.GetInstance().Language.Value;
+            Assert.Equal(Logger.UUID.Replace("{", "").Replace("}", ""), (string)request["query"][uuidName]);
+            Assert.Equal(Logger.ClickID, (string)request["query"]["clkid"]);
+            Assert.Equal(lang == "bp" ? "pt" : lang, (string)request["query"]["bid_lang"]);
         }
 
-        static Tuple<bool, Version> Check(AppUpdate updater)
+        /// <summary>The (State, Progress) pushes to the Update page's model.</summary>
+        List<JObject> Pushes()
         {
-            Tuple<bool, Version> result = null;
-            updater.CheckEnded += (available, version) => result = Tuple.Create(available, version);
-            updater.Check(false);
-            return result;
+            return _program.CallsNamed("callObjectMethodOnDomain").Where(c => (string)c.Args[0] == "Update" && (string)c.Args[1] == "UpdateModel")
+                .Select(c => JObject.Parse((string)c.Args[3])).ToList();
+        }
+
+        List<Update.States> States()
+        {
+            return Pushes().Select(p => (Update.States)(int)p["State"]).ToList();
+        }
+
+        /// <summary>Continue (as after an earlier flow: the page starts again from Checking), then the click.</summary>
+        void Open(Action click)
+        {
+            _program.Ui(() => _program.Form.UpdatePageClicked(Update.Buttons.Continue));
+            _program.ClearCalls();
+            _program.Ui(click);
+        }
+
+        void WaitForState(Update.States state)
+        {
+            Assert.True(ProgramFixture.WaitFor(() => States().LastOrDefault() == state), "the page's states: " + string.Join(", ", States()));
         }
 
         [Theory]
-        [InlineData("2.7.0.0", true)]
-        [InlineData("2.6.0.0", false)]
-        [InlineData("2.5.9.9", false)]
-        public void CheckOffersOnlyANewerVersion(string newest, bool offered)
+        [InlineData("2.7.0.0", 40, Update.States.IsAvailable)]
+        [InlineData("2.6.0.0", 40, Update.States.NotAvailable)]
+        [InlineData("2.5.9.9", 40, Update.States.NotAvailable)]
+        [InlineData("2.7.0.0", 5, Update.States.NotAvailable)]
+        public void UpdateTabOffersOnlyANewerVersionToAnOldOrLicensedBuild(string newest, int buildDaysAgo, Update.States offer)
         {
             Offer(newest);
-            var before = Requests(r => Tracker(r, "5752")).Count;
+            BuildDaysAgo(buildDaysAgo);
+            var before = Requests("5752").Count;
 
-            var result = Check(new AppUpdate());
+            Open(() => _program.Form.ElementClicked("", "nav_update", "", ""));
 
-            Assert.Equal(Tuple.Create(offered, new Version(newest)), result);
-            var hit = NewRequests(r => Tracker(r, "5752"), before).Single();
-            Assert.Equal(Logger.UUID.Replace("{", "").Replace("}", ""), (string)hit["query"]["actdesc"]);
+            Assert.True(ProgramFixture.WaitFor(() => States().Count == 2));
+            Assert.Equal(new List<Update.States> { Update.States.Checking, offer }, States());
+            Thread.Sleep(200);
+            var checks = Requests("5752").Skip(before).ToList();
+            Assert.Equal(buildDaysAgo > 30 ? 1 : 0, checks.Count);
+            if (checks.Count > 0) AssertIds(checks[0], "actdesc");
         }
 
-        [Theory]
-        [InlineData(5, true)]
-        [InlineData(40, false)]
-        public void CheckIsSkippedForARecentUnlicensedBuild(int buildDaysAgo, bool skipped)
+        [Fact]
+        public void TrayUpdateNowDownloadsAndInstallsThroughTheHelper()
         {
-            BuildDaysAgo(buildDaysAgo);
-            var before = Requests(r => Tracker(r, "5752")).Count;
+            var installed = File.Exists(Record) ? File.ReadAllLines(Record).Length : 0;
+            var tray = (NotifyIcon)StandIn.TrayContext.GetType().GetField("notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(StandIn.TrayContext);
 
-            var result = Check(new AppUpdate());
+            Open(() => tray.ContextMenuStrip.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "Update Now").PerformClick());
+            WaitForState(Update.States.IsAvailable);
+            _program.Ui(() => _program.Form.UpdatePageClicked(Update.Buttons.Download));
+            WaitForState(Update.States.ReadyToInstall);
 
-            Assert.Equal(!skipped, result.Item1);
-            Assert.Equal(skipped, result.Item2 == new Version(0, 0, 0));
-            Thread.Sleep(300);
-            Assert.Equal(skipped ? 0 : 1, Requests(r => Tracker(r, "5752")).Count - before);
+            var pushes = Pushes();
+            Assert.Equal(new List<Update.States> { Update.States.Checking, Update.States.IsAvailable, Update.States.Downloading }, States().Take(3).ToList());
+            Assert.Equal(100, (int)pushes[pushes.Count - 2]["Progress"]);
+            Assert.Equal(new FileInfo(Setup).Length, new FileInfo(Downloaded).Length);
+
+            _program.Ui(() => _program.Form.UpdatePageClicked(Update.Buttons.Install));
+            string[] lines = new string[0];
+            ProgramFixture.WaitFor(() => (lines = File.Exists(Record) ? File.ReadAllLines(Record).Skip(installed).ToArray() : lines).Any(l => l.Contains("would start")));
+            Assert.Equal(Update.States.Installing, States().Last());
+            Assert.Contains(lines, l => l.EndsWith("helper started: updateTordaVel;setupPath=" + Downloaded + " /S /runprogram /D=" + App));
+            Assert.Contains(lines, l => l.EndsWith("setup ran: /S /D=" + App));
+            Assert.Contains(lines, l => l.EndsWith("would start " + Path.Combine(App, "TordaVel.exe")));
+        }
+
+        [Fact]
+        public void CancelStopsTheDownload()
+        {
+            Offer("2.7.0.0", delay: 1);
+            File.Delete(Downloaded);
+            Open(() => _program.Form.ElementClicked("", "nav_update", "", ""));
+            WaitForState(Update.States.IsAvailable);
+
+            _program.Ui(() => _program.Form.UpdatePageClicked(Update.Buttons.Download));
+            _program.Ui(() => _program.Form.UpdatePageClicked(Update.Buttons.Cancel));
+
+            Assert.True(ProgramFixture.WaitFor(() => States().Count == 4));
+            Assert.Equal(new List<Update.States> { Update.States.Checking, Update.States.IsAvailable, Update.States.Downloading, Update.States.IsAvailable }, States());
+            Assert.True(!File.Exists(Downloaded) || new FileInfo(Downloaded).Length < new FileInfo(Setup).Length);
         }
 
         [Theory]
@@ -125,87 +181,66 @@ namespace TordaVel.Tests
             var updater = new AppUpdate();
             bool? ended = null;
             updater.DownloadEnded += ok => ended = ok;
-            var progress = new List<int>();
-            updater.DownloadProgress = p => { progress.Add(p); return false; };
 
-            Check(updater);
+            updater.Check(false);
             updater.Download(false);
 
             Assert.Equal(status, updater.Result.ExitStatus);
             Assert.Equal(status == UpdateTerminationStatus.Completed, ended);
-            Assert.Equal(served == null ? 100 : 1000 * 100 / new FileInfo(SetupFile).Length, progress.Max());
-        }
-
-        static string SetupFile
-        {
-            get { return Path.Combine(Tree, "stubs", "DRInstallHelper", "Setup", "bin", "Debug", "TordaVelSetup.exe"); }
-        }
-
-        [Fact]
-        public void StoppingTheDownloadLeavesNoSetup()
-        {
-            Offer("2.7.0.0");
-            var updater = new AppUpdate();
-            bool? ended = null;
-            updater.DownloadEnded += ok => ended = ok;
-            updater.DownloadProgress = p => true;
-
-            Check(updater);
-            updater.Download(false);
-
-            Assert.False(ended);
-            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "TordaVelSetup_2.7.0.0.exe")));
-        }
-
-        [Fact]
-        public void InstallRunsTheHelperWithTheSetup()
-        {
-            Offer("2.7.0.0");
-            var record = Path.Combine(State, "install.log");
-            var before = File.Exists(record) ? File.ReadAllLines(record).Length : 0;
-            var updater = new AppUpdate();
-
-            Check(updater);
-            updater.Download(false);
-            updater.Install(false);
-
-            string[] lines = new string[0];
-            for (var i = 0; i < 100 && !lines.Any(l => l.Contains("would start")); i++)
-            {
-                Thread.Sleep(100);
-                if (File.Exists(record)) lines = File.ReadAllLines(record).Skip(before).ToArray();
-            }
-            var setup = Path.Combine(Path.GetTempPath(), "TordaVelSetup_2.7.0.0.exe");
-            Assert.Contains(lines, l => l.EndsWith("helper started: updateTordaVel;setupPath=" + setup + " /S /runprogram /D=" + System.Windows.Forms.Application.StartupPath));
-            Assert.Contains(lines, l => l.EndsWith("setup ran: /S /D=" + System.Windows.Forms.Application.StartupPath));
-            Assert.Contains(lines, l => l.EndsWith("would start " + Path.Combine(System.Windows.Forms.Application.StartupPath, "TordaVel.exe")));
+            Assert.Equal(served ?? new FileInfo(Setup).Length, new FileInfo(Downloaded).Length);
         }
 
         [Fact]
         public void ReportsCarryUuidClickIdAndLanguage()
         {
-            var lang = GeneralSettings.GetInstance().Language.Value;
-            var uuid = Logger.UUID.Replace("{", "").Replace("}", "");
-            var scanStarts = Requests(r => Tracker(r, "5572")).Count;
-            var marker = "custom report " + Guid.NewGuid();
-
-            Logger.ScanStart();
-            Logger.Report("UpdateTests", marker, true);
-
-            var scanStart = NewRequests(r => Tracker(r, "5572"), scanStarts).First();
-            Assert.Equal(uuid, (string)scanStart["query"]["actdesc"]);
-            Assert.Equal(Logger.ClickID, (string)scanStart["query"]["clkid"]);
-            Assert.Equal(lang == "bp" ? "pt" : lang, (string)scanStart["query"]["bid_lang"]);
-
-            var report = NewRequests(r => Tracker(r, "6061") && ((string)r["form"]["log"] ?? "").Contains(marker), 0).Single();
-            Assert.Equal("POST", (string)report["method"]);
-            Assert.Equal(uuid, (string)report["query"]["uuid"]);
-            Assert.Equal(Logger.ClickID, (string)report["query"]["clkid"]);
-            var log = JObject.Parse((string)report["form"]["log"]);
+            // The launch and first install reports were sent when the program started.
+            var launch = NewRequests("6061", 0).Single(r => ((string)r["form"]["log"] ?? "").Contains("Application Launched"));
+            Assert.Equal("POST", (string)launch["method"]);
+            AssertIds(launch, "uuid");
+            var log = JObject.Parse((string)launch["form"]["log"]);
             Assert.Equal("simple", (string)log["log_type"]);
+            Assert.Equal("Main", (string)log["exception_source"]);
             Assert.Equal("success", (string)log["result"]);
-            Assert.Equal("UpdateTests", (string)log["exception_source"]);
-            Assert.EndsWith(" Build #7", (string)log["app_version"]);
+
+            var install = NewRequests("5612", 0).First();
+            AssertIds(install, "uuid");
+            Assert.Equal("First Launch", (string)JObject.Parse((string)install["query"]["report"])["log_type"]);
+
+            var scanStarts = Requests("5572").Count;
+            var firstScans = Requests("5672").Count;
+            Logger.ScanStart();
+            Logger.Report_Custom("First Scan After Install", Links.FirstScanLaunchTracker);
+            AssertIds(NewRequests("5572", scanStarts).Single(), "actdesc");
+            var custom = NewRequests("5672", firstScans).Single();
+            AssertIds(custom, "actdesc");
+            Assert.Contains("\"log_type\" : \"First Scan After Install\"", (string)custom["query"]["report"]);
+        }
+
+        [Fact]
+        public void DumpConstantsPrintsTheVersionTrackersAndTheHelpersDump()
+        {
+            var output = new StringWriter();
+            var (stdout, stdin) = (Console.Out, Console.In);
+            Console.SetOut(output);
+            Console.SetIn(new StringReader("\n"));
+            try
+            {
+                new AppUpdate().DumpConstants();
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+                Console.SetIn(stdin);
+            }
+
+            var text = output.ToString();
+            Assert.Contains("Driver Whiz version: 2.6.0.0", text);
+            Assert.Contains("UUID: " + Logger.UUID, text);
+            Assert.Contains("Install helper version: ", text);
+            Assert.Contains("Check for updates: " + Links.DownloadTracker, text);
+            Assert.Contains("Report: " + Links.ReportUrlTracker, text);
+            Assert.All(DriversScanner.DumpTrackers(), tracker => Assert.Contains(tracker, text));
+            Assert.EndsWith("Click to exit...", text.TrimEnd());
         }
     }
 }

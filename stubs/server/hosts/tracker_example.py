@@ -8,9 +8,10 @@ and answered with a plain OK, except:
   exists (a run or a test can offer another version there);
 - the update's setup file (/updates/NAME, the url of that answer): the data file's "setup" (a path
   relative to this folder), served with its size as Content-Length. With "served": N in the data
-  file only its first N bytes are sent and the connection is closed (a transfer cut short).
+  file only its first N bytes are sent and the connection is closed (a transfer cut short); with
+  "delay": S the answer comes after S seconds (a slow transfer).
 """
-import json, os
+import json, os, time
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 CHECK_TRACKER = "5752"
@@ -37,6 +38,7 @@ def handle(req):
             return 404, "text/plain", b"no such file"
         with open(os.path.join(HERE, data["setup"]), "rb") as f:
             body = f.read()
+        time.sleep(data.get("delay", 0))
         if "served" in data:
             return 200, "application/octet-stream", body[:data["served"]], len(body)
         return 200, "application/octet-stream", body
