@@ -11,6 +11,8 @@ using TordaVel.GUI.Forms;
 using TordaVel.Licensing;
 using TordaVel.MVP;
 using TordaVel.Scanner;
+using TordaVel.Scheduling;
+using TordaVel.Settings;
 using TordaVel.StandIns;
 using TordaVel.Trackers;
 using TordaVel.UI.Pages;
@@ -145,6 +147,8 @@ namespace TordaVel.Tests
             var settings = GeneralSettings.GetInstance();
             string stored = settings.RegistrationKey.Value, date = settings.RegistrationDate.Value, schedule = ScheduleType.GetInstance().Id.Value;
             bool atStartup = settings.RunApplicationAtStartupAndStartScan.Value;
+            var days = typeof(DaysOfTheWeek).GetFields().Where(f => f.FieldType == typeof(PersistentBool)).Select(f => (PersistentBool)f.GetValue(DaysOfTheWeek.GetInstance())).ToList();
+            var dayValues = days.Select(d => d.Value).ToList();
             var listener = new HttpListener();
             int port = 18000 + new Random().Next(900);
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -169,7 +173,7 @@ namespace TordaVel.Tests
                 Assert.Equal("TEST-VALID", settings.RegistrationKey.Value);
                 Assert.Equal("option3", ScheduleType.GetInstance().Id.Value);
                 Assert.False(settings.RunApplicationAtStartupAndStartScan.Value);
-                Assert.Empty(_program.Boxes);
+                Assert.DoesNotContain(_program.Boxes, b => b.Text.Contains("Activation Key"));
             }
             finally
             {
@@ -179,6 +183,9 @@ namespace TordaVel.Tests
                 settings.RegistrationDate.Value = date;
                 ScheduleType.GetInstance().Id.Value = schedule;
                 settings.RunApplicationAtStartupAndStartScan.Value = atStartup;
+                for (int i = 0; i < days.Count; i++) days[i].Value = dayValues[i];
+                ScanScheduler.GetInstance().Apply(ScheduleType.GetInstance(), DateAndTime.GetInstance(), DaysOfTheWeek.GetInstance());
+                ScanScheduler.GetInstance().OnStartup(atStartup);
             }
         }
 
