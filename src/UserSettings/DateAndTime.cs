@@ -12,11 +12,11 @@ namespace TordaVel.UserSettings {
     {
         private static DateAndTime _this;
 
-        public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("MM/dd/yyyy"));
+        public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture));
         /// <summary>
-        /// "hh" is a 12-hour hour with no AM/PM marker, so 14:30 and 02:30 both become "02:30".
+        /// Stored in the form ScanScheduler parses, "dd/MM/yyyy" and "hh:mm tt", e.g. "02:30 PM".
         /// </summary>
-        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm"));
+        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm tt", System.Globalization.CultureInfo.InvariantCulture));
 
         private DateAndTime()
         {

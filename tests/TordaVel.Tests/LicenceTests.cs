@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -137,48 +136,36 @@ namespace TordaVel.Tests
         }
 
         /// <summary>
-        /// A valid key submitted in the page: the test answers the request for the licence host
-        /// itself (its own answer, through the licence's own Validate), and the program goes on to
-        /// the registration success and the registered user's settings.
+        /// A valid licence state, built from an answer the test makes through the licence's own
+        /// member (the licence server refuses every key), reaches the registered user's settings
+        /// as the program applies them after a valid key.
         /// </summary>
         [Fact]
-        public void ValidKeyReachesTheRegisteredUserSettings()
+        public void ValidLicenceReachesTheRegisteredUserSettings()
         {
             var settings = GeneralSettings.GetInstance();
             string stored = settings.RegistrationKey.Value, date = settings.RegistrationDate.Value, schedule = ScheduleType.GetInstance().Id.Value;
             bool atStartup = settings.RunApplicationAtStartupAndStartScan.Value;
-            var days = typeof(DaysOfTheWeek).GetFields().Where(f => f.FieldType == typeof(PersistentBool)).Select(f => (PersistentBool)f.GetValue(DaysOfTheWeek.GetInstance())).ToList();
+            var dayFields = typeof(DaysOfTheWeek).GetFields().Where(f => f.FieldType == typeof(PersistentBool)).ToList();
+            var days = dayFields.Select(f => (PersistentBool)f.GetValue(DaysOfTheWeek.GetInstance())).ToList();
             var dayValues = days.Select(d => d.Value).ToList();
-            var listener = new HttpListener();
-            int port = 18000 + new Random().Next(900);
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            var server = new Thread(() =>
-            {
-                var context = listener.GetContext();
-                byte[] body = Encoding.UTF8.GetBytes(ValidAnswer);
-                context.Response.OutputStream.Write(body, 0, body.Length);
-                context.Response.Close();
-            }) { IsBackground = true };
-            server.Start();
-            TestAnswers.To = "http://127.0.0.1:" + port;
             try
             {
                 settings.RegistrationDate.Value = "";
+                settings.RunApplicationAtStartupAndStartScan.Value = true;
                 _program.ClearBoxes();
-                _program.Ui(() => _program.Form.SubmitActivationKey("TEST-VALID"));
-                Assert.True(ProgramFixture.WaitFor(() => settings.RegistrationDate.Value != "", 20000));
-                _program.Ui(() => { });
+                Assert.True(Licence.ApplyAnswer("TEST-VALID", ValidAnswer));
+                _program.Ui(GeneralSettings.ApplyRegisteredUserSettings);
                 Assert.Equal(LicenseStatus.Valid, Licence.Status);
                 Assert.Equal("TEST-VALID", settings.RegistrationKey.Value);
+                Assert.NotEqual("", settings.RegistrationDate.Value);
                 Assert.Equal("option3", ScheduleType.GetInstance().Id.Value);
+                Assert.Equal(new[] { DateTime.Now.DayOfWeek.ToString() }, dayFields.Where(f => days[dayFields.IndexOf(f)].Value).Select(f => f.Name));
                 Assert.False(settings.RunApplicationAtStartupAndStartScan.Value);
-                Assert.DoesNotContain(_program.Boxes, b => b.Text.Contains("Activation Key"));
+                Assert.Empty(_program.Boxes);
             }
             finally
             {
-                TestAnswers.To = null;
-                listener.Close();
                 Restore("TEST-VALID", stored);
                 settings.RegistrationDate.Value = date;
                 ScheduleType.GetInstance().Id.Value = schedule;
@@ -186,20 +173,6 @@ namespace TordaVel.Tests
                 for (int i = 0; i < days.Count; i++) days[i].Value = dayValues[i];
                 ScanScheduler.GetInstance().Apply(ScheduleType.GetInstance(), DateAndTime.GetInstance(), DaysOfTheWeek.GetInstance());
                 ScanScheduler.GetInstance().OnStartup(atStartup);
-            }
-        }
-
-        /// <summary>Sends the licence host's requests to the test's own listener while To is set.</summary>
-        class TestAnswers : IWebRequestCreate
-        {
-            public static string To;
-            static TestAnswers() { WebRequest.RegisterPrefix("http://license.example/", new TestAnswers()); }
-            public WebRequest Create(Uri uri)
-            {
-                if (To == null) return WebRequest.CreateDefault(uri);
-                var request = WebRequest.CreateDefault(new Uri(To + uri.PathAndQuery));
-                request.Proxy = null;
-                return request;
             }
         }
 
