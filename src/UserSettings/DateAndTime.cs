@@ -3,7 +3,6 @@ namespace TordaVel.UserSettings {
     using Newtonsoft.Json.Linq;
     using TordaVel.Settings;
     using System;
-    using System.Globalization;
 
     /// <summary>
     /// The defaults are taken from the clock when the instance is first built, and apply only where
@@ -13,11 +12,11 @@ namespace TordaVel.UserSettings {
     {
         private static DateAndTime _this;
 
-        public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture));
+        public PersistentValue Date = new PersistentValue("Date", "DateAndTime", DateTime.Now.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture));
         /// <summary>
-        /// The defaults are in the form ScanScheduler reads ("dd/MM/yyyy" and "hh:mm tt").
+        /// Stored in the form ScanScheduler parses, "dd/MM/yyyy" and "hh:mm tt", e.g. "02:30 PM".
         /// </summary>
-        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm tt", CultureInfo.InvariantCulture));
+        public PersistentValue Time = new PersistentValue("Time", "DateAndTime", DateTime.Now.ToString("hh:mm tt", System.Globalization.CultureInfo.InvariantCulture));
 
         private DateAndTime()
         {
