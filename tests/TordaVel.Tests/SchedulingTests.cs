@@ -165,14 +165,15 @@ namespace TordaVel.Tests
         }
 
         // A bad date or time leaves no scheduled scan (the old one is removed) and shows the box;
-        // the settings built at start schedule nothing.
+        // the settings built at start give a user with no key the daily scan, with no box.
         [Fact]
         public void BadDateShowsItsBoxAndLeavesNoTask()
         {
             _program.ClearBoxes();
             SettingsPage.InitializeSettings();
             Assert.Empty(_program.Boxes);
-            Assert.False(File.Exists(_tasksFile));
+            Assert.Equal("-dailyScan", (string)Task(DailyScan)["Arguments"]);
+            Assert.Null(Task(ScheduledScan));
 
             SettingsPage.GetInstance().SettingsPageSync("set", "Scheduler", SchedulerJson("option2", "05/03/2027", "09:00 AM"));
             Assert.NotNull(Task(ScheduledScan));

@@ -34,16 +34,15 @@ namespace TordaVel.UI.Pages
 
         /// <summary>
         /// Builds the settings objects, so that each option is read from settings.xml, or stored
-        /// there with its default. Nothing is scheduled here: the stored date and time are
-        /// applied only when the page saves a schedule.
+        /// there with its default. A user with no licence key gets the daily background scan;
+        /// with a key it is removed (registering removes it too, in ApplyRegisteredUserSettings).
         /// </summary>
         public static void InitializeSettings()
         {
             ScanAreas.GetInstance();
             ScheduleType.GetInstance();
-            DateAndTime.GetInstance();
             DaysOfTheWeek.GetInstance();
-            GeneralSettings.GetInstance();
+            ScanScheduler.GetInstance().DailyTask(DateAndTime.GetInstance(), String.IsNullOrEmpty(GeneralSettings.GetInstance().RegistrationKey.Value));
         }
 
         public static void InitPage(IMainView view, DriversScanner scanner, License license)
