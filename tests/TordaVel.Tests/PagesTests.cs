@@ -259,6 +259,41 @@ namespace TordaVel.Tests
             }
         }
 
+        /// <summary>
+        /// A driver the drivers database has no package for ends its update Failed, and the
+        /// popup says so while the UpdateDriverFromWeb window offers the vendor's web page.
+        /// </summary>
+        [Fact]
+        public void DriverWithNoPackageIsOfferedFromTheVendorsWebPage()
+        {
+            const string UserChoice = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice";
+            bool hadChoice = Registry.CurrentUser.OpenSubKey(UserChoice) != null;
+            // The default browser Windows keeps for the user (BrowserInformation reads it).
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UserChoice)) key.SetValue("Progid", "ChromeHTML");
+            Scan(() => _program.Presenter.StartButtonClicked());
+            Driver graphics = TheScanner.DetectedDrivers[DriverCategory.Display].Single(d => d.WindowsHardwareIdentifier == GraphicsId);
+            graphics.PackageUrl = null;
+            try
+            {
+                Licensed(() =>
+                {
+                    _program.ClearCalls();
+                    _program.Ui(() => SystemScan.UpdateDriverClicked(graphics.Name, ((int)graphics.Category).ToString()));
+                    Assert.True(ProgramFixture.WaitFor(() => Model("UpdateFromWebModel", page: "updatefromweb.html") != null, 20000));
+                    Assert.Equal((int)UpdateDrivers.States.Failed, (int)Model("UpdateDriversModel")["State"]);
+                    Assert.Equal(graphics.Name, (string)Model("UpdateFromWebModel")["DeviceName"]);
+                    Assert.Equal((int)BrowserInformation.BrowserApplication.Chrome, (int)Model("UpdateFromWebModel")["BrowserType"]);
+                    UpdateDriverFromWeb window = _program.Ui(() => Application.OpenForms.OfType<UpdateDriverFromWeb>().Single());
+                    Assert.True(ProgramFixture.WaitFor(() => _program.Ui(() => window.Visible)));
+                    _program.Ui(() => window.Exit());
+                });
+            }
+            finally
+            {
+                if (!hadChoice) Registry.CurrentUser.DeleteSubKeyTree(UserChoice, false);
+            }
+        }
+
         /// <summary>Main and Overview send their models: the licence, the version, the scan summary.</summary>
         [Fact]
         public void MainAndOverviewLoadsSendTheirModels()
