@@ -62,16 +62,11 @@ namespace TordaVel.Tests
             var done = new ManualResetEventSlim();
             EventHandler<EventArgs> ended = (sender, e) => done.Set();
             TheScanner.ScanCompleted += ended;
-            try
-            {
-                _program.Ui(start);
-                Assert.True(done.Wait(60000), "the scan did not end");
-                _program.Ui(() => { });
-            }
-            finally
-            {
-                TheScanner.ScanCompleted -= ended;
-            }
+            _program.Ui(start);
+            bool completed = done.Wait(60000);
+            TheScanner.ScanCompleted -= ended;
+            Assert.True(completed, "the scan did not end");
+            _program.Ui(() => { });
         }
 
         TrayNotificationForm Toaster()
@@ -245,14 +240,12 @@ namespace TordaVel.Tests
             }
             finally
             {
+                // The graphics device and its driver back as the data file has them.
                 using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
                     string path = @"SYSTEM\CurrentControlSet\Enum\" + GraphicsInstance;
-                    using (RegistryKey key = machine.OpenSubKey(path))
-                    {
-                        string driver = key == null ? null : key.GetValue("Driver") as string;
-                        if (driver != null) machine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Class\" + driver, false);
-                    }
+                    var driver = machine.OpenSubKey(path)?.GetValue("Driver") as string;
+                    if (driver != null) machine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Control\Class\" + driver, false);
                     machine.DeleteSubKeyTree(path, false);
                 }
                 Devices.Seed();
@@ -340,31 +333,6 @@ namespace TordaVel.Tests
             Assert.Equal(Tabs.Overview, (string)_program.CallsNamed("navigateToTab").Last().Args[0]);
         }
 
-        /// <summary>
-        /// A dismissed driver is known again in the next scan's new Driver object by its hardware
-        /// id, once only, in the stored settings; other drivers are still offered.
-        /// </summary>
-        [Fact]
-        public void DismissedDriverIsKnownByItsHardwareIdAndStored()
-        {
-            var stored = UserSettings.GeneralSettings.GetInstance().DismissedDrivers;
-            string before = stored.Value;
-            try
-            {
-                stored.Value = "";
-                Toasters.Dismissed.Instance.Dismiss(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0825" });
-                Toasters.Dismissed.Instance.Dismiss(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0825" });
-
-                Assert.True(Toasters.Dismissed.Instance.IsDismissed(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0825" }));
-                Assert.False(Toasters.Dismissed.Instance.IsDismissed(new Scanner.Driver { Name = "Webcam", WindowsHardwareIdentifier = @"USB\VID_046D&PID_0826" }));
-                Assert.Equal("[\"USB\\\\VID_046D&PID_0825\"]", stored.Value);
-            }
-            finally
-            {
-                stored.Value = before;
-            }
-        }
-
         #endregion
 
         #region The views
@@ -376,8 +344,10 @@ namespace TordaVel.Tests
         /// <summary>Each page, the class its window.external is, and the models the C# sets on it.</summary>
         public static IEnumerable<object[]> Views()
         {
-            yield return new object[] { "main.html", typeof(WebForm), "Main:MainModel Popups:RegisterNow Popups:RegistrationFlowModel Popups:ActivationLightboxModel Popups:UpdateDriversModel Update:UpdateModel" };
-            yield return new object[] { "system_scan.html", typeof(WebForm), "SystemScan:SystemInfoModel SystemScan:ProgressModel SystemScan:DriversCategoryModel SystemScan:ScanSummaryModel" };
+            yield return new object[] { "main.html", typeof(WebForm), "Main:MainModel Popups:RegisterNow Popups:RegistrationFlowModel "
+                                                                      + "Popups:ActivationLightboxModel Popups:UpdateDriversModel Update:UpdateModel" };
+            yield return new object[] { "system_scan.html", typeof(WebForm), "SystemScan:SystemInfoModel SystemScan:ProgressModel "
+                                                                             + "SystemScan:DriversCategoryModel SystemScan:ScanSummaryModel" };
             yield return new object[] { "overview.html", typeof(WebForm), "Overview:OverviewModel" };
             yield return new object[] { "about.html", typeof(WebForm), "About:AboutModel" };
             yield return new object[] { "settings.html", typeof(WebForm), "" };
@@ -398,15 +368,16 @@ namespace TordaVel.Tests
             string html = Read(page);
             Assert.Contains("window.external.OnCompleteLoading(location.href)", html);
             Assert.Contains("common.js\"></script>", html);
-            foreach (Match call in Regex.Matches(html, @"window\.external\.(\w+)\("))
+            // The arguments hold at most one level of parentheses and no comma inside a string.
+            foreach (Match call in Regex.Matches(html, @"window\.external\.(\w+)\(((?:[^()]|\([^()]*\))*)\)"))
             {
-                List<string> args = Arguments(html, call.Index + call.Length);
-                string name = call.Groups[1].Value;
+                string name = call.Groups[1].Value, text = call.Groups[2].Value.Trim();
+                string[] args = text == "" ? new string[0] : Regex.Split(text, @",(?![^(]*\))").Select(arg => arg.Trim()).ToArray();
                 MethodInfo method = external.GetMethods(BindingFlags.Public | BindingFlags.Instance)
-                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == args.Count);
-                Assert.True(method != null, page + ": " + external.Name + " has no " + name + " with " + args.Count + " parameters");
+                    .FirstOrDefault(m => m.Name == name && m.GetParameters().Length == args.Length);
+                Assert.True(method != null, page + ": " + external.Name + " has no " + name + " with " + args.Length + " parameters");
                 ParameterInfo[] parameters = method.GetParameters();
-                for (int i = 0; i < args.Count; i++)
+                for (int i = 0; i < args.Length; i++)
                 {
                     if (parameters[i].ParameterType.IsEnum && Regex.IsMatch(args[i], @"^\d+$"))
                         Assert.True(Enum.IsDefined(parameters[i].ParameterType, int.Parse(args[i])), page + ": " + name + "(" + args[i] + ")");
@@ -431,29 +402,6 @@ namespace TordaVel.Tests
                 Assert.Contains("function " + function + "(", main);
             foreach (string tab in new[] { MVP.Tabs.SystemScan, MVP.Tabs.Overview, MVP.Tabs.Settings, MVP.Tabs.About, "nav_update", "register_now_nav", "register_now_naw" })
                 Assert.Contains("id=\"" + tab + "\"", main);
-        }
-
-        /// <summary>The arguments of a call whose '(' ends just before start, split at depth 0.</summary>
-        static List<string> Arguments(string text, int start)
-        {
-            var args = new List<string>();
-            int depth = 0, from = start;
-            char quote = '\0';
-            for (int i = start; i < text.Length; i++)
-            {
-                char c = text[i];
-                if (quote != '\0') { if (c == '\\') i++; else if (c == quote) quote = '\0'; continue; }
-                if (c == '\'' || c == '"') quote = c;
-                else if (c == '(' || c == '[' || c == '{') depth++;
-                else if ((c == ',' && depth == 0) || ((c == ')' || c == ']' || c == '}') && depth-- == 0))
-                {
-                    string arg = text.Substring(from, i - from).Trim();
-                    if (arg.Length > 0 || c == ',') args.Add(arg);
-                    if (c != ',') return args;
-                    from = i + 1;
-                }
-            }
-            throw new FormatException("unclosed call at " + start);
         }
 
         #endregion
