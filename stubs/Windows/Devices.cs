@@ -27,25 +27,37 @@ namespace TordaVel.StandIns
         /// <summary>
         /// Also makes a driver installer's 3010 reach the program as on Windows (ExitCodes).
         /// </summary>
+        /// <summary>
+        /// Each key's values, those absent only.
+        /// </summary>
+        private static void SeedValues(RegistryKey root, JObject keys)
+        {
+            foreach (JProperty key in keys.Properties())
+            {
+                using (RegistryKey subKey = root.CreateSubKey(key.Name))
+                {
+                    foreach (JProperty value in ((JObject)key.Value).Properties())
+                    {
+                        if (subKey.GetValue(value.Name) == null)
+                        {
+                            SetValue(subKey, value.Name, value.Value);
+                        }
+                    }
+                }
+            }
+        }
+
         public static void Seed()
         {
             ExitCodes.Apply();
             JObject data = JObject.Parse(File.ReadAllText(DataFile));
+            using (RegistryKey user = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
+            {
+                SeedValues(user, (JObject)data["user"]);
+            }
             using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                foreach (JProperty key in ((JObject)data["system"]).Properties())
-                {
-                    using (RegistryKey systemKey = machine.CreateSubKey(key.Name))
-                    {
-                        foreach (JProperty value in ((JObject)key.Value).Properties())
-                        {
-                            if (systemKey.GetValue(value.Name) == null)
-                            {
-                                SetValue(systemKey, value.Name, value.Value);
-                            }
-                        }
-                    }
-                }
+                SeedValues(machine, (JObject)data["system"]);
                 foreach (JProperty deviceClass in ((JObject)data["classes"]).Properties())
                 {
                     using (RegistryKey classKey = machine.CreateSubKey(ClassPath + "\\" + deviceClass.Name))

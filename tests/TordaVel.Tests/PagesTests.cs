@@ -259,32 +259,21 @@ namespace TordaVel.Tests
         [Fact]
         public void DriverWithNoPackageIsOfferedFromTheVendorsWebPage()
         {
-            const string UserChoice = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice";
-            bool hadChoice = Registry.CurrentUser.OpenSubKey(UserChoice) != null;
-            // The default browser Windows keeps for the user (BrowserInformation reads it).
-            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(UserChoice)) key.SetValue("Progid", "ChromeHTML");
             Scan(() => _program.Presenter.StartButtonClicked());
             Driver graphics = TheScanner.DetectedDrivers[DriverCategory.Display].Single(d => d.WindowsHardwareIdentifier == GraphicsId);
             graphics.PackageUrl = null;
-            try
+            Licensed(() =>
             {
-                Licensed(() =>
-                {
-                    _program.ClearCalls();
-                    _program.Ui(() => SystemScan.UpdateDriverClicked(graphics.Name, ((int)graphics.Category).ToString()));
-                    Assert.True(ProgramFixture.WaitFor(() => Model("UpdateFromWebModel", page: "updatefromweb.html") != null, 20000));
-                    Assert.Equal((int)UpdateDrivers.States.Failed, (int)Model("UpdateDriversModel")["State"]);
-                    Assert.Equal(graphics.Name, (string)Model("UpdateFromWebModel")["DeviceName"]);
-                    Assert.Equal((int)BrowserInformation.BrowserApplication.Chrome, (int)Model("UpdateFromWebModel")["BrowserType"]);
-                    UpdateDriverFromWeb window = _program.Ui(() => Application.OpenForms.OfType<UpdateDriverFromWeb>().Single());
-                    Assert.True(ProgramFixture.WaitFor(() => _program.Ui(() => window.Visible)));
-                    _program.Ui(() => window.Exit());
-                });
-            }
-            finally
-            {
-                if (!hadChoice) Registry.CurrentUser.DeleteSubKeyTree(UserChoice, false);
-            }
+                _program.ClearCalls();
+                _program.Ui(() => SystemScan.UpdateDriverClicked(graphics.Name, ((int)graphics.Category).ToString()));
+                Assert.True(ProgramFixture.WaitFor(() => Model("UpdateFromWebModel", page: "updatefromweb.html") != null, 20000));
+                Assert.Equal((int)UpdateDrivers.States.Failed, (int)Model("UpdateDriversModel")["State"]);
+                Assert.Equal(graphics.Name, (string)Model("UpdateFromWebModel")["DeviceName"]);
+                Assert.Equal((int)BrowserInformation.BrowserApplication.Chrome, (int)Model("UpdateFromWebModel")["BrowserType"]);
+                UpdateDriverFromWeb window = _program.Ui(() => Application.OpenForms.OfType<UpdateDriverFromWeb>().Single());
+                Assert.True(ProgramFixture.WaitFor(() => _program.Ui(() => window.Visible)));
+                _program.Ui(() => window.Exit());
+            });
         }
 
         /// <summary>Main and Overview send their models: the licence, the version, the scan summary.</summary>
