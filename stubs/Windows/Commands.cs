@@ -6,6 +6,7 @@
 //   device NAME             a USB device arrives (WM_DEVICECHANGE / DBT_DEVICEARRIVAL to the main window)
 //   power resume            the machine resumes (WM_POWERBROADCAST / PBT_APMRESUMEAUTOMATIC)
 //   answer RESULT           closes the open message box with OK, Yes, No or Cancel
+//   tray ITEM               clicks that item of the tray icon's menu (e.g. tray Update Now)
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -61,7 +62,8 @@ namespace TordaVel.StandIns
                 case "answer":
                     StandIn.Answer((DialogResult)Enum.Parse(typeof(DialogResult), rest, true));
                     break;
-                default: throw new ArgumentException("unknown command '" + command + "' (external, device, power, answer)");
+                case "tray": Tray(rest); break;
+                default: throw new ArgumentException("unknown command '" + command + "' (external, device, power, answer, tray)");
             }
         }
 
@@ -155,6 +157,16 @@ namespace TordaVel.StandIns
             var form = (Form)typeof(TordaVel.Utils.SystemEvents).GetField("_this", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             if (form == null) throw new InvalidOperationException("the program's SystemEvents window is not made yet");
             Deliver(form, WM_POWERBROADCAST, (IntPtr)PBT_APMRESUMEAUTOMATIC, IntPtr.Zero, null);
+        }
+
+        static void Tray(string text)
+        {
+            var context = StandIn.TrayContext;
+            if (context == null) throw new InvalidOperationException("the tray icon is not made yet");
+            var icon = (NotifyIcon)context.GetType().GetField("notifyIcon", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(context);
+            var item = icon.ContextMenuStrip.Items.Cast<ToolStripItem>().FirstOrDefault(i => i.Text == text);
+            if (item == null) throw new ArgumentException("no tray menu item '" + text + "'");
+            StandIn.MainForm.BeginInvoke(new Action(item.PerformClick));
         }
 
         /// <summary>Calls the window's WndProc with the message on its UI thread, as Windows does.</summary>
