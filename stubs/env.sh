@@ -8,6 +8,8 @@
 #                           that answers there when STANDIN_STATE is set (its starter exported it),
 #                           else, when another's server holds the port, takes a free port; sets
 #                           STARTED_SERVER to the pid when this call started it
+#   without_proxy COMMAND   runs a build with no proxy setting: restores and builds reach NuGet
+#                           directly, never through the server, whatever the caller's environment holds
 ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 STANDIN_PORT="${STANDIN_PORT:-18080}"
 export STANDIN_PORT
@@ -26,6 +28,8 @@ set_proxy() {
     export http_proxy="http://127.0.0.1:$STANDIN_PORT" HTTP_PROXY="http://127.0.0.1:$STANDIN_PORT"
     export no_proxy="" NO_PROXY=""
 }
+
+without_proxy() { env -u http_proxy -u HTTP_PROXY -u https_proxy -u HTTPS_PROXY -u all_proxy -u ALL_PROXY "$@"; }
 
 server_up() { (exec 3<>"/dev/tcp/127.0.0.1/$STANDIN_PORT") 2>/dev/null; }
 
