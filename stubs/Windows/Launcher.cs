@@ -1,7 +1,9 @@
 // Stand-in for Windows starting the program (not part of the program): seeds the machine's
 // devices, installs the Windows stand-in (StandIn.cs), reads commands from standard input
-// (Commands.cs), then starts the real Program.Main(args) on an STA thread.
+// (Commands.cs), then starts the real Program.Main(args) on an STA thread, and ends the process
+// once it has returned.
 using System;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace TordaVel.StandIns
@@ -19,6 +21,16 @@ namespace TordaVel.StandIns
             main.SetApartmentState(ApartmentState.STA);
             main.Start();
             main.Join();
+
+            // Windows ends the process once Program.Main has returned (the program's tray context
+            // kills it when finalized). Mono runs that finalizer late, or after the X connection is
+            // closed, so the process ends here at once, running no finalizer.
+            Console.Out.Flush();
+            Console.Error.Flush();
+            _exit(0);
         }
+
+        [DllImport("libc")]
+        static extern void _exit(int status);
     }
 }

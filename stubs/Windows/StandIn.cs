@@ -1,8 +1,8 @@
 // Stand-in for Windows itself (not part of the program): what Windows gives the program and Mono
 // lacks here. It makes the program's own Environment.OSVersion read Windows NT 10.0, plays the
 // browser engine for every WebBrowser the program makes (pages load, script calls are printed
-// and recorded), and plays the message boxes (shown and answered from standard input by the
-// launcher, answered from a queue in the tests).
+// and recorded), plays the message boxes (shown and answered from standard input by the
+// launcher, answered from a queue in the tests) and the user's default browser.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -98,6 +98,10 @@ namespace TordaVel.StandIns
             Prefix(doc.GetMethod("InvokeScript", new[] { typeof(string) }), nameof(InvokeScriptNoArgs));
             Prefix(doc.GetMethod("InvokeScript", new[] { typeof(string), typeof(object[]) }), nameof(InvokeScript));
             Prefix(doc.GetMethod("ExecCommand", new[] { typeof(string), typeof(bool), typeof(object) }), nameof(ExecCommand));
+
+            // The user's default browser, which takes the http(s) addresses started through the shell.
+            _harmony.Patch(typeof(System.Diagnostics.Process).GetMethod("Start", Type.EmptyTypes),
+                prefix: new HarmonyMethod(typeof(StandIn), nameof(ProcessStart)));
 
             // Message boxes.
             foreach (var show in typeof(MessageBox).GetMethods(BindingFlags.Public | BindingFlags.Static).Where(m => m.Name == "Show"))
@@ -347,6 +351,30 @@ namespace TordaVel.StandIns
             lock (ScriptCalls) ScriptCalls.Add(call);
             WriteLine(call.ToString());
             return null;
+        }
+
+        #endregion
+
+        #region Default browser
+
+        public static readonly List<string> BrowserAddresses = new List<string>();
+
+        /// <summary>
+        /// Plays the user's default browser: an http(s) address started through the shell is printed
+        /// as "browser &lt;- ADDRESS" and recorded, and Start returns as on Windows when the browser
+        /// takes the address (no process of its own: Process.Start gives null). Anything else starts
+        /// as usual.
+        /// </summary>
+        static bool ProcessStart(System.Diagnostics.Process __instance, ref bool __result)
+        {
+            var info = __instance.StartInfo;
+            if (!info.UseShellExecute || !Uri.TryCreate(info.FileName, UriKind.Absolute, out var address)
+                || (address.Scheme != Uri.UriSchemeHttp && address.Scheme != Uri.UriSchemeHttps))
+                return true;
+            lock (BrowserAddresses) BrowserAddresses.Add(info.FileName);
+            WriteLine("browser <- " + info.FileName);
+            __result = false;
+            return false;
         }
 
         #endregion

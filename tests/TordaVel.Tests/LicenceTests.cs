@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
-using TordaVel.GUI.Forms;
 using TordaVel.Licensing;
 using TordaVel.MVP;
 using TordaVel.Scanner;
@@ -195,15 +194,9 @@ namespace TordaVel.Tests
                 };
                 foreach (var c in cases)
                 {
-                    string url = _program.Ui(() =>
-                    {
-                        c.open();
-                        var box = Application.OpenForms.OfType<UrlMessageBox>().Single();
-                        string text = box.Controls["url"].Text;
-                        box.Close();
-                        return text;
-                    });
-                    Assert.Matches("^" + Regex(Links.RegisterTracker) + c.tail + "$", url);
+                    int opened = _program.Browsed.Count;
+                    _program.Ui(c.open);
+                    Assert.Matches("^" + Regex(Links.RegisterTracker) + c.tail + "$", _program.Browsed.Skip(opened).Single());
                 }
                 // Each opening shows the activation lightbox; its button opens the key entry and
                 // hides it.

@@ -15,6 +15,7 @@ using TordaVel.Licensing;
 using TordaVel.MVP;
 using TordaVel.Scanner;
 using TordaVel.StandIns;
+using TordaVel.Trackers;
 using TordaVel.UI.Pages;
 using TordaVel.UI.Popups;
 using TordaVel.UserSettings;
@@ -96,6 +97,18 @@ namespace TordaVel.Tests
         #endregion
 
         #region Jobs
+
+        /// <summary>About's home page, EULA and privacy links and the tray's Help open in the user's default browser.</summary>
+        [Fact]
+        public void AboutLinksAndTrayHelpOpenInTheBrowser()
+        {
+            int opened = _program.Browsed.Count;
+            foreach (var button in new[] { AboutPage.Buttons.GoToHomePage, AboutPage.Buttons.EulaLink, AboutPage.Buttons.PrivacyLink })
+                _program.Ui(() => _program.Form.AboutPageClicked(button));
+            var icon = (NotifyIcon)typeof(SystemTray.CustomApplicationContext).GetField("notifyIcon", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(StandIn.TrayContext);
+            _program.Ui(() => icon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Help").PerformClick());
+            Assert.Equal(new[] { Links.ProductPageTracker, Links.EulaLink, Links.PrivacyLink, Links.SupportPageTracker }, _program.Browsed.Skip(opened));
+        }
 
         /// <summary>
         /// The close button: without a licence the register flow on quit; with one, the tray or

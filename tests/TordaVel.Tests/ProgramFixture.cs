@@ -72,6 +72,9 @@ namespace TordaVel.Tests
         public void ClearBoxes() { lock (StandIn.Boxes) StandIn.Boxes.Clear(); }
         public void Answer(DialogResult result) { lock (StandIn.Answers) StandIn.Answers.Enqueue(result); }
 
+        /// <summary>The addresses the program opened in the user's default browser, oldest first.</summary>
+        public List<string> Browsed { get { lock (StandIn.BrowserAddresses) return StandIn.BrowserAddresses.ToList(); } }
+
         /// <summary>The exit codes the program ended with (Environment.Exit throws in the tests).</summary>
         public List<int> Exits { get { lock (StandIn.Exits) return StandIn.Exits.ToList(); } }
 
