@@ -1,7 +1,7 @@
 // Stand-in for Windows starting the program (not part of the program): seeds the machine's
 // devices, installs the Windows stand-in (StandIn.cs), reads commands from standard input
-// (Commands.cs), then starts the real Program.Main(args) on an STA thread, and ends the process
-// once it has returned.
+// (Commands.cs; not with /DumpConstants, which reads Enter itself), then starts the real
+// Program.Main(args) on an STA thread, and ends the process once it has returned.
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -15,7 +15,9 @@ namespace TordaVel.StandIns
         {
             Devices.Seed();
             StandIn.Install(Console.Out, true);
-            new Thread(Commands.ReadStandardInput) { IsBackground = true, Name = "stdin" }.Start();
+            // With /DumpConstants the program reads its own console (Enter ends it); nothing to command.
+            if (Array.IndexOf(args, "/DumpConstants") < 0)
+                new Thread(Commands.ReadStandardInput) { IsBackground = true, Name = "stdin" }.Start();
 
             var main = new Thread(() => typeof(TordaVel.MVP.Presenter).Assembly.EntryPoint.Invoke(null, new object[] { args }));
             main.SetApartmentState(ApartmentState.STA);
