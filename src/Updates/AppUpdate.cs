@@ -70,11 +70,14 @@ namespace TordaVel.Updates
         {
             new Thread(() =>
             {
-                webCheckResult = GetLatestVersion();
+                lock (_mutex)
+                {
+                    webCheckResult = GetLatestVersion();
 
-                var isUpTodate = CurrentVersion < webCheckResult.AvailableVersion;
+                    var isUpTodate = CurrentVersion < webCheckResult.AvailableVersion;
 
-                callback(isUpTodate);
+                    callback(isUpTodate);
+                }
             }).Start();
         }
         #endregion
@@ -140,7 +143,9 @@ namespace TordaVel.Updates
                 else if (tag.Contains("version:"))
                 {
                     string[] version = tag.Replace("version:", "").Split(' ');
-                    retit.AvailableVersion = new Version(version[0]);
+                    Version availableVersion;
+                    if (Version.TryParse(version[0], out availableVersion))
+                        retit.AvailableVersion = availableVersion;
                 }
                 else if (tag.Contains("timestamp:"))
                 {
@@ -167,6 +172,8 @@ namespace TordaVel.Updates
                     if (_cancelRequest)
                     {
                         Result.ExitStatus = UpdateTerminationStatus.Canceled;
+                        _cancelRequest = false;
+                        return;
                     }
 
                     if (webCheckResult == null)
@@ -195,7 +202,7 @@ namespace TordaVel.Updates
                     DownloadFile(url, localPath, out sizeInBytes, progressCallbak);
                     webCheckResult.SizeInBytes = sizeInBytes;
 
-                    Result.ExitStatus = IsDownloadValid() ? UpdateTerminationStatus.Completed : UpdateTerminationStatus.Corrupted;                   
+                    Result.ExitStatus = _cancelRequest ? UpdateTerminationStatus.Canceled : IsDownloadValid() ? UpdateTerminationStatus.Completed : UpdateTerminationStatus.Corrupted;
                 }
                 catch (Exception e)
                 {
@@ -225,8 +232,9 @@ namespace TordaVel.Updates
                     if (_cancelRequest)
                     {
                         Result.ExitStatus = UpdateTerminationStatus.Canceled;
+                        return;
                     }
-                    if (webCheckResult == null)
+                    if (webCheckResult == null || !IsDownloadValid())
                     {
                         webCheckResult = GetLatestVersion();
                         StartDownloading();
@@ -268,6 +276,8 @@ namespace TordaVel.Updates
                     if (_cancelRequest)
                     {
                         Result.ExitStatus = UpdateTerminationStatus.Canceled;
+                        _cancelRequest = false;
+                        return;
                     }
 
                     webCheckResult = this.GetLatestVersion();
@@ -293,7 +303,6 @@ namespace TordaVel.Updates
 
         private void DownloadFile(String url, String localPath, out long sizeInBytes, DownloadProgressCallback downloadProgress)
         {
-            var fileRequest = WebRequest.Create(new Uri(url));
             var progressesSummed = 0L;
 
             sizeInBytes = -1;
@@ -314,10 +323,11 @@ namespace TordaVel.Updates
                 return;
             }
 
+            var fileRequest = WebRequest.Create(new Uri(url));
             using (var fileResponse = fileRequest.GetResponse())
             {
                 sizeInBytes = fileResponse.ContentLength;
-                var buffer = new byte[sizeInBytes];
+                var buffer = new byte[8192];
 
                 using (Stream fileData = fileResponse.GetResponseStream())
                 using (var fs = new FileStream(localPath, FileMode.Create, FileAccess.Write))
@@ -339,6 +349,7 @@ namespace TordaVel.Updates
                         var cancelRequest = downloadProgress(percentProgress);
                         if (cancelRequest)
                         {
+                            fs.Close();
                             File.Delete(localPath);
                             break;
                         }
@@ -421,8 +432,8 @@ namespace TordaVel.Updates
                 {
                     string text = reader.ReadToEnd();
                     Console.WriteLine(text);
-                    File.Delete(tmp);
                 }
+                File.Delete(tmp);
             }
             catch(Exception)
             {

@@ -60,9 +60,10 @@ class Handler(BaseHTTPRequestHandler):
         record(req, status)
         self.send_response(status)
         self.send_header("Content-Type", ctype)
-        # A host may announce a length other than its body's (a transfer cut short): the
-        # connection is then closed after the body.
-        self.send_header("Content-Length", str(length[0] if length else len(data)))
+        # A host may announce a length other than its body's (a transfer cut short), or none
+        # (None): the connection is then closed after the body.
+        if not length or length[0] is not None:
+            self.send_header("Content-Length", str(length[0] if length else len(data)))
         self.close_connection = self.close_connection or bool(length)
         self.end_headers()
         if self.command != "HEAD":

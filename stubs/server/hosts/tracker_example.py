@@ -9,7 +9,8 @@ and answered with a plain OK, except:
 - the update's setup file (/updates/NAME, the url of that answer): the data file's "setup" (a path
   relative to this folder), served with its size as Content-Length. With "served": N in the data
   file only its first N bytes are sent and the connection is closed (a transfer cut short); with
-  "delay": S the answer comes after S seconds (a slow transfer).
+  "delay": S the answer comes after S seconds (a slow transfer); with "unannounced": true it is
+  sent with no Content-Length, the connection closed after it.
 """
 import json, os, time
 
@@ -41,6 +42,8 @@ def handle(req):
         time.sleep(data.get("delay", 0))
         if "served" in data:
             return 200, "application/octet-stream", body[:data["served"]], len(body)
+        if data.get("unannounced"):
+            return 200, "application/octet-stream", body, None
         return 200, "application/octet-stream", body
 
     return 200, "text/plain", b"OK"
