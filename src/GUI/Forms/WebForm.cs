@@ -127,8 +127,9 @@ namespace TordaVel.GUI.Forms
                     // Device was plugged in.
                     case DbtDeviceArrival:
 
-                        // Check if data pointer is valid
-                        if (m.LParam == System.IntPtr.Zero) break;
+                        // Check if data pointer is valid and points to a device interface
+                        // (a volume or port arrives with another header type and size)
+                        if (m.LParam == System.IntPtr.Zero || Marshal.ReadInt32(m.LParam, 4) != DbtDevtypDeviceInterface) break;
                         {
                             // Extract device event information
                             DEV_BROADCAST_DEVICEINTERFACE dvi =
@@ -296,6 +297,7 @@ namespace TordaVel.GUI.Forms
             {
                 components.Dispose();
             }
+            UnregisterUsbDeviceNotification();
             base.Dispose(disposing);
         }
 
@@ -772,8 +774,8 @@ namespace TordaVel.GUI.Forms
                 else
                 {
                     SetElementValue("popupOnClose_systemHealth", "Poor");
-                    SetElementProperty("popupOnClose_TotalErrors", "style.color", "'#008000 !important'");
-                    SetElementProperty("popupOnClose_systemHealth", "style.color", "'#008000 !important'");
+                    SetElementProperty("popupOnClose_TotalErrors", "style.color", "'#FF0000 !important'");
+                    SetElementProperty("popupOnClose_systemHealth", "style.color", "'#FF0000 !important'");
                 }
 
 
@@ -1341,6 +1343,7 @@ namespace TordaVel.GUI.Forms
             // WM_DEVICECHANGE to this form's WndProc. The handle is kept in one static field, so
             // only the most recent registration can be unregistered.
             notificationHandle = RegisterDeviceNotification(windowHandle, buffer, 0);
+            Marshal.FreeHGlobal(buffer);
         }
 
         public static void UnregisterUsbDeviceNotification()

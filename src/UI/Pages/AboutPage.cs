@@ -54,9 +54,9 @@ namespace TordaVel.UI.Pages
         }
 
         /// <summary>
-        /// True while InitPage has not yet set the view.
+        /// True once InitPage has set the view.
         /// </summary>
-        public static bool IsInitialized => _view == null;
+        public static bool IsInitialized => _view != null;
 
         public static AboutPage GetInstance()
         {

@@ -136,7 +136,7 @@ namespace TordaVel.UI.Pages
 
         public static bool IsInitialized
         {
-            get { return _view == null; }
+            get { return _view != null; }
         }
 
         /// <summary>

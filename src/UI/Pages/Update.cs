@@ -40,7 +40,7 @@ namespace TordaVel.UI.Pages
 
         public static bool IsInitialized
         {
-            get { return _view == null; }
+            get { return _view != null; }
         }
 
         public static Update GetInstance()

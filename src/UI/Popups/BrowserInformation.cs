@@ -41,12 +41,12 @@ namespace TordaVel.UI.Popups
                 {
                     if (userChoiceSubKey == null)
                     {
-                        browserApplication = BrowserApplication.Unknown;
+                        return BrowserApplication.Unknown;
                     }
                     var progIdValue = userChoiceSubKey.GetValue("Progid");
                     if (progIdValue == null)
                     {
-                        browserApplication = BrowserApplication.Unknown;
+                        return BrowserApplication.Unknown;
                     }
                     string progId = progIdValue.ToString();
                     // Matching is exact and case-sensitive; any other ProgId gives Unknown.
@@ -54,7 +54,7 @@ namespace TordaVel.UI.Popups
                     {
                         case "IE.HTTP":
                             {
-                                browserApplication = IsIEVersionLessThen9() ? BrowserApplication.InternetExplorer9Plus : BrowserApplication.InternetExplorer7Or8;
+                                browserApplication = IsIEVersionLessThen9() ? BrowserApplication.InternetExplorer7Or8 : BrowserApplication.InternetExplorer9Plus;
                             }
                             break;
                         case "FirefoxURL":

@@ -95,6 +95,7 @@ namespace TordaVel.UI.Toasters
                 
                 if (drivers.Count == 0)
                 {
+                    IsDailySecretScan = false;
                     return;
                 }
 
@@ -122,8 +123,7 @@ namespace TordaVel.UI.Toasters
             {
                 Logger.Report_Error(ex, "ToasterManager.OnScanCompleteEventHandler");
             }
-            // Reset after every completion, including early returns? No: the early returns skip
-            // this line, so the flag stays set until a scan passes the filters.
+            // Reset after every completion; the early return above for no driver resets it too.
             IsDailySecretScan = false;
         }
 
