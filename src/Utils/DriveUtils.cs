@@ -78,7 +78,7 @@ namespace TordaVel.Utils
                                     // A disk counts as external when its media type mentions
                                     // "external" or its interface is USB; a matched drive failing
                                     // both tests does not stop the search.
-                                    if (drive["MediaType"].ToString().ToLower().Contains("external") || drive["InterfaceType"].ToString().ToLower().Contains("usb"))
+                                    if (Convert.ToString(drive["MediaType"]).ToLower().Contains("external") || Convert.ToString(drive["InterfaceType"]).ToLower().Contains("usb"))
                                         return true;
                                 }
                             }

@@ -251,8 +251,8 @@ namespace TordaVel.Utils
             }
             finally
             {
-                // Decrement then read: the worker that takes the count to zero sees nothing was
-                // found and publishes its empty or null result.
+                // Decrement then read: the worker that takes the count to zero cancels the rest.
+                // Only a hit is published, so an empty result never overwrites a hit.
                 Interlocked.Decrement(ref threadBarrierCount);
                 if (found || (Interlocked.Read(ref threadBarrierCount) <= 0))
                 {
@@ -260,7 +260,7 @@ namespace TordaVel.Utils
                     // also reach zero through this branch.
                     Interlocked.Increment(ref threadBarrierCount);
                     Stop();
-                    FF = files;
+                    if (found) FF = files;
                 }
 
                 // Skipping this Set would leave SearchPathM blocked forever in WaitAll.
@@ -313,6 +313,7 @@ namespace TordaVel.Utils
             // Let's start our asynchronous operations
             WaitHandles = new ManualResetEvent[defaultDirs.Length];
             threadBarrierCount = defaultDirs.Length;
+            FF = null;
             current_handle_index = -1; // this is not a counter, as result of simultaneous access to this variable it could return incorrect values each time
             start = DateTime.Now;
             for (int i = 0; i < defaultDirs.Length; i++)
@@ -323,12 +324,16 @@ namespace TordaVel.Utils
 
             // wait all our threads...
             WaitHandle.WaitAll(WaitHandles);
+            foreach (ManualResetEvent handle in WaitHandles)
+            {
+                handle.Close();
+            }
 
             // Clears the cancel flag that the winning worker set, so the next search is not
             // cancelled at once.
             Reset();
 
-            // FF still holds the last search's value if this run published nothing.
+            // FF stays null when no worker found the file.
             if (FF == null || FF.Count < 1)
             {
                 return null;

@@ -111,9 +111,9 @@ namespace TordaVel.Utils
                         new JProperty("time_stamp", RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", "."))),
                         new JProperty("object_state", RemoveInvalidCharactersFromJSON3(state)),
                         new JProperty("exception_data", RemoveInvalidCharactersFromJSON((object)exception)),
-                        new JProperty("exception_message", RemoveInvalidCharactersFromJSON(Uri.EscapeDataString(exception.Message)))
+                        new JProperty("exception_message", RemoveInvalidCharactersFromJSON(exception.Message))
                      );
-                string error = String.Format("{0}&log={1}", Trackers.Links.LogUrlTracker, json.ToString());
+                string error = String.Format("{0}&log={1}", Trackers.Links.LogUrlTracker, Uri.EscapeDataString(json.ToString()));
                 AsyncReport(error);
                 // Subscribers run on the caller's thread before the process exits.
                 if (NotifyExceptionEvent != null) NotifyExceptionEvent(exception);
@@ -161,7 +161,7 @@ namespace TordaVel.Utils
                         new JProperty("infected_files", RemoveInvalidCharactersFromJSON3(infected_files_str))
                      );
 
-                KeyValuePair<string, string> keys = new KeyValuePair<string, string>(Trackers.Links.LogUrlTracker, "log=" + json.ToString());
+                KeyValuePair<string, string> keys = new KeyValuePair<string, string>(Trackers.Links.LogUrlTracker, "log=" + Uri.EscapeDataString(json.ToString()));
                 AsyncReportPost(keys);
             }
             catch { }
@@ -184,7 +184,7 @@ namespace TordaVel.Utils
                                              RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")),
                                              RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + '}';
 
-                // The whole document is URL-escaped here, unlike in Report_Custom.
+                // The whole document is URL-escaped here, as in Report_Custom.
                 string report = String.Format("{0}&report={1}", Trackers.Links.ReportUrlTracker, Uri.EscapeDataString(tempReport));
                 
                 AsyncReport(report);
@@ -231,8 +231,7 @@ namespace TordaVel.Utils
                                              RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")),
                                              RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + '}';
 
-                // tempReport is appended without escaping.
-                string report = String.Format("{0}&report={1}", trackerUrl, tempReport);
+                string report = String.Format("{0}&report={1}", trackerUrl, Uri.EscapeDataString(tempReport));
 
                 AsyncReport(report);
             }
@@ -356,9 +355,10 @@ namespace TordaVel.Utils
 
                 // The body must be written and the stream closed before GetResponse sends the
                 // request.
-                Stream os = request.GetRequestStream();
-                os.Write(bytes, 0, bytes.Length);
-                os.Close();
+                using (Stream os = request.GetRequestStream())
+                {
+                    os.Write(bytes, 0, bytes.Length);
+                }
 
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
 

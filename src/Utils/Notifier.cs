@@ -62,7 +62,7 @@ namespace TordaVel.Utils
         {
             lock (ShowMutex)
             {
-                MessageBox.Show(message, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(message, System.Windows.Forms.Application.ProductName, MessageBoxButtons.OK, icon);
                 Environment.Exit(1);
             }
         }

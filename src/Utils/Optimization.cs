@@ -29,6 +29,10 @@ namespace TordaVel.Utils
                 subkey.SetValue("TordaVel.exe", "8000", RegistryValueKind.DWord);
                 subkey.Close();
             }
+            else
+            {
+                subkey.Close();
+            }
         }
         public static string ProgramFilesx86()
         {

@@ -155,8 +155,7 @@ namespace TordaVel.Utils
             {
                 Notifier.DebugError(ex);
             }
-            // The exception path returns test_UUID, not a SubSource value.
-            return test_UUID;
+            return test_subSource;
         }
     }
 }

@@ -148,7 +148,6 @@ namespace TordaVel.Utils
                     }
                     return;
                 }
-                base.WndProc(ref m);
             }
             catch (Exception ex)
             {
