@@ -192,12 +192,13 @@ namespace TordaVel.Tests
 
         /// <summary>
         /// The daily scan offers every driver to update in the UpdatesAvailable toaster, but none
-        /// dismissed before; Not now closes it.
+        /// dismissed before; Not now closes it. A daily scan with nothing to offer shows none, nor
+        /// does a manual scan after it.
         /// </summary>
         [Fact]
         public void DailyScanOffersTheUpdatesButNotTheDismissedDrivers()
         {
-            string dismissed = GeneralSettings.GetInstance().DismissedDrivers.Value;
+            string dismissed = GeneralSettings.GetInstance().DismissedDrivers.Value, ignored = DriversScanner.IgnoredDrivers.Value;
             try
             {
                 GeneralSettings.GetInstance().DismissedDrivers.Value = "";
@@ -214,10 +215,17 @@ namespace TordaVel.Tests
                 TrayNotificationForm toaster = Toaster();
                 _program.Ui(() => toaster.ButtonClicked(1, "0"));
                 Assert.True(toaster.IsDisposed);
+
+                DriversScanner.IgnoredDrivers.Value = new JArray(TheScanner.DetectedDrivers.Values.SelectMany(l => l).Select(d => d.WindowsHardwareIdentifier)).ToString();
+                Scan(() => _program.Presenter.StartScanOnLaunch(true));
+                DriversScanner.IgnoredDrivers.Value = ignored;
+                Scan(() => _program.Presenter.StartButtonClicked());
+                Assert.Null(Toaster());
             }
             finally
             {
                 GeneralSettings.GetInstance().DismissedDrivers.Value = dismissed;
+                DriversScanner.IgnoredDrivers.Value = ignored;
             }
         }
 

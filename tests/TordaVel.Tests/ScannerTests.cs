@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -187,6 +188,19 @@ namespace TordaVel.Tests
             Assert.Equal(DriverCategory.Usb, receiver.Category);
             Assert.Equal(DriverScanState.OutOfDate, receiver.ScanState);
             Assert.Equal(new[] { "1", "3", "4" }, Counts());
+
+            // A volume's arrival (DBT_DEVTYP_VOLUME, a 20-byte header) names no device: nothing is scanned.
+            var detected = new List<string>();
+            Action<string> seen = detected.Add;
+            IntPtr volume = Marshal.AllocHGlobal(600);
+            Marshal.Copy(new byte[600], 0, volume, 600);
+            Marshal.WriteInt32(volume, 0, 20);
+            Marshal.WriteInt32(volume, 4, 2);
+            _program.Form.DeviceDetectedEvent += seen;
+            Commands.Deliver(_program.Form, 0x0219, (IntPtr)0x8000, volume, () => Marshal.FreeHGlobal(volume));
+            _program.Ui(() => { });
+            _program.Form.DeviceDetectedEvent -= seen;
+            Assert.Empty(detected);
         }
 
         [Fact]

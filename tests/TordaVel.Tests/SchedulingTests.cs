@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
+using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using TordaVel.AppMutex;
 using TordaVel.MVP;
@@ -226,8 +228,12 @@ namespace TordaVel.Tests
             Assert.Equal(!daily, _program.Ui(() => _program.Form.Visible));
         }
 
+        static int _baseCalls;
+        static void BaseWndProcCalled(Form __instance, Message m) { if (__instance is TordaVel.Utils.SystemEvents && m.Msg == 0x0400) _baseCalls++; }
+
         // The automatic scan for an unlicensed user on resume: once a day, the day kept in
-        // LastAutoPopupTime; a second resume on the same day does nothing.
+        // LastAutoPopupTime; a second resume on the same day does nothing. Any other message
+        // reaches the power window's base handler once.
         [Fact]
         public void ResumeStartsTheAutomaticScanOnceADay()
         {
@@ -242,6 +248,21 @@ namespace TordaVel.Tests
                 var watch = Stopwatch.StartNew();
                 Assert.Equal(0, ScansStartedBy(() => { Commands.Run("power resume"); _program.Ui(() => { }); }, 2000));
                 Assert.True(watch.ElapsedMilliseconds < 5000);
+
+                var harmony = new Harmony("SchedulingTests.WndProc");
+                harmony.Patch(typeof(Form).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance), prefix: new HarmonyMethod(typeof(SchedulingTests).GetMethod(nameof(BaseWndProcCalled), BindingFlags.NonPublic | BindingFlags.Static)));
+                try
+                {
+                    _baseCalls = 0;
+                    var form = (Form)typeof(TordaVel.Utils.SystemEvents).GetField("_this", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                    Commands.Deliver(form, 0x0400, IntPtr.Zero, IntPtr.Zero, null);
+                    _program.Ui(() => { });
+                    Assert.Equal(1, _baseCalls);
+                }
+                finally
+                {
+                    harmony.UnpatchAll("SchedulingTests.WndProc");
+                }
             }
             finally
             {

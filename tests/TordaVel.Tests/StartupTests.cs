@@ -87,6 +87,7 @@ namespace TordaVel.Tests
             Assert.Contains(TordaVel.StandIns.StandIn.Loads.ToList(), url => url.AbsolutePath.EndsWith("/WebUI/en/main.html"));
             var scanner = (DriversScanner)typeof(Presenter).GetProperty("Scanner", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             Assert.NotNull(scanner);
+            Assert.True(TordaVel.UI.Pages.SystemScan.IsInitialized && TordaVel.UI.Pages.Update.IsInitialized && TordaVel.UI.Pages.AboutPage.IsInitialized);
             System.Threading.Thread.Sleep(1000);
             Assert.NotEqual(ScannerStatus.ScanningInProgress, scanner.ScannerStatus);
             Assert.Empty(_program.Boxes.Where(b => b.Text.Contains("critical error")));

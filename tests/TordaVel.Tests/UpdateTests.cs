@@ -52,13 +52,14 @@ namespace TordaVel.Tests
             GeneralSettings.GetInstance().BuildDate.Value = DateTime.Now.AddDays(-days).ToString("yyyy MMMM dd");
         }
 
-        /// <summary>Offers another newest version (a transfer cut short, a slow one) in the host's data file.</summary>
-        static void Offer(string version, int? served = null, int? delay = null)
+        /// <summary>Offers another newest version (a transfer cut short, a slow one, one of no announced size) in the host's data file.</summary>
+        static void Offer(string version, int? served = null, int? delay = null, bool unannounced = false)
         {
             var data = JObject.Parse(File.ReadAllText(Path.Combine(Tree, "stubs/server/hosts/tracker_update.json")));
             data["version"] = version;
             if (served != null) data["served"] = served;
             if (delay != null) data["delay"] = delay;
+            data["unannounced"] = unannounced;
             File.WriteAllText(Path.Combine(State, "tracker_update.json"), data.ToString());
         }
 
@@ -114,6 +115,7 @@ namespace TordaVel.Tests
         [InlineData("2.7.0.0", 40, Update.States.IsAvailable)]
         [InlineData("2.6.0.0", 40, Update.States.NotAvailable)]
         [InlineData("2.5.9.9", 40, Update.States.NotAvailable)]
+        [InlineData("next", 40, Update.States.NotAvailable)]
         [InlineData("2.7.0.0", 5, Update.States.NotAvailable)]
         public void UpdateTabOffersOnlyANewerVersionToAnOldOrLicensedBuild(string newest, int buildDaysAgo, Update.States offer)
         {
@@ -170,14 +172,28 @@ namespace TordaVel.Tests
             Assert.True(ProgramFixture.WaitFor(() => States().Count == 4));
             Assert.Equal(new List<Update.States> { Update.States.Checking, Update.States.IsAvailable, Update.States.Downloading, Update.States.IsAvailable }, States());
             Assert.True(!File.Exists(Downloaded) || new FileInfo(Downloaded).Length < new FileInfo(Setup).Length);
+            var updater = (AppUpdate)typeof(Update).GetField("_updater", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.Equal(UpdateTerminationStatus.Canceled, updater.Result.ExitStatus);
+
+            // A cancel asked for before a download starts stops that download alone.
+            Offer("2.7.0.0");
+            File.Delete(Downloaded);
+            var early = new AppUpdate();
+            early.Cancel();
+            early.Download(false);
+            Assert.Equal(UpdateTerminationStatus.Canceled, early.Result.ExitStatus);
+            Assert.False(File.Exists(Downloaded));
+            early.Download(false);
+            Assert.Equal(UpdateTerminationStatus.Completed, early.Result.ExitStatus);
         }
 
         [Theory]
-        [InlineData(null, UpdateTerminationStatus.Completed)]
-        [InlineData(1000, UpdateTerminationStatus.Corrupted)]
-        public void DownloadOfAnotherSizeIsCorrupted(int? served, UpdateTerminationStatus status)
+        [InlineData(null, false, UpdateTerminationStatus.Completed)]
+        [InlineData(1000, false, UpdateTerminationStatus.Corrupted)]
+        [InlineData(null, true, UpdateTerminationStatus.Corrupted)]
+        public void DownloadOfAnotherOrAnUnknownSizeIsCorrupted(int? served, bool unannounced, UpdateTerminationStatus status)
         {
-            Offer("2.7.0.0", served);
+            Offer("2.7.0.0", served, unannounced: unannounced);
             var updater = new AppUpdate();
             bool? ended = null;
             updater.DownloadEnded += ok => ended = ok;
@@ -214,6 +230,14 @@ namespace TordaVel.Tests
             var custom = NewRequests("5672", firstScans).Single();
             AssertIds(custom, "actdesc");
             Assert.Contains("\"log_type\" : \"First Scan After Install\"", (string)custom["query"]["report"]);
+
+            // An error report reaches the host whole, whatever its text holds; the program then ends.
+            var errors = Requests("6061").Count;
+            Assert.Throws<ProgramExitException>(() => Logger.Report_Error(new Exception("50% of a+b & c #1"), "Outer+Inner&Type"));
+            _program.ClearBoxes();
+            var error = JObject.Parse((string)NewRequests("6061", errors).Single(r => r["query"]["log"] != null)["query"]["log"]);
+            Assert.Equal("Outer+Inner&Type", (string)error["error"]);
+            Assert.Equal("50% of a+b & c #1", (string)error["exception_message"]);
         }
 
         [Fact]
