@@ -47,7 +47,7 @@ namespace TordaVel.MVP
 		/// Read once when the type is first used, so a language change made later is not picked up
 		/// by the messages or page paths built from it.
 		/// </summary>
-		public static string getValueFromXML = UserSettings.GeneralSettings.GetInstance().Language.Value;
+		public static string AppLanguage = UserSettings.GeneralSettings.GetInstance().Language.Value;
 		
 		private License _license = License.GetInstance();
 		private AppUpdate _updater = new AppUpdate();		
@@ -104,7 +104,7 @@ namespace TordaVel.MVP
 			string productId = "dwinternal2";
             // Scanner is static, so a second Presenter replaces the scanner that every page and
             // static handler uses.
-            Scanner = new DriversScanner(Logger.UUID, Logger.ClickID, SystemInfo.IsLaptop(), SystemInfo.VendorName, "7", getValueFromXML, productId, osVersion, osBit);
+            Scanner = new DriversScanner(Logger.UUID, Logger.ClickID, SystemInfo.IsLaptop(), SystemInfo.VendorName, "7", AppLanguage, productId, osVersion, osBit);
 			View = view;
 			// The logger handlers go through the static Scanner, so they are attached only after
 			// it has been created.
@@ -127,7 +127,7 @@ namespace TordaVel.MVP
 
 		public static void readXML()
 		{
-			langTranslation.langcnvrt(getValueFromXML);
+			langTranslation.langcnvrt(AppLanguage);
 		}
 
 		private void InitUIPages()
@@ -214,7 +214,7 @@ namespace TordaVel.MVP
 					// The scan is paused while the dialog is open, then stopped on Yes or resumed
 					// on No, so answering No always resumes, even a scan the user had paused.
 					Scanner.PauseScan();
-					DialogResult dlgResult = MessageBox.Show(translate.getLangString("It is highly recommended that you complete your system scan. This scan will take a few minutes to complete.", getValueFromXML) + Environment.NewLine + translate.getLangString("Do you still want to stop the scan?", getValueFromXML), "Driver Whiz", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
+					DialogResult dlgResult = MessageBox.Show(translate.getLangString("It is highly recommended that you complete your system scan. This scan will take a few minutes to complete.", AppLanguage) + Environment.NewLine + translate.getLangString("Do you still want to stop the scan?", AppLanguage), "Driver Whiz", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2);
 					if (dlgResult == DialogResult.Yes)
 					{
 						Scanner.StopScan();
@@ -264,17 +264,17 @@ namespace TordaVel.MVP
 		{
 			if (Scanner.ScannerStatus == ScannerStatus.ScanningInProgress)
 			{
-				MessageBox.Show(translate.getLangString("Driver Whiz is still busy scanning issues. Please stop it before you leave the Scanner tab.", getValueFromXML), "Driver Whiz");
+				MessageBox.Show(translate.getLangString("Driver Whiz is still busy scanning issues. Please stop it before you leave the Scanner tab.", AppLanguage), "Driver Whiz");
 				return false;
 			}
 			if (Scanner.ScannerStatus == ScannerStatus.Fixing)
 			{
-				MessageBox.Show(translate.getLangString("Driver Whiz is still busy fixing issues. Please stop it before you leave the Scanner tab.", getValueFromXML), "Driver Whiz");
+				MessageBox.Show(translate.getLangString("Driver Whiz is still busy fixing issues. Please stop it before you leave the Scanner tab.", AppLanguage), "Driver Whiz");
 				return false;
 			}
 			if (Scanner.ScannerStatus == ScannerStatus.ScanPaused)
 			{
-				MessageBox.Show(translate.getLangString("Driver Whiz is still currently paused. Please stop it before you leave the Scanner tab.", getValueFromXML), "Driver Whiz");
+				MessageBox.Show(translate.getLangString("Driver Whiz is still currently paused. Please stop it before you leave the Scanner tab.", AppLanguage), "Driver Whiz");
 				return false;
 			}
 			return true;
@@ -347,7 +347,7 @@ namespace TordaVel.MVP
 		{
 			if (string.IsNullOrEmpty(key))
 			{
-				MessageBox.Show(translate.getLangString("Empty activation key detected. Please check the key value and try again!", getValueFromXML));
+				MessageBox.Show(translate.getLangString("Empty activation key detected. Please check the key value and try again!", AppLanguage));
 				return;
 			}
 
@@ -363,7 +363,7 @@ namespace TordaVel.MVP
 					// make an active key look new.
 					if (_license.Status == LicenseStatus.Valid && key == _license.Value)
 					{
-						MessageBox.Show(translate.getLangString("Driver Whiz license is active.", getValueFromXML), "Driver Whiz");
+						MessageBox.Show(translate.getLangString("Driver Whiz license is active.", AppLanguage), "Driver Whiz");
 						_isClickedRegisterButton = false;
 						return;
 					}
@@ -379,7 +379,7 @@ namespace TordaVel.MVP
 						}
 						else
 						{
-							MessageBox.Show(translate.getLangString("Invalid Activation Key. Please check the key value and try again!", getValueFromXML), "Driver Whiz");
+							MessageBox.Show(translate.getLangString("Invalid Activation Key. Please check the key value and try again!", AppLanguage), "Driver Whiz");
 						}
 						_isClickedRegisterButton = false;
 					};
@@ -785,7 +785,7 @@ namespace TordaVel.MVP
 
 		private void OnScannerRebootRequested(object sender, DriverEventArgs e)
 		{
-			string popupMessage = String.Format(translate.getLangString("To complete your {0} driver install a system reboot is required. Until a reboot is performed your {0} driver will continue to appear as out-of-date or missing.", getValueFromXML) + Environment.NewLine + translate.getLangString("Do you want to reboot now?", getValueFromXML), e.EventDriver.Name);
+			string popupMessage = String.Format(translate.getLangString("To complete your {0} driver install a system reboot is required. Until a reboot is performed your {0} driver will continue to appear as out-of-date or missing.", AppLanguage) + Environment.NewLine + translate.getLangString("Do you want to reboot now?", AppLanguage), e.EventDriver.Name);
 			DialogResult result = MessageBox.Show(popupMessage, "Driver Whiz", MessageBoxButtons.YesNo);
 			if (result == DialogResult.Yes)
 			{

@@ -37,18 +37,18 @@ namespace TordaVel.MVP
 
 			// The language is read from Presenter when this class is first used, so the paths do
 			// not follow a later language change.
-			string visualL = MVP.Presenter.getValueFromXML;
-            Settings = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\settings.html";
-            About = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\about.html";
-            SupportFile = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\support.chm";
-            TrayNotification = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\notification1.html";
+			string language = MVP.Presenter.AppLanguage;
+            Settings = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\settings.html";
+            About = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\about.html";
+            SupportFile = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\support.chm";
+            TrayNotification = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\notification1.html";
 
 
 
-            Overview = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\overview.html";
-            SystemScan = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\system_scan.html";
-            MainContainer = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\main.html";
-			UpdateFromWeb = AppFolderPath + "\\" + GuiFolderName + "\\" + visualL + "\\toasters\\updatefromweb.html";
+            Overview = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\overview.html";
+            SystemScan = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\system_scan.html";
+            MainContainer = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\main.html";
+			UpdateFromWeb = AppFolderPath + "\\" + GuiFolderName + "\\" + language + "\\toasters\\updatefromweb.html";
 
         }
     }

@@ -8,7 +8,7 @@ namespace TordaVel.Scheduling
 {
     public class ScanScheduler
     {
-        public static string getValueFromXML = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string AppLanguage = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
 
         #region fields
         const string TaskSettings = "DriverWhiz_ScheduledScan";
@@ -51,8 +51,8 @@ namespace TordaVel.Scheduling
             if (!DateTime.TryParseExact(percente2,
                 myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out depart))
             {
-                MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", getValueFromXML)+Environment.NewLine+
-                    Language.translate.getLangString("Please make sure they follow this format: ", getValueFromXML) +Format, "TordaVel");
+                MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", AppLanguage)+Environment.NewLine+
+                    Language.translate.getLangString("Please make sure they follow this format: ", AppLanguage) +Format, "TordaVel");
                 return;
             }
             Trigger trigger = null;
@@ -60,15 +60,15 @@ namespace TordaVel.Scheduling
             {
                 case "option1":
                     trigger = new TimeTrigger {StartBoundary = depart, Enabled = true};
-                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled scan", getValueFromXML), trigger, TaskType.Both, true);
+                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled scan", AppLanguage), trigger, TaskType.Both, true);
                     break;
                 case "option2":
                     trigger = new DailyTrigger(1) {StartBoundary = depart};
-                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled daily scan", getValueFromXML), trigger, TaskType.Both, true);
+                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled daily scan", AppLanguage), trigger, TaskType.Both, true);
                     break;
                 case "option3":
                     trigger = new WeeklyTrigger((DaysOfTheWeek)(short)days.GetFlags(), 1) {StartBoundary = depart};
-                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled weekly scan", getValueFromXML), trigger, TaskType.Both, true);
+                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled weekly scan", AppLanguage), trigger, TaskType.Both, true);
                     break;
             }
            
@@ -100,13 +100,13 @@ namespace TordaVel.Scheduling
             if (!DateTime.TryParseExact(percente2,
                 myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out depart))
             {
-                MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", getValueFromXML) + Environment.NewLine +
-                    Language.translate.getLangString("Please make sure they follow this format: ", getValueFromXML) + Format, "TordaVel");
+                MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", AppLanguage) + Environment.NewLine +
+                    Language.translate.getLangString("Please make sure they follow this format: ", AppLanguage) + Format, "TordaVel");
                 return;
             }
 
             Trigger trigger = new DailyTrigger(1) { StartBoundary = depart };
-            Scheduler.CreateTask(DailyHiddenScan, Application.ExecutablePath, "-dailyScan", Language.translate.getLangString("Driver Whiz scheduled daily scan", getValueFromXML), trigger, TaskType.Both, true);
+            Scheduler.CreateTask(DailyHiddenScan, Application.ExecutablePath, "-dailyScan", Language.translate.getLangString("Driver Whiz scheduled daily scan", AppLanguage), trigger, TaskType.Both, true);
         }
 
         public void OnStartup(bool add)
@@ -114,7 +114,7 @@ namespace TordaVel.Scheduling
             if (add)
             {
                 var trigger = new LogonTrigger { Delay = new TimeSpan(0, 0, 30) };
-                Scheduler.CreateTask(TaskAutorun, Application.ExecutablePath, "-boot", Language.translate.getLangString("Launches Driver Whiz after Windows Boot", getValueFromXML), trigger, TaskType.External, true);
+                Scheduler.CreateTask(TaskAutorun, Application.ExecutablePath, "-boot", Language.translate.getLangString("Launches Driver Whiz after Windows Boot", AppLanguage), trigger, TaskType.External, true);
             }
             else
             {

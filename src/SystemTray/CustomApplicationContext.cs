@@ -10,7 +10,7 @@ namespace TordaVel.SystemTray
 {
     public class CustomApplicationContext : ApplicationContext
     {
-        public static string getValueFromXML = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string AppLanguage = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
         #region fields
         private static readonly string IconFileName = System.Windows.Forms.Application.StartupPath +"\\icon.ico";
         private static readonly string DefaultTooltip = "Driver Whiz";
@@ -124,10 +124,10 @@ namespace TordaVel.SystemTray
             notifyIcon.DoubleClick += notifyIcon_DoubleClick;
             notifyIcon.MouseUp += notifyIcon_MouseUp;
 
-            var runScanMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Run TordaVel", getValueFromXML));
-            var updateToolStripMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Update Now", getValueFromXML));
-            var helpToolStripMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Help", getValueFromXML));
-            var exitMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Exit", getValueFromXML));
+            var runScanMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Run TordaVel", AppLanguage));
+            var updateToolStripMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Update Now", AppLanguage));
+            var helpToolStripMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Help", AppLanguage));
+            var exitMenuItem = new ToolStripMenuItem(Language.translate.getLangString("Exit", AppLanguage));
 
             runScanMenuItem.Click += runScanToolStrip_Click;
             updateToolStripMenuItem.Click += updateToolStrip_Click;

@@ -7,7 +7,7 @@ namespace TordaVel.Toasters
         public static string UpdateDriverFromFolder;
         public static string InstallAvailable;
         public static string UpdatesAvailable;
-        public static string getValueFromXML;
+        public static string AppLanguage;
 
         /// <summary>
         /// The paths are built once, from the language setting at the class's first use. A later
@@ -15,11 +15,11 @@ namespace TordaVel.Toasters
         /// </summary>
         static Toasters()
         {
-            getValueFromXML = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
+            AppLanguage = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
             // The language value becomes a folder name under WebUI.
-            UpdateDriverFromFolder = System.Windows.Forms.Application.StartupPath + @"\WebUI\" + getValueFromXML + @"\toasters\updatefromfolder.html";
-            InstallAvailable = System.Windows.Forms.Application.StartupPath + @"\WebUI\" + getValueFromXML + @"\toasters\installavailable.html";
-            UpdatesAvailable = System.Windows.Forms.Application.StartupPath + @"\WebUI\" + getValueFromXML + @"\toasters\UpdatesAvailable.html";
+            UpdateDriverFromFolder = System.Windows.Forms.Application.StartupPath + @"\WebUI\" + AppLanguage + @"\toasters\updatefromfolder.html";
+            InstallAvailable = System.Windows.Forms.Application.StartupPath + @"\WebUI\" + AppLanguage + @"\toasters\installavailable.html";
+            UpdatesAvailable = System.Windows.Forms.Application.StartupPath + @"\WebUI\" + AppLanguage + @"\toasters\UpdatesAvailable.html";
         }
     }
 }

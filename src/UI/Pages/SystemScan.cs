@@ -41,7 +41,7 @@ namespace TordaVel.UI.Pages
         /// category names are translated with this language value when the type is first used. They
         /// are not retranslated if the setting changes later.
         /// </summary>
-        public  static string getValueFromXML = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
+        public  static string AppLanguage = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
 
         /// <summary>
         /// These are display names for the categories. A category missing from this map falls back
@@ -49,38 +49,38 @@ namespace TordaVel.UI.Pages
         /// </summary>
         private static readonly Dictionary<DriverCategory, string> DriversCategories = new Dictionary<DriverCategory, string>
                                                                                        {
-                                                                                               { DriverCategory.Biometric, Language.translate.getLangString("Biometric Devices",getValueFromXML) },
-                                                                                               { DriverCategory.Bluetooth, Language.translate.getLangString("Bluetooth Devices",getValueFromXML)},
-                                                                                               { DriverCategory.CDROM, Language.translate.getLangString("DVD/CD-ROM Drives",getValueFromXML) },
-                                                                                               { DriverCategory.Display, Language.translate.getLangString("Display Adapters",getValueFromXML)},
-                                                                                               { DriverCategory.DiskDrive, Language.translate.getLangString("Disk Drives",getValueFromXML)},
-                                                                                               { DriverCategory.Floppy, Language.translate.getLangString("Floppy Drive",getValueFromXML) },
-                                                                                               { DriverCategory.Firewire, Language.translate.getLangString("Firewire Devices",getValueFromXML)},
-                                                                                               { DriverCategory.HDC, Language.translate.getLangString("Hard Disk Controllers",getValueFromXML)},
-                                                                                               { DriverCategory.HIDDevice, Language.translate.getLangString("Human Interface Devices",getValueFromXML) },
-                                                                                               { DriverCategory.Imaging, Language.translate.getLangString("Imaging Devices",getValueFromXML)},
-                                                                                               { DriverCategory.Infrared, Language.translate.getLangString("Infrared Devices",getValueFromXML)},
-                                                                                               { DriverCategory.Keyboard, Language.translate.getLangString("Keyboards",getValueFromXML) },
-                                                                                               { DriverCategory.Modem, Language.translate.getLangString("Modems",getValueFromXML)},
-                                                                                               { DriverCategory.MultiFunction, Language.translate.getLangString("Multifunction PCMCIA",getValueFromXML)},
-                                                                                               { DriverCategory.Mouse, Language.translate.getLangString("Mice and other pointing devices",getValueFromXML) },
-                                                                                               { DriverCategory.MTD, Language.translate.getLangString("Memory Technology Drivers",getValueFromXML)},
-                                                                                               { DriverCategory.Network, Language.translate.getLangString("Network Adapters",getValueFromXML)},
-                                                                                               { DriverCategory.PCMCIA, Language.translate.getLangString("PCMCIA Devices",getValueFromXML) },
-                                                                                               { DriverCategory.Ports, Language.translate.getLangString("Ports (COM &amp; LPT)",getValueFromXML)},
-                                                                                               { DriverCategory.Printer, Language.translate.getLangString("Printers",getValueFromXML)},
-                                                                                               { DriverCategory.SDHost, Language.translate.getLangString("SD Host Adapters",getValueFromXML) },
-                                                                                               { DriverCategory.Sound, Language.translate.getLangString("Sound, video and game controllers",getValueFromXML) },
-                                                                                               { DriverCategory.SmartCard, Language.translate.getLangString("Smart Card Readers",getValueFromXML) },
-                                                                                               { DriverCategory.System, Language.translate.getLangString("System Devices",getValueFromXML) },
-                                                                                               { DriverCategory.TapeDrive, Language.translate.getLangString("Tape Drives",getValueFromXML)},
-                                                                                               { DriverCategory.Usb, Language.translate.getLangString("USB Devices",getValueFromXML)},
-                                                                                               { DriverCategory.WinCE, Language.translate.getLangString("Windows CE USB Devices",getValueFromXML) },
-                                                                                               { DriverCategory.WPD, Language.translate.getLangString("Windows Portable Devices",getValueFromXML) },
-                                                                                               { DriverCategory.Monitors, Language.translate.getLangString("Monitors",getValueFromXML)},
-                                                                                               { DriverCategory.Processors, Language.translate.getLangString("Processors",getValueFromXML)},
-                                                                                               { DriverCategory.Printers, Language.translate.getLangString("Printers",getValueFromXML)},
-                                                                                               { DriverCategory.Unknown, Language.translate.getLangString("Unknown Devices",getValueFromXML)} //Unknown devices should always be the last one
+                                                                                               { DriverCategory.Biometric, Language.translate.getLangString("Biometric Devices",AppLanguage) },
+                                                                                               { DriverCategory.Bluetooth, Language.translate.getLangString("Bluetooth Devices",AppLanguage)},
+                                                                                               { DriverCategory.CDROM, Language.translate.getLangString("DVD/CD-ROM Drives",AppLanguage) },
+                                                                                               { DriverCategory.Display, Language.translate.getLangString("Display Adapters",AppLanguage)},
+                                                                                               { DriverCategory.DiskDrive, Language.translate.getLangString("Disk Drives",AppLanguage)},
+                                                                                               { DriverCategory.Floppy, Language.translate.getLangString("Floppy Drive",AppLanguage) },
+                                                                                               { DriverCategory.Firewire, Language.translate.getLangString("Firewire Devices",AppLanguage)},
+                                                                                               { DriverCategory.HDC, Language.translate.getLangString("Hard Disk Controllers",AppLanguage)},
+                                                                                               { DriverCategory.HIDDevice, Language.translate.getLangString("Human Interface Devices",AppLanguage) },
+                                                                                               { DriverCategory.Imaging, Language.translate.getLangString("Imaging Devices",AppLanguage)},
+                                                                                               { DriverCategory.Infrared, Language.translate.getLangString("Infrared Devices",AppLanguage)},
+                                                                                               { DriverCategory.Keyboard, Language.translate.getLangString("Keyboards",AppLanguage) },
+                                                                                               { DriverCategory.Modem, Language.translate.getLangString("Modems",AppLanguage)},
+                                                                                               { DriverCategory.MultiFunction, Language.translate.getLangString("Multifunction PCMCIA",AppLanguage)},
+                                                                                               { DriverCategory.Mouse, Language.translate.getLangString("Mice and other pointing devices",AppLanguage) },
+                                                                                               { DriverCategory.MTD, Language.translate.getLangString("Memory Technology Drivers",AppLanguage)},
+                                                                                               { DriverCategory.Network, Language.translate.getLangString("Network Adapters",AppLanguage)},
+                                                                                               { DriverCategory.PCMCIA, Language.translate.getLangString("PCMCIA Devices",AppLanguage) },
+                                                                                               { DriverCategory.Ports, Language.translate.getLangString("Ports (COM &amp; LPT)",AppLanguage)},
+                                                                                               { DriverCategory.Printer, Language.translate.getLangString("Printers",AppLanguage)},
+                                                                                               { DriverCategory.SDHost, Language.translate.getLangString("SD Host Adapters",AppLanguage) },
+                                                                                               { DriverCategory.Sound, Language.translate.getLangString("Sound, video and game controllers",AppLanguage) },
+                                                                                               { DriverCategory.SmartCard, Language.translate.getLangString("Smart Card Readers",AppLanguage) },
+                                                                                               { DriverCategory.System, Language.translate.getLangString("System Devices",AppLanguage) },
+                                                                                               { DriverCategory.TapeDrive, Language.translate.getLangString("Tape Drives",AppLanguage)},
+                                                                                               { DriverCategory.Usb, Language.translate.getLangString("USB Devices",AppLanguage)},
+                                                                                               { DriverCategory.WinCE, Language.translate.getLangString("Windows CE USB Devices",AppLanguage) },
+                                                                                               { DriverCategory.WPD, Language.translate.getLangString("Windows Portable Devices",AppLanguage) },
+                                                                                               { DriverCategory.Monitors, Language.translate.getLangString("Monitors",AppLanguage)},
+                                                                                               { DriverCategory.Processors, Language.translate.getLangString("Processors",AppLanguage)},
+                                                                                               { DriverCategory.Printers, Language.translate.getLangString("Printers",AppLanguage)},
+                                                                                               { DriverCategory.Unknown, Language.translate.getLangString("Unknown Devices",AppLanguage)} //Unknown devices should always be the last one
                                                                                               };
 
         private static IMainView _view;
@@ -387,9 +387,9 @@ namespace TordaVel.UI.Pages
         {
             if (_scanner.ScannerStatus == ScannerStatus.FixInProgress)
             {
-                MessageBox.Show(string.Format(Language.translate.getLangString("Driver Whiz is busy updating your {0} device.",getValueFromXML)
+                MessageBox.Show(string.Format(Language.translate.getLangString("Driver Whiz is busy updating your {0} device.",AppLanguage)
                                         + Environment.NewLine
-                                        + Language.translate.getLangString("Please wait for it to complete before performing a second update.",getValueFromXML)
+                                        + Language.translate.getLangString("Please wait for it to complete before performing a second update.",AppLanguage)
                                         , UpdateDrivers.GetInstance().DriverUnderUpdate.Name)
                                 , "Driver Whiz");
                 return false;

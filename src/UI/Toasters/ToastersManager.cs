@@ -23,7 +23,7 @@ namespace TordaVel.UI.Toasters
         private DriversScanner _scanner;
         private IMainView _view;
         private BaseToaster _currentVisibleToaster;
-        public static string getValueFromXML = GeneralSettings.GetInstance().Language.Value.ToString();
+        public static string AppLanguage = GeneralSettings.GetInstance().Language.Value.ToString();
         private ToastersManager()
         {
 
@@ -134,9 +134,9 @@ namespace TordaVel.UI.Toasters
 
         public void ShowBalloon(string deviceUniqueId)
         {
-            var l1 = Language.translate.getLangString("Driver Whiz has detected that an ", getValueFromXML);
-            var l2 = Language.translate.getLangString("Unknown", getValueFromXML);
-            var l3 = Language.translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", getValueFromXML);
+            var l1 = Language.translate.getLangString("Driver Whiz has detected that an ", AppLanguage);
+            var l2 = Language.translate.getLangString("Unknown", AppLanguage);
+            var l3 = Language.translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", AppLanguage);
             var ss = l1 + l2 + l3;
             _notifyIcon.ShowBalloonTip(5000, "DriverWhiz", ss, ToolTipIcon.Info);
         }
