@@ -2,24 +2,14 @@ using System;
 
 namespace TordaVel.Scanner
 {
-    /// <summary>
-    /// Each status has one number; the other names are the same values under the names the
-    /// callers use.
-    /// </summary>
     public enum ScannerStatus
     {
         Unknown = 0,
         ScanningInProgress = 1,
-        ScanInProgress = ScanningInProgress,
-        InProgres = ScanningInProgress,
         ScanPaused = 2,
-        Paused = ScanPaused,
         ScanStopped = 3,
-        Stopped = ScanStopped,
         ScanCompleted = 4,
-        Completed = ScanCompleted,
         Fixing = 5,
-        FixInProgress = Fixing,
         FixCompleted = 6,
         FixAborted = 7,
         PermissionsError = 8

@@ -99,7 +99,7 @@ namespace TordaVel.UI.Pages
         public static SystemScan.ScanSummaryData GetScanSummary()
         {
             SystemScan.ScanSummaryData summary = SystemScan.GetDriversPerState();
-            bool isScanCompleted = _scanner.ScannerStatus == ScannerStatus.Completed
+            bool isScanCompleted = _scanner.ScannerStatus == ScannerStatus.ScanCompleted
                                    || _scanner.ScannerStatus == ScannerStatus.Fixing
                                    || _scanner.ScannerStatus == ScannerStatus.FixCompleted
                                    || _scanner.ScannerStatus == ScannerStatus.FixAborted;

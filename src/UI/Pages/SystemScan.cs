@@ -145,7 +145,7 @@ namespace TordaVel.UI.Pages
         /// </summary>
         public static bool IsScannningUsbDevice
         {
-            get { return _scanner.IsSingleDeviceScan && (_scanner.ScannerStatus == ScannerStatus.Stopped || _scanner.ScannerStatus == ScannerStatus.ScanInProgress); }
+            get { return _scanner.IsSingleDeviceScan && (_scanner.ScannerStatus == ScannerStatus.ScanStopped || _scanner.ScannerStatus == ScannerStatus.ScanningInProgress); }
         }
 
         public static List<DriverData> CategoriesWithDrivers
@@ -160,7 +160,7 @@ namespace TordaVel.UI.Pages
                 // Real per-category data is shown only after a scan or fix has finished or a fix
                 // was aborted. In every other state, each enum category is shown empty with a
                 // placeholder state.
-                bool isScanCompleted = _scanner.ScannerStatus == ScannerStatus.Completed
+                bool isScanCompleted = _scanner.ScannerStatus == ScannerStatus.ScanCompleted
                                        || _scanner.ScannerStatus == ScannerStatus.FixCompleted
                                        || _scanner.ScannerStatus == ScannerStatus.FixAborted;
                 if (isScanCompleted)
@@ -385,7 +385,7 @@ namespace TordaVel.UI.Pages
 
         private static bool IsDriverUpdateAllowed()
         {
-            if (_scanner.ScannerStatus == ScannerStatus.FixInProgress)
+            if (_scanner.ScannerStatus == ScannerStatus.Fixing)
             {
                 MessageBox.Show(string.Format(Language.translate.getLangString("Driver Whiz is busy updating your {0} device.",AppLanguage)
                                         + Environment.NewLine
@@ -429,7 +429,7 @@ namespace TordaVel.UI.Pages
             
             // During a full scan, or while stopped, the counts show "?". A single-device scan
             // shows real counts instead.
-            if(_scanner.ScannerStatus == ScannerStatus.Stopped || _scanner.ScannerStatus == ScannerStatus.ScanInProgress)
+            if(_scanner.ScannerStatus == ScannerStatus.ScanStopped || _scanner.ScannerStatus == ScannerStatus.ScanningInProgress)
                 if(!_scanner.IsSingleDeviceScan)
                 {
                     SetDefaultScanSummarySection();
@@ -503,16 +503,16 @@ namespace TordaVel.UI.Pages
         private static List<DriverData> GetDefaultDriverCategories()
         {
             var driverCategories = new List<DriverData>();
-            // The switch below overwrites this value. Stopped maps to FixInProgress,
-            // ScanInProgress to Finding, and every other status to Unknown.
-            DriverScanState state = _scanner.ScannerStatus == ScannerStatus.ScanInProgress ? DriverScanState.Finding : DriverScanState.Unknown;
+            // The switch below overwrites this value. ScanStopped maps to FixInProgress,
+            // ScanningInProgress to Finding, and every other status to Unknown.
+            DriverScanState state = _scanner.ScannerStatus == ScannerStatus.ScanningInProgress ? DriverScanState.Finding : DriverScanState.Unknown;
 
             switch (_scanner.ScannerStatus)
             {
-                case ScannerStatus.ScanInProgress:
+                case ScannerStatus.ScanningInProgress:
                     state = DriverScanState.Finding;
                     break;
-                case ScannerStatus.Stopped:
+                case ScannerStatus.ScanStopped:
                     state = DriverScanState.FixInProgress;
                     break;
                 default:
@@ -547,7 +547,7 @@ namespace TordaVel.UI.Pages
             // by any non-ignored driver therefore wins, so reordering DriverScanState changes
             // which state a category shows. While a scan is running, every category reports
             // Finding. A list with no non-ignored drivers yields Unknown.
-            if (_scanner.ScannerStatus == ScannerStatus.ScanInProgress)
+            if (_scanner.ScannerStatus == ScannerStatus.ScanningInProgress)
                 return DriverScanState.Finding;
 
             var states = Enum.GetValues(typeof (DriverScanState));

@@ -76,7 +76,7 @@ namespace TordaVel.UI.Popups
         {
             // A running scan is paused rather than stopped, so Cancel can resume it if the user
             // stays.
-            if (typeOfload == LoadOn.ApplicationQuit && _scanner.ScannerStatus == ScannerStatus.InProgres)
+            if (typeOfload == LoadOn.ApplicationQuit && _scanner.ScannerStatus == ScannerStatus.ScanningInProgress)
             {
                 _scanner.PauseScan();
             }
@@ -114,7 +114,7 @@ namespace TordaVel.UI.Popups
                 {
                     case Buttons.CompleteScan:
                     {
-                        if (_scanner.ScannerStatus == ScannerStatus.Paused)
+                        if (_scanner.ScannerStatus == ScannerStatus.ScanPaused)
                         {
                             _scanner.ResumeScan();
                         }
@@ -128,7 +128,7 @@ namespace TordaVel.UI.Popups
                    
                     case Buttons.Cancel:
                     {
-                        if (_scanner.ScannerStatus == ScannerStatus.Paused)
+                        if (_scanner.ScannerStatus == ScannerStatus.ScanPaused)
                         {
                             _scanner.ResumeScan();
                         }

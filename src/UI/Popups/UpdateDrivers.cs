@@ -101,7 +101,7 @@ namespace TordaVel.UI.Popups
         {
             try
             {
-                if (DriverUnderUpdate != null || _scanner.ScannerStatus == ScannerStatus.FixInProgress)
+                if (DriverUnderUpdate != null || _scanner.ScannerStatus == ScannerStatus.Fixing)
                 {
                     return;
                 }
