@@ -37,7 +37,7 @@ namespace TordaVel.MVP
         void UpdateDriverClicked(string name, string category);
         void UpdateDriverClicked(UpdateDrivers.Buttons button);
         void IgnoreDriverClicked(string name, string category);
-        void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment);
+        void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment);
         void ActivationLightboxClicked();
         void ShowMessageBox(string message, string title);
         string SettingsPageSync(string syncType, string objectName, string objectJson);

@@ -33,7 +33,7 @@ namespace TordaVel.MVP
 	{
 		public static string lastIssue = string.Empty;
 		
-		private bool _userStopage;
+		private bool _userStoppage;
 		private int _lastViewedGroupId;
 		private bool _scanCompleted;
 		private bool _scanPaused;
@@ -374,7 +374,7 @@ namespace TordaVel.MVP
 						RegisterNow.ShowWaitCursor(false);
 						if (isvalid)
 						{
-							RegisterNow.Load(RegisterNow.State.RegistrationSuccesfull, false);
+							RegisterNow.Load(RegisterNow.State.RegistrationSuccessful, false);
 							((Control)View).BeginInvoke(new MethodInvoker(GeneralSettings.ApplyRegisteredUserSettings));
 						}
 						else
@@ -497,11 +497,11 @@ namespace TordaVel.MVP
 		/// </summary>
 		/// <param name="name"></param>
 		/// <param name="category"></param>
-		/// <param name="feedbakType"></param>
+		/// <param name="feedbackType"></param>
 		/// <param name="comment"></param>
-		public void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment)
+		public void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment)
 		{
-			Feedback.DriverFeedback(name, category, feedbakType, comment);
+			Feedback.DriverFeedback(name, category, feedbackType, comment);
 		}
 		
 		/// <summary>

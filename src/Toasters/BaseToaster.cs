@@ -4,14 +4,14 @@ using TordaVel.GUI.Forms;
 namespace TordaVel.Toasters
 {
     /// <summary>
-    /// Base for tray pop-ups backed by a web page; subclasses set ObjectName and JsonDate in their
+    /// Base for tray pop-ups backed by a web page; subclasses set ObjectName and JsonData in their
     /// constructor, which runs before the page finishes loading.
     /// </summary>
     public abstract class BaseToaster
     {
         protected string Domain = "Toasters";
         protected string MethodName = "set";
-        protected string JsonDate = "";
+        protected string JsonData = "";
 
         private TrayNotificationForm _toasterForm;
         protected string ObjectName;
@@ -23,7 +23,7 @@ namespace TordaVel.Toasters
             // over 800 ms and stays until hidden.
             _toasterForm.OnPageLoad += () =>
             {
-                _toasterForm.InvokeObjectMethodOnDomain(Domain, ObjectName, MethodName, JsonDate);
+                _toasterForm.InvokeObjectMethodOnDomain(Domain, ObjectName, MethodName, JsonData);
                 Show(800, Int32.MaxValue, 700);
             };
 

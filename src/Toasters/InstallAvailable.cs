@@ -30,7 +30,7 @@ namespace TordaVel.Toasters
 
         public InstallAvailable(Driver driver, Action<BaseToaster> onShow, Action onHide) : base(Toasters.InstallAvailable, 300, 250)
         {
-            JsonDate = JsonConvert.SerializeObject(driver);
+            JsonData = JsonConvert.SerializeObject(driver);
             ObjectName = "InstallAvailableModel";
             _currDriver = driver;
             _onShow = onShow;

@@ -35,7 +35,7 @@ namespace TordaVel.Toasters
         {
             // The list is serialised in this order, so page indices line up with _currList until
             // rows are removed.
-            JsonDate = JsonConvert.SerializeObject(drivers);
+            JsonData = JsonConvert.SerializeObject(drivers);
             ObjectName = "UpdatesAvailableModel";
             _currList = drivers;
             _onShow = onShow;

@@ -163,7 +163,7 @@ namespace TordaVel.Updates
             lock (_mutex)
             {
                 long sizeInBytes;
-                DownloadProgressCallback progressCallbak = null;
+                DownloadProgressCallback progressCallback = null;
 
                 try
                 {
@@ -184,9 +184,9 @@ namespace TordaVel.Updates
                     String url = webCheckResult.Url;
                     String localPath = webCheckResult.LocalPath;
 
-                    if (progressCallbak == null)
+                    if (progressCallback == null)
                     {
-                        progressCallbak = new DownloadProgressCallback(progress =>
+                        progressCallback = new DownloadProgressCallback(progress =>
                         {
                             var retit = false;
 
@@ -199,7 +199,7 @@ namespace TordaVel.Updates
                         });
                     }
 
-                    DownloadFile(url, localPath, out sizeInBytes, progressCallbak);
+                    DownloadFile(url, localPath, out sizeInBytes, progressCallback);
                     webCheckResult.SizeInBytes = sizeInBytes;
 
                     Result.ExitStatus = _cancelRequest ? UpdateTerminationStatus.Canceled : IsDownloadValid() ? UpdateTerminationStatus.Completed : UpdateTerminationStatus.Corrupted;

@@ -256,9 +256,9 @@ namespace TordaVel.Utils
                 HttpWebRequest request = WebRequest.Create(url) as HttpWebRequest;
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 if (response == null) return result;
-                using (StreamReader responce_reader = new StreamReader(response.GetResponseStream()))
+                using (StreamReader responseReader = new StreamReader(response.GetResponseStream()))
                 {
-                    result = responce_reader.ReadToEnd();
+                    result = responseReader.ReadToEnd();
                 }
             }
             catch (Exception ex)
@@ -319,9 +319,9 @@ namespace TordaVel.Utils
 
                 if (response == null) return;
 
-                using (StreamReader responce_reader = new StreamReader(response.GetResponseStream()))
+                using (StreamReader responseReader = new StreamReader(response.GetResponseStream()))
                 {
-                    responce_reader.ReadToEnd();
+                    responseReader.ReadToEnd();
                 }
             }
             catch (Exception ex)
@@ -364,9 +364,9 @@ namespace TordaVel.Utils
 
                 if (response == null) return;
 
-                using (StreamReader responce_reader = new StreamReader(response.GetResponseStream()))
+                using (StreamReader responseReader = new StreamReader(response.GetResponseStream()))
                 {
-                    responce_reader.ReadToEnd();
+                    responseReader.ReadToEnd();
                 }
             }
             catch (Exception ex)

@@ -1,7 +1,7 @@
 namespace TordaVel.Utils
 {
     public delegate void SystemIdleEventHandler(SystemIdleEventArg arg);
-    public delegate void SystemPoweModeEventHandler(SystemPowerModeEventArg arg);
+    public delegate void SystemPowerModeEventHandler(SystemPowerModeEventArg arg);
     public delegate void LockScreenEventHandler(SystemLockEventArg arg);
 
     public enum SystemIdleMode { Start, End }

@@ -34,7 +34,7 @@ namespace TordaVel.Utils
         /// it can fire.
         /// </summary>
         public event SystemIdleEventHandler Idle = null;
-        public event SystemPoweModeEventHandler PowerMode = null;
+        public event SystemPowerModeEventHandler PowerMode = null;
         public event LockScreenEventHandler LockState = null;
 
         private static SystemEvents _this = null;

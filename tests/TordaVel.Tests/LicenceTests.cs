@@ -231,7 +231,7 @@ namespace TordaVel.Tests
             var summary = SystemScan.GetDriversPerState();
             bool found = int.Parse(summary.Missing) + int.Parse(summary.OutOfDate) > 0;
             Assert.True(found);
-            Assert.Equal(RegisterFlow.States.OnScaneEndDriversFound, model().State);
+            Assert.Equal(RegisterFlow.States.OnScanEndDriversFound, model().State);
             Assert.False(model().IsOnQuit);
 
             // Closing without a licence shows the register flow on quit instead of quitting.

@@ -44,7 +44,7 @@ namespace TordaVel.GUI.Forms
             webBrowser1.ObjectForScripting = this;
             webBrowser1.Navigate(new Uri(UIPages.UpdateFromWeb));
 
-            webBrowser1.DocumentCompleted += webKitBrowser1_DocumentCompleted;
+            webBrowser1.DocumentCompleted += webBrowser1_DocumentCompleted;
 
             // Showing then hiding forces the window handle to be created, so later BeginInvoke
             // calls from ShowWindowInFront work.
@@ -56,7 +56,7 @@ namespace TordaVel.GUI.Forms
             _deviceName = deviceName;
         }
 
-        public void webKitBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+        public void webBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
             // Ignores completion events raised for frames before the main document is ready.
             if (((WebBrowser)sender).ReadyState != WebBrowserReadyState.Complete)

@@ -66,7 +66,7 @@ namespace TordaVel.GUI.Forms
         public event Action PopupRegisterUpgradeToAVPasteLicense;
         public event Action<string> DeviceDetectedEvent;
 
-        private Action ScheduledSCanEvent;
+        private Action ScheduledScanEvent;
 
         #endregion
 
@@ -169,7 +169,7 @@ namespace TordaVel.GUI.Forms
 
             this.DoubleBuffered = true;
 
-            // The browser's own shortcuts are turned off, so CkeckShortcutKey supplies Ctrl+C,
+            // The browser's own shortcuts are turned off, so CheckShortcutKey supplies Ctrl+C,
             // Ctrl+V and Ctrl+A itself.
             webBrowser1.WebBrowserShortcutsEnabled = false;
             webBrowser1.IsWebBrowserContextMenuEnabled = false;
@@ -178,9 +178,9 @@ namespace TordaVel.GUI.Forms
             // Navigate is asynchronous. The document completes later on the message loop, after
             // the handler below is attached and _presenter exists.
             webBrowser1.Navigate(new Uri(UIPages.MainContainer));
-            webBrowser1.DocumentCompleted += webKitBrowser1_DocumentCompleted;
+            webBrowser1.DocumentCompleted += webBrowser1_DocumentCompleted;
             _presenter = new Presenter(this);
-            this.webBrowser1.PreviewKeyDown += new PreviewKeyDownEventHandler(CkeckShortcutKey);
+            this.webBrowser1.PreviewKeyDown += new PreviewKeyDownEventHandler(CheckShortcutKey);
             //Hide form until first time Showed.
             Visible = true;
             Visible = false;
@@ -208,7 +208,7 @@ namespace TordaVel.GUI.Forms
             }
         }
 
-        public void webKitBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
+        public void webBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
         {
 
             WebBrowser webBrowser = (WebBrowser)sender;
@@ -227,7 +227,7 @@ namespace TordaVel.GUI.Forms
             _presenter.NavigateCompleted(e.Url.AbsolutePath);
         }
 
-        private void CkeckShortcutKey(object sender, PreviewKeyDownEventArgs e)
+        private void CheckShortcutKey(object sender, PreviewKeyDownEventArgs e)
         {
             // Only Ctrl on its own matches, so Ctrl+Shift+C and similar combinations are ignored.
             if (e.Modifiers == Keys.Control)
@@ -1526,9 +1526,9 @@ namespace TordaVel.GUI.Forms
             _presenter.IgnoreDriverClicked(name, category);
         }
 
-        public void DriverFeedback(string name, string category, Scanner.DriverFeedbackType feedbakType, string comment)
+        public void DriverFeedback(string name, string category, Scanner.DriverFeedbackType feedbackType, string comment)
         {
-            _presenter.DriverFeedback(name, category, feedbakType, comment);
+            _presenter.DriverFeedback(name, category, feedbackType, comment);
         }
 
         public void UpdateDriverPopupClicked(UI.Popups.UpdateDrivers.Buttons button)

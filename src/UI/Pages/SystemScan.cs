@@ -143,7 +143,7 @@ namespace TordaVel.UI.Pages
         /// True only while a single-device scan is stopped or running. In that case the page keeps
         /// its cached categories and its previous status instead of showing placeholders.
         /// </summary>
-        public static bool IsScannningUsbDevice
+        public static bool IsScanningUsbDevice
         {
             get { return _scanner.IsSingleDeviceScan && (_scanner.ScannerStatus == ScannerStatus.ScanStopped || _scanner.ScannerStatus == ScannerStatus.ScanningInProgress); }
         }
@@ -154,7 +154,7 @@ namespace TordaVel.UI.Pages
             // list (first set by InitPage) is returned unchanged.
             get
             {
-                if (IsScannningUsbDevice)
+                if (IsScanningUsbDevice)
                     return _categoriesWithDrivers;
 
                 // Real per-category data is shown only after a scan or fix has finished or a fix
@@ -217,7 +217,7 @@ namespace TordaVel.UI.Pages
         {
             try
             {
-                if (IsScannningUsbDevice)
+                if (IsScanningUsbDevice)
                     return;
                 SetProgressSection(e.ProgressPercentage);
                 // int.MinValue is still sent to the view, but it is never remembered. A later Load
@@ -488,7 +488,7 @@ namespace TordaVel.UI.Pages
                                          {
                                              Name = DriversCategories.ContainsKey(category.Key) ? DriversCategories[category.Key] : category.Key.ToString(),
                                              Category = category.Key,
-                                             State = GetLowsestStateFromList(category.Value),
+                                             State = GetLowestStateFromList(category.Value),
                                              Drivers = category.Value.FindAll(driver => driver.Ignore == false)
                                          };
                         driverCategories.Add(driverCategory);
@@ -541,7 +541,7 @@ namespace TordaVel.UI.Pages
         /// </summary>
         /// <param name="category">The Driver category to scan</param>
         /// <returns>The State of the category</returns>
-        private static DriverScanState GetLowsestStateFromList(List<Driver> category)
+        private static DriverScanState GetLowestStateFromList(List<Driver> category)
         {
             // Enum.GetValues returns the states in ascending numeric order. The first state held
             // by any non-ignored driver therefore wins, so reordering DriverScanState changes
@@ -689,7 +689,7 @@ namespace TordaVel.UI.Pages
         /// </summary>
         private static ScannerStatus GetScannerState()
         {
-            if (IsScannningUsbDevice)
+            if (IsScanningUsbDevice)
                 return _previousScannerStatus;
 
             if (_previousScannerStatus == ScannerStatus.FixAborted && _scanner.ScannerStatus == ScannerStatus.FixCompleted)

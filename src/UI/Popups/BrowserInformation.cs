@@ -54,7 +54,7 @@ namespace TordaVel.UI.Popups
                     {
                         case "IE.HTTP":
                             {
-                                browserApplication = IsIEVersionLessThen9() ? BrowserApplication.InternetExplorer7Or8 : BrowserApplication.InternetExplorer9Plus;
+                                browserApplication = IsIEVersionLessThan9() ? BrowserApplication.InternetExplorer7Or8 : BrowserApplication.InternetExplorer9Plus;
                             }
                             break;
                         case "FirefoxURL":
@@ -77,7 +77,7 @@ namespace TordaVel.UI.Popups
         }
 
 
-        private static bool IsIEVersionLessThen9()
+        private static bool IsIEVersionLessThan9()
         {
             // A missing key or value, or an unparsable version string, throws here, and
             // GetBrowserType catches and logs it.

@@ -29,12 +29,12 @@ namespace TordaVel.UI.Popups
         /// <summary>
         /// The category arrives as its numeric enum value in text, as the pages send it.
         /// </summary>
-        public static void DriverFeedback(string name, string category, DriverFeedbackType feedbakType, string comment)
+        public static void DriverFeedback(string name, string category, DriverFeedbackType feedbackType, string comment)
         {
             try
             {
                 Driver driver = _scanner.DetectedDrivers[(DriverCategory)Convert.ToInt16(category)].Find(drv => drv.Name == name);
-                _scanner.SendFeedback(driver, feedbakType, comment);
+                _scanner.SendFeedback(driver, feedbackType, comment);
             }
             catch (Exception ex)
             {

@@ -241,7 +241,7 @@ namespace TordaVel.UI.Popups
                     int numberOfIssues = (Convert.ToInt16(scanSummary.Missing) + Convert.ToInt16(scanSummary.OutOfDate)); //Number of Missing + Drivers with Issues
                     // There is no try here, so a conversion error propagates out of Load and the
                     // scan completed handler.
-                    state = (numberOfIssues == 0) ? States.OnScanEndDriversNotFound : States.OnScaneEndDriversFound;
+                    state = (numberOfIssues == 0) ? States.OnScanEndDriversNotFound : States.OnScanEndDriversFound;
 
                     break;
                 }
@@ -291,7 +291,7 @@ namespace TordaVel.UI.Popups
             OnQuitScanCompleteDriversNotFound = 1,
             OnQuitScanIncomplete = 2,
 
-            OnScaneEndDriversFound = 3,
+            OnScanEndDriversFound = 3,
             OnScanEndDriversNotFound = 4,
         }
     }

@@ -57,7 +57,7 @@ namespace TordaVel.UI.Popups
         public enum State
         {
             AskForRegistration = 0,
-            RegistrationSuccesfull
+            RegistrationSuccessful
         }
     }
 }
