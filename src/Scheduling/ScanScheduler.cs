@@ -11,7 +11,7 @@ namespace TordaVel.Scheduling
         public static string AppLanguage = UserSettings.GeneralSettings.GetInstance().Language.Value.ToString();
 
         #region fields
-        const string TaskSettings = "DriverWhiz_ScheduledScan";
+        const string TaskScheduledScan = "DriverWhiz_ScheduledScan";
         const string TaskAutorun = "DriverWhiz_AutorunOnStartup";
         const string DailyHiddenScan = "DriverWhiz_DailyScan";
         const string Format = "dd/mm/yyyy hh:mm";
@@ -35,21 +35,21 @@ namespace TordaVel.Scheduling
         public void Apply(UserSettings.ScheduleType type, UserSettings.DateAndTime datetime, UserSettings.DaysOfTheWeek days)
         {
             string myFormat = "dd/MM/yyyy hh:mm tt";
-            Scheduler.RemoveTask(TaskSettings);
-            DateTime depart = System.DateTime.Now;
-            string[] percente = datetime.Date.Value.Split('/');           
-            if (percente.Length == 3)
+            Scheduler.RemoveTask(TaskScheduledScan);
+            DateTime start = System.DateTime.Now;
+            string[] dateParts = datetime.Date.Value.Split('/');           
+            if (dateParts.Length == 3)
             {
-                if (percente[0].Length < 2)
-                    percente[0] = ("0") + percente[0];
-                if (percente[1].Length < 2)
-                    percente[1] = ("0") + percente[1];
-                datetime.Date.Value = percente[0] + "/" + percente[1] + "/" + percente[2];
+                if (dateParts[0].Length < 2)
+                    dateParts[0] = "0" + dateParts[0];
+                if (dateParts[1].Length < 2)
+                    dateParts[1] = "0" + dateParts[1];
+                datetime.Date.Value = dateParts[0] + "/" + dateParts[1] + "/" + dateParts[2];
             }
           
-            string percente2 = datetime.Date.Value + " " + datetime.Time.Value;
-            if (!DateTime.TryParseExact(percente2,
-                myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out depart))
+            string dateTimeText = datetime.Date.Value + " " + datetime.Time.Value;
+            if (!DateTime.TryParseExact(dateTimeText,
+                myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out start))
             {
                 MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", AppLanguage)+Environment.NewLine+
                     Language.translate.getLangString("Please make sure they follow this format: ", AppLanguage) +Format, "TordaVel");
@@ -59,16 +59,16 @@ namespace TordaVel.Scheduling
             switch (type.Id.Value)
             {
                 case "option1":
-                    trigger = new TimeTrigger {StartBoundary = depart, Enabled = true};
-                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled scan", AppLanguage), trigger, TaskType.Both, true);
+                    trigger = new TimeTrigger {StartBoundary = start, Enabled = true};
+                    Scheduler.CreateTask(TaskScheduledScan, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled scan", AppLanguage), trigger, TaskType.Both, true);
                     break;
                 case "option2":
-                    trigger = new DailyTrigger(1) {StartBoundary = depart};
-                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled daily scan", AppLanguage), trigger, TaskType.Both, true);
+                    trigger = new DailyTrigger(1) {StartBoundary = start};
+                    Scheduler.CreateTask(TaskScheduledScan, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled daily scan", AppLanguage), trigger, TaskType.Both, true);
                     break;
                 case "option3":
-                    trigger = new WeeklyTrigger((DaysOfTheWeek)(short)days.GetFlags(), 1) {StartBoundary = depart};
-                    Scheduler.CreateTask(TaskSettings, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled weekly scan", AppLanguage), trigger, TaskType.Both, true);
+                    trigger = new WeeklyTrigger((DaysOfTheWeek)(short)days.GetFlags(), 1) {StartBoundary = start};
+                    Scheduler.CreateTask(TaskScheduledScan, Application.ExecutablePath, "-scheduled", Language.translate.getLangString("Driver Whiz scheduled weekly scan", AppLanguage), trigger, TaskType.Both, true);
                     break;
             }
            
@@ -84,28 +84,28 @@ namespace TordaVel.Scheduling
             
           
             string myFormat = "dd/MM/yyyy hh:mm tt";
-            DateTime depart = DateTime.Now;
-            string[] percente = datetime.Date.Value.Split('/');
+            DateTime start = DateTime.Now;
+            string[] dateParts = datetime.Date.Value.Split('/');
 
-            if (percente.Length == 3)
+            if (dateParts.Length == 3)
             {
-                if (percente[0].Length < 2)
-                    percente[0] = ("0") + percente[0];
-                if (percente[1].Length < 2)
-                    percente[1] = ("0") + percente[1];
-                datetime.Date.Value = percente[0] + "/" + percente[1] + "/" + percente[2];
+                if (dateParts[0].Length < 2)
+                    dateParts[0] = "0" + dateParts[0];
+                if (dateParts[1].Length < 2)
+                    dateParts[1] = "0" + dateParts[1];
+                datetime.Date.Value = dateParts[0] + "/" + dateParts[1] + "/" + dateParts[2];
             }
 
-            string percente2 = datetime.Date.Value + " " + datetime.Time.Value;
-            if (!DateTime.TryParseExact(percente2,
-                myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out depart))
+            string dateTimeText = datetime.Date.Value + " " + datetime.Time.Value;
+            if (!DateTime.TryParseExact(dateTimeText,
+                myFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out start))
             {
                 MessageBox.Show(Language.translate.getLangString("Bad Date - Time values where entered!", AppLanguage) + Environment.NewLine +
                     Language.translate.getLangString("Please make sure they follow this format: ", AppLanguage) + Format, "TordaVel");
                 return;
             }
 
-            Trigger trigger = new DailyTrigger(1) { StartBoundary = depart };
+            Trigger trigger = new DailyTrigger(1) { StartBoundary = start };
             Scheduler.CreateTask(DailyHiddenScan, Application.ExecutablePath, "-dailyScan", Language.translate.getLangString("Driver Whiz scheduled daily scan", AppLanguage), trigger, TaskType.Both, true);
         }
 
@@ -125,7 +125,7 @@ namespace TordaVel.Scheduling
         public void RemoveAll()
         {
             Scheduler.RemoveTask(TaskAutorun);
-            Scheduler.RemoveTask(TaskSettings);
+            Scheduler.RemoveTask(TaskScheduledScan);
             Scheduler.RemoveTask(DailyHiddenScan);
         }
         #endregion

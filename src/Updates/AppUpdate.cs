@@ -47,10 +47,10 @@ namespace TordaVel.Updates
         
         public void Download(bool async = true)
         {
-            Thread thUpdate = new Thread(StartDownloading);
-            thUpdate.Start();
+            Thread thDownload = new Thread(StartDownloading);
+            thDownload.Start();
             if (!async)
-                thUpdate.Join();
+                thDownload.Join();
         }
 
         public void Install(bool async = true)
@@ -66,7 +66,7 @@ namespace TordaVel.Updates
             _cancelRequest = true;
         }
         
-        public void IsUpTodate(Action<bool> callback)
+        public void IsUpdateAvailable(Action<bool> callback)
         {
             new Thread(() =>
             {
@@ -74,9 +74,9 @@ namespace TordaVel.Updates
                 {
                     webCheckResult = GetLatestVersion();
 
-                    var isUpTodate = CurrentVersion < webCheckResult.AvailableVersion;
+                    var updateAvailable = CurrentVersion < webCheckResult.AvailableVersion;
 
-                    callback(isUpTodate);
+                    callback(updateAvailable);
                 }
             }).Start();
         }
@@ -106,7 +106,7 @@ namespace TordaVel.Updates
         #region privates
         private CheckResult GetLatestVersion()
         {
-            var retit = new CheckResult();
+            var checkResult = new CheckResult();
 
             if (ShouldSkipUpdateCheck())
             {
@@ -130,32 +130,32 @@ namespace TordaVel.Updates
             {
                 if (tag.Contains("id:"))
                 {
-                    retit.Id = tag.Replace("id:", "");
+                    checkResult.Id = tag.Replace("id:", "");
                 }
                 else if (tag.Contains("url:"))
                 {
-                    retit.Url = tag.Replace("url:", "");
+                    checkResult.Url = tag.Replace("url:", "");
                 }
                 else if (tag.Contains("tag:"))
                 {
-                    retit.Tag = tag.Replace("tag:", "");
+                    checkResult.Tag = tag.Replace("tag:", "");
                 }
                 else if (tag.Contains("version:"))
                 {
                     string[] version = tag.Replace("version:", "").Split(' ');
                     Version availableVersion;
                     if (Version.TryParse(version[0], out availableVersion))
-                        retit.AvailableVersion = availableVersion;
+                        checkResult.AvailableVersion = availableVersion;
                 }
                 else if (tag.Contains("timestamp:"))
                 {
                     DateTime timestamp;
                     DateTime.TryParse(tag.Replace("timestamp:", ""), out timestamp);
-                    retit.Timestamp = timestamp;
+                    checkResult.Timestamp = timestamp;
                 }
             }
 
-            return retit;
+            return checkResult;
         }
 
         private void StartDownloading()
@@ -188,14 +188,14 @@ namespace TordaVel.Updates
                     {
                         progressCallback = new DownloadProgressCallback(progress =>
                         {
-                            var retit = false;
+                            var stop = false;
 
                             if (DownloadProgress != null)
                             {
-                                retit = DownloadProgress.Invoke(progress);
+                                stop = DownloadProgress.Invoke(progress);
                             }
 
-                            return retit;
+                            return stop;
                         });
                     }
 
@@ -281,11 +281,11 @@ namespace TordaVel.Updates
                     }
 
                     webCheckResult = this.GetLatestVersion();
-                    var isUpToDate = CurrentVersion < webCheckResult.AvailableVersion;
+                    var updateAvailable = CurrentVersion < webCheckResult.AvailableVersion;
 
                     if (CheckEnded != null)
                     {
-                        CheckEnded(isUpToDate, webCheckResult.AvailableVersion);
+                        CheckEnded(updateAvailable, webCheckResult.AvailableVersion);
                     }
                 }
                 catch (Exception e)
@@ -303,7 +303,7 @@ namespace TordaVel.Updates
 
         private void DownloadFile(String url, String localPath, out long sizeInBytes, DownloadProgressCallback downloadProgress)
         {
-            var progressesSummed = 0L;
+            var totalBytesRead = 0L;
 
             sizeInBytes = -1;
 
@@ -343,8 +343,8 @@ namespace TordaVel.Updates
 
                         bytesRead = fileData.Read(buffer, 0, buffer.Length);
 
-                        progressesSummed += bytesRead;
-                        var percentProgress = (int)((((double)progressesSummed) / ((double)sizeInBytes)) * 100.0);
+                        totalBytesRead += bytesRead;
+                        var percentProgress = (int)(((double)totalBytesRead / sizeInBytes) * 100.0);
 
                         var cancelRequest = downloadProgress(percentProgress);
                         if (cancelRequest)
@@ -394,9 +394,9 @@ namespace TordaVel.Updates
             }
 
             var fstream = new FileStream(drHelperPath, FileMode.Create);
-            var info = new Byte[stream.Length];
-            stream.Read(info, 0, (int)stream.Length);
-            fstream.Write(info, 0, (int)stream.Length);
+            var bytes = new Byte[stream.Length];
+            stream.Read(bytes, 0, (int)stream.Length);
+            fstream.Write(bytes, 0, (int)stream.Length);
             fstream.Flush();
             fstream.Close();
         }
@@ -404,14 +404,14 @@ namespace TordaVel.Updates
         public void DumpConstants()
         {
             ExtractDrHelper();
-            Process startInfo = new Process();
+            Process helper = new Process();
 
-            String tmp = Path.GetTempPath() + "DrHelper_dump.txt";
+            String dumpPath = Path.GetTempPath() + "DrHelper_dump.txt";
 
-            startInfo.StartInfo.FileName = Path.GetTempPath() + "DRInstallHelper.exe";
-            startInfo.StartInfo.Arguments = "/DumpConstants"; 
-            startInfo.Start();
-            startInfo.WaitForExit();
+            helper.StartInfo.FileName = drHelperPath;
+            helper.StartInfo.Arguments = "/DumpConstants"; 
+            helper.Start();
+            helper.WaitForExit();
 
             WinApi.AllocConsole();
 
@@ -421,19 +421,18 @@ namespace TordaVel.Updates
             Console.WriteLine("Affiliate Id: dwinternal2\n");
             Console.WriteLine("ClickID: " + Logger.ClickID + "\n");
             Console.WriteLine("SubSource: " + Logger.SubSource + "\n");
-            Console.WriteLine("JenkinsBuildNumber: 7\n");
+            Console.WriteLine("JenkinsBuildNumber: " + Trackers.Links.JenkinsBuildNumber + "\n");
             Console.WriteLine("Build Language: " + GeneralSettings.GetInstance().Language.Value + "\n");
             Console.WriteLine("\n");
 
             Console.WriteLine("------------TRACKERS-----------");
             try
             {
-                using (StreamReader reader = new StreamReader(tmp))
+                using (StreamReader reader = new StreamReader(dumpPath))
                 {
-                    string text = reader.ReadToEnd();
-                    Console.WriteLine(text);
+                    Console.WriteLine(reader.ReadToEnd());
                 }
-                File.Delete(tmp);
+                File.Delete(dumpPath);
             }
             catch(Exception)
             {

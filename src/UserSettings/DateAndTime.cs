@@ -32,10 +32,10 @@ namespace TordaVel.UserSettings {
 
         public void parseJSON(string json)
         {
-            JObject stuff = (JObject)JsonConvert.DeserializeObject(json);
+            JObject values = (JObject)JsonConvert.DeserializeObject(json);
             // ToString() throws when the key is missing, rather than storing null.
-            this.Date.Value = stuff["Date"].ToString();
-            this.Time.Value = stuff["Time"].ToString();
+            this.Date.Value = values["Date"].ToString();
+            this.Time.Value = values["Time"].ToString();
         }
 
         public string toJSON()

@@ -58,14 +58,14 @@ namespace TordaVel.UserSettings {
 
         public void parseJSON(string json)
         {
-            JObject stuff = (JObject)JsonConvert.DeserializeObject(json);
-            this.Monday.Value = (bool)stuff["Monday"];
-            this.Tuesday.Value = (bool)stuff["Tuesday"];
-            this.Wednesday.Value = (bool)stuff["Wednesday"];
-            this.Thursday.Value = (bool)stuff["Thursday"];
-            this.Friday.Value = (bool)stuff["Friday"];
-            this.Saturday.Value = (bool)stuff["Saturday"];
-            this.Sunday.Value = (bool)stuff["Sunday"];
+            JObject values = (JObject)JsonConvert.DeserializeObject(json);
+            this.Monday.Value = (bool)values["Monday"];
+            this.Tuesday.Value = (bool)values["Tuesday"];
+            this.Wednesday.Value = (bool)values["Wednesday"];
+            this.Thursday.Value = (bool)values["Thursday"];
+            this.Friday.Value = (bool)values["Friday"];
+            this.Saturday.Value = (bool)values["Saturday"];
+            this.Sunday.Value = (bool)values["Sunday"];
         }
 
         /// <summary>

@@ -71,18 +71,18 @@ namespace TordaVel.UserSettings {
         /// </summary>
         public void parseJSON(string json)
         {
-            JObject stuff = (JObject)JsonConvert.DeserializeObject(json);
+            JObject values = (JObject)JsonConvert.DeserializeObject(json);
             // The old language must be read before it is overwritten, because the close label in
             // the incoming JSON was translated in that language. A null stored language makes this
             // throw.
             string oldLang = GetInstance().Language.Value.ToString();
-            this.Language.Value = stuff["Language"].ToString().Trim();
-            this.RunApplicationAtStartupAndStartScan.Value = (bool)stuff["RunApplicationAtStartupAndStartScan"];
+            this.Language.Value = values["Language"].ToString().Trim();
+            this.RunApplicationAtStartupAndStartScan.Value = (bool)values["RunApplicationAtStartupAndStartScan"];
             // The close behaviour arrives as a translated label, not a bool, so it is true only
             // when the text equals the translated "Minimize to system tray"; any other text gives
             // false.
-            this.MinimizeToTrayOnClose.Value = stuff["MinimizeToTrayOnClose"].ToString() == translate.getLangString("Minimize to system tray", oldLang);
-            this.MinimizeToTrayOnClose.Value = stuff["MinimizeToTrayOnClose"].ToString().Trim() == translate.getLangString("Minimize to system tray", oldLang);
+            this.MinimizeToTrayOnClose.Value = values["MinimizeToTrayOnClose"].ToString() == translate.getLangString("Minimize to system tray", oldLang);
+            this.MinimizeToTrayOnClose.Value = values["MinimizeToTrayOnClose"].ToString().Trim() == translate.getLangString("Minimize to system tray", oldLang);
         }
         public string toJSON()
         {

@@ -29,11 +29,11 @@ namespace TordaVel.UserSettings
         {
             // Every key must be present: a missing key makes the bool casts throw, while a missing
             // DownloadFolder only yields null.
-            JObject stuff = (JObject)JsonConvert.DeserializeObject(json);
-            this.IncludeSystemDevices.Value = (bool)stuff["IncludeSystemDevices"];
-            this.IncludeUnplugged.Value = (bool)stuff["IncludeUnplugged"];
-            this.IncludeBrandedDriversOnly.Value = (bool)stuff["IncludeBrandedDriversOnly"];
-            this.DownloadFolder.Value = (string)stuff["DownloadFolder"];
+            JObject values = (JObject)JsonConvert.DeserializeObject(json);
+            this.IncludeSystemDevices.Value = (bool)values["IncludeSystemDevices"];
+            this.IncludeUnplugged.Value = (bool)values["IncludeUnplugged"];
+            this.IncludeBrandedDriversOnly.Value = (bool)values["IncludeBrandedDriversOnly"];
+            this.DownloadFolder.Value = (string)values["DownloadFolder"];
         }
 
         public string toJSON()

@@ -25,9 +25,9 @@ namespace TordaVel.UserSettings {
         }
         public void parseJSON(string json)
         {
-            JObject stuff = (JObject)JsonConvert.DeserializeObject(json);
+            JObject values = (JObject)JsonConvert.DeserializeObject(json);
             // A missing "Id" key makes ToString() throw.
-            this.Id.Value = stuff["Id"].ToString();
+            this.Id.Value = values["Id"].ToString();
         }
 
         public string toJSON()
