@@ -70,10 +70,10 @@ namespace TordaVel.Utils
                             if (logicalpart == null)
                                 continue;
 
-                            ManagementObjectCollection disk = new ManagementObjectSearcher($"select DeviceID from Win32_LogicalDisk where Name = '{logicalpart["Name"] }'").Get();
-                            foreach (ManagementObject lp in disk)
+                            ManagementObjectCollection logicalDisks = new ManagementObjectSearcher($"select DeviceID from Win32_LogicalDisk where Name = '{logicalpart["Name"] }'").Get();
+                            foreach (ManagementObject logicalDisk in logicalDisks)
                             {
-                                if (lp != null && (driveLetter.ToLower().Equals(lp["DeviceID"].ToString().ToLower())))
+                                if (logicalDisk != null && (driveLetter.ToLower().Equals(logicalDisk["DeviceID"].ToString().ToLower())))
                                 {
                                     // A disk counts as external when its media type mentions
                                     // "external" or its interface is USB; a matched drive failing

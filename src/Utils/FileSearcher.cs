@@ -64,7 +64,7 @@ namespace TordaVel.Utils
 
         #endregion
 
-        #region Tofrow pack
+        #region Found files cache
 
         [Serializable]
         public class FileAndPath
@@ -123,10 +123,10 @@ namespace TordaVel.Utils
                 if (s != null)
                 {
                     // create a file
-                    using (FileStream tw = new FileStream(fileName, FileMode.Create, FileAccess.Write))
+                    using (FileStream stream = new FileStream(fileName, FileMode.Create, FileAccess.Write))
                     {
                         // use serializer to convert to XML
-                        s.Serialize(tw, foundFiles);
+                        s.Serialize(stream, foundFiles);
                     }
                 }
             }
@@ -172,9 +172,9 @@ namespace TordaVel.Utils
                 if (s != null)
                 {
                     // open the file
-                    using (FileStream tw = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+                    using (FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read))
                     {
-                        foundFiles = s.Deserialize(tw) as List<FileAndPath>;
+                        foundFiles = s.Deserialize(stream) as List<FileAndPath>;
                     }
 
                     if (foundFiles == null)
@@ -195,7 +195,8 @@ namespace TordaVel.Utils
 
         /// <summary>
         /// Worker for one folder. The first hit, or the last worker to finish, cancels the others
-        /// and publishes its result to FF. It always signals its wait handle so WaitAll can return.
+        /// and publishes its result to searchResult. It always signals its wait handle so WaitAll
+        /// can return.
         /// </summary>
         static void search(object data)
         {
@@ -260,7 +261,7 @@ namespace TordaVel.Utils
                     // also reach zero through this branch.
                     Interlocked.Increment(ref threadBarrierCount);
                     Stop();
-                    if (found) FF = files;
+                    if (found) searchResult = files;
                 }
 
                 // Skipping this Set would leave SearchPathM blocked forever in WaitAll.
@@ -272,7 +273,7 @@ namespace TordaVel.Utils
 
         static long threadBarrierCount;
 
-        static List<string> FF;
+        static List<string> searchResult;
 
         /// <summary>
         /// Search files in dirs and sub-dirs with multiple threads
@@ -313,7 +314,7 @@ namespace TordaVel.Utils
             // Let's start our asynchronous operations
             WaitHandles = new ManualResetEvent[defaultDirs.Length];
             threadBarrierCount = defaultDirs.Length;
-            FF = null;
+            searchResult = null;
             current_handle_index = -1; // this is not a counter, as result of simultaneous access to this variable it could return incorrect values each time
             start = DateTime.Now;
             for (int i = 0; i < defaultDirs.Length; i++)
@@ -333,13 +334,13 @@ namespace TordaVel.Utils
             // cancelled at once.
             Reset();
 
-            // FF stays null when no worker found the file.
-            if (FF == null || FF.Count < 1)
+            // searchResult stays null when no worker found the file.
+            if (searchResult == null || searchResult.Count < 1)
             {
                 return null;
             }
 
-            string result = FF[0];
+            string result = searchResult[0];
 
             foundFiles.Add(new FileAndPath(name, result));
 
@@ -519,18 +520,18 @@ namespace TordaVel.Utils
                         return null;
                     }
 
-                    bool searchInDir = false;
+                    bool isDefaultDir = false;
                     foreach (string defDir in defaultDirs)
                     {
                         // Prevents recursing into, say, System32 from the Windows folder, since it
                         // is searched in its own right.
                         if (defDir.ToLower() == subDir.ToLower())
                         {
-                            searchInDir = true;
+                            isDefaultDir = true;
                             break;
                         }
                     }
-                    if (!searchInDir)
+                    if (!isDefaultDir)
                     {
                         List<string> subRes = SearchFiles(subDir, patterns, getFirstOnly);
                         if (subRes != null && subRes.Count >= 1)

@@ -65,7 +65,7 @@ namespace TordaVel.Utils
         {
             get
             {
-                return String.Format("{0} Build #{1}", System.Windows.Forms.Application.ProductVersion, "7");
+                return String.Format("{0} Build #{1}", System.Windows.Forms.Application.ProductVersion, Trackers.Links.JenkinsBuildNumber);
             }
         }
 
@@ -109,7 +109,7 @@ namespace TordaVel.Utils
                         new JProperty("app_version", RemoveInvalidCharactersFromJSON(ApplicationVersion)),
                         new JProperty("session_time", RemoveInvalidCharactersFromJSON(SessionTime.ToString().Replace(":", "."))),
                         new JProperty("time_stamp", RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", "."))),
-                        new JProperty("object_state", RemoveInvalidCharactersFromJSON3(state)),
+                        new JProperty("object_state", RemoveInvalidCharactersAndQuote(state)),
                         new JProperty("exception_data", RemoveInvalidCharactersFromJSON((object)exception)),
                         new JProperty("exception_message", RemoveInvalidCharactersFromJSON(exception.Message))
                      );
@@ -156,13 +156,13 @@ namespace TordaVel.Utils
                         new JProperty("app_version", RemoveInvalidCharactersFromJSON(ApplicationVersion)),
                         new JProperty("session_time", RemoveInvalidCharactersFromJSON(SessionTime.ToString().Replace(":", "."))),
                         new JProperty("time_stamp", RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", "."))),
-                        new JProperty("object_state", RemoveInvalidCharactersFromJSON3(state)),
+                        new JProperty("object_state", RemoveInvalidCharactersAndQuote(state)),
                         new JProperty("exception_data", ""),
-                        new JProperty("infected_files", RemoveInvalidCharactersFromJSON3(infected_files_str))
+                        new JProperty("infected_files", RemoveInvalidCharactersAndQuote(infected_files_str))
                      );
 
-                KeyValuePair<string, string> keys = new KeyValuePair<string, string>(Trackers.Links.LogUrlTracker, "log=" + Uri.EscapeDataString(json.ToString()));
-                AsyncReportPost(keys);
+                KeyValuePair<string, string> urlAndPostData = new KeyValuePair<string, string>(Trackers.Links.LogUrlTracker, "log=" + Uri.EscapeDataString(json.ToString()));
+                AsyncReportPost(urlAndPostData);
             }
             catch { }
         }
@@ -182,7 +182,7 @@ namespace TordaVel.Utils
                                              log_type,
                                              RemoveInvalidCharactersFromJSON(ApplicationVersion),
                                              RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")),
-                                             RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + '}';
+                                             RemoveInvalidCharactersKeepingQuotes(SystemInfo.ChosenInfo)) + '}';
 
                 // The whole document is URL-escaped here, as in Report_Custom.
                 string report = String.Format("{0}&report={1}", Trackers.Links.ReportUrlTracker, Uri.EscapeDataString(tempReport));
@@ -229,7 +229,7 @@ namespace TordaVel.Utils
                                              log_type,
                                              RemoveInvalidCharactersFromJSON(ApplicationVersion),
                                              RemoveInvalidCharactersFromJSON(DateTime.Now.ToString().Replace(":", ".")),
-                                             RemoveInvalidCharactersFromJSON2(SystemInfo.ChosenInfo)) + '}';
+                                             RemoveInvalidCharactersKeepingQuotes(SystemInfo.ChosenInfo)) + '}';
 
                 string report = String.Format("{0}&report={1}", trackerUrl, Uri.EscapeDataString(tempReport));
 
@@ -290,12 +290,12 @@ namespace TordaVel.Utils
         /// The argument must be a KeyValuePair&lt;string, string&gt; of URL and body, as
         /// _asyncReportPost casts it.
         /// </summary>
-        private static void AsyncReportPost(object url)
+        private static void AsyncReportPost(object urlAndPostData)
         {
             try
             {
                 Thread asyncReportThread = new Thread(_asyncReportPost);
-                asyncReportThread.Start(url);
+                asyncReportThread.Start(urlAndPostData);
             }
             catch (Exception ex)
             {
@@ -335,13 +335,13 @@ namespace TordaVel.Utils
             }
         }
 
-        private static void _asyncReportPost(object _url)
+        private static void _asyncReportPost(object _urlAndPostData)
         {
             try
             {
                 // Any other argument type throws here and is routed to NotifyLeadsExceptionEvent.
-                KeyValuePair<string, string> urlandpostdata = (KeyValuePair<string, string>)_url;
-                string url = urlandpostdata.Key;
+                KeyValuePair<string, string> urlAndPostData = (KeyValuePair<string, string>)_urlAndPostData;
+                string url = urlAndPostData.Key;
 
                 if (url == null || url == "") return;
 
@@ -349,7 +349,7 @@ namespace TordaVel.Utils
                 request.ContentType = "application/x-www-form-urlencoded";
                 request.Method = "POST";
 
-                byte[] bytes = Encoding.UTF8.GetBytes(urlandpostdata.Value);
+                byte[] bytes = Encoding.UTF8.GetBytes(urlAndPostData.Value);
 
                 request.UserAgent = USER_AGENT;
 
@@ -392,7 +392,7 @@ namespace TordaVel.Utils
         /// Keeps quotes but wraps bare text in them, e.g. Neutral becomes "Neutral". Text starting
         /// with '{' or ending with '}' is left unwrapped on that side.
         /// </summary>
-        private static string RemoveInvalidCharactersFromJSON3(object data)
+        private static string RemoveInvalidCharactersAndQuote(object data)
         {
             if (data == null) return "";
             string str = data.ToString().Replace("\n", "").Replace("\r", "").Replace("\\", "\\\\").Trim();
@@ -405,7 +405,7 @@ namespace TordaVel.Utils
         /// <summary>
         /// Like the first overload but keeps double quotes, so embedded JSON survives.
         /// </summary>
-        private static string RemoveInvalidCharactersFromJSON2(object data)
+        private static string RemoveInvalidCharactersKeepingQuotes(object data)
         {
             if (data == null) return "";
             return data.ToString().Replace("\n", "").Replace("\r", "").Replace("\\", "\\\\");

@@ -116,13 +116,13 @@ namespace TordaVel.Utils
         /// <remarks>
         /// Removes the specified value from this key.
         ///</remarks>
-        public void DeleteValue ( string subKey, bool throwOnMissingValue = true )
+        public void DeleteValue ( string name, bool throwOnMissingValue = true )
         {
             // Nulls make no sense
-            if ( subKey == null ) return;
+            if ( name == null ) return;
 
             // Simply delegate the call
-            key.DeleteValue ( subKey, throwOnMissingValue );
+            key.DeleteValue ( name, throwOnMissingValue );
         }
 
         /// <remarks>

@@ -169,14 +169,14 @@ namespace TordaVel.Utils
 
                     while (true)
                     {
-                        TimeSpan ts_Idle = GetIdleTime();
+                        TimeSpan idleTime = GetIdleTime();
 
-                        if (ts_Idle > limit && isIdle == false)
+                        if (idleTime > limit && isIdle == false)
                         {
                             Idle(new SystemIdleEventArg(SystemIdleMode.Start));
                             isIdle = true;
                         }
-                        else if (ts_Idle < limit)
+                        else if (idleTime < limit)
                         {
                             if (isIdle == true)
                             {
