@@ -104,7 +104,7 @@ namespace TordaVel.MVP
 			string productId = "dwinternal2";
             // Scanner is static, so a second Presenter replaces the scanner that every page and
             // static handler uses.
-            Scanner = new DriversScanner(Logger.UUID, Logger.ClickID, SystemInfo.IsLaptop(), SystemInfo.VendorName, "7", AppLanguage, productId, osVersion, osBit);
+            Scanner = new DriversScanner(Logger.UUID, Logger.ClickID, SystemInfo.IsLaptop(), SystemInfo.VendorName, Trackers.Links.JenkinsBuildNumber, AppLanguage, productId, osVersion, osBit);
 			View = view;
 			// The logger handlers go through the static Scanner, so they are attached only after
 			// it has been created.
@@ -771,12 +771,12 @@ namespace TordaVel.MVP
 		/// </summary>
 		public bool EventContainsException(EventArgs e, bool notifyUser)
 		{
-			RunWorkerCompletedEventArgs e1 = e as RunWorkerCompletedEventArgs;
-			if (e1 != null)
+			RunWorkerCompletedEventArgs completedArgs = e as RunWorkerCompletedEventArgs;
+			if (completedArgs != null)
 			{
-				if (e1.Error != null)
+				if (completedArgs.Error != null)
 				{
-					Logger.Report_Error(e1.Error, "ScannerEventContainsException");
+					Logger.Report_Error(completedArgs.Error, "ScannerEventContainsException");
 					return true;
 				}
 			}

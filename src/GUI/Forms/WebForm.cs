@@ -139,7 +139,7 @@ namespace TordaVel.GUI.Forms
                             // id.
                             if (DeviceDetectedEvent != null)
                             {
-                                DeviceDetectedEvent(_getDeviceUniqueId(dvi));
+                                DeviceDetectedEvent(GetDeviceUniqueId(dvi));
                             }
                         }
                         break;
@@ -1117,11 +1117,11 @@ namespace TordaVel.GUI.Forms
             return _presenter.IsAllowedNavigationToPage();
         }
 
-        public void AddDisableclassTotable(bool[] value1)
+        public void AddDisableclassTotable(bool[] values)
         {
             // The array must hold at least four flags. Only the first four are passed on, and a
             // shorter array throws here, outside the logged script call.
-            InvokeScriptMethod("addDisableclassToDisableArea", new object[] { value1[0], value1[1], value1[2], value1[3] });
+            InvokeScriptMethod("addDisableclassToDisableArea", new object[] { values[0], values[1], values[2], values[3] });
         }
 
         #endregion
@@ -1351,7 +1351,7 @@ namespace TordaVel.GUI.Forms
             UnregisterDeviceNotification(notificationHandle);
         }
 
-        private string _getDeviceUniqueId(DEV_BROADCAST_DEVICEINTERFACE dvi)
+        private string GetDeviceUniqueId(DEV_BROADCAST_DEVICEINTERFACE dvi)
         {
             return dvi.Name;
         }

@@ -13,7 +13,7 @@ namespace TordaVel.UI.Pages
     public class AboutPage
     {
         private const string Domain = "About";
-        private const string MainModel = "AboutModel";
+        private const string AboutModel = "AboutModel";
         private const string SetMethod = "set";
 
         private static AboutPage _this;
@@ -79,15 +79,15 @@ namespace TordaVel.UI.Pages
                 ProductVersion = Logger.ApplicationVersion
             };
             var json = JsonConvert.SerializeObject(data);
-            _view.InvokeObjectMethodOnIFrameDomain(Domain, MainModel, SetMethod, json);
+            _view.InvokeObjectMethodOnIFrameDomain(Domain, AboutModel, SetMethod, json);
         }
 
         /// <summary>
         /// Button values come from the page and must match the enum numbering.
         /// </summary>
-        public void PageClicked(Buttons Button)
+        public void PageClicked(Buttons button)
         {
-            switch (Button)
+            switch (button)
             {
                 case Buttons.GetLicenseKey:
                     _presenter.RegisterNowButtonClicked();

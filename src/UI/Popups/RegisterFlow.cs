@@ -19,7 +19,7 @@ namespace TordaVel.UI.Popups
     public class RegisterFlow
     {
         private const string Domain = "Popups";
-        private const string RegisterNowModel = "RegistrationFlowModel";
+        private const string RegistrationFlowModel = "RegistrationFlowModel";
         private const string SetMethod = "set";
         private const string HideMethod = "hide";
 
@@ -98,12 +98,12 @@ namespace TordaVel.UI.Popups
             };
 
             // Load keeps this model so that PageClicked can later compare DisplayName against it.
-            _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, SetMethod, JsonConvert.SerializeObject(_viewDataModel));
+            _view.InvokeObjectMethodOnDomain(Domain, RegistrationFlowModel, SetMethod, JsonConvert.SerializeObject(_viewDataModel));
         }
 
         public static void Hide()
         {
-            _view.InvokeObjectMethodOnDomain(Domain, RegisterNowModel, HideMethod, null);
+            _view.InvokeObjectMethodOnDomain(Domain, RegistrationFlowModel, HideMethod, null);
         }
 
         public static void PageClicked(Buttons button)

@@ -134,11 +134,10 @@ namespace TordaVel.UI.Toasters
 
         public void ShowBalloon(string deviceUniqueId)
         {
-            var l1 = Language.translate.getLangString("Driver Whiz has detected that an ", AppLanguage);
-            var l2 = Language.translate.getLangString("Unknown", AppLanguage);
-            var l3 = Language.translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", AppLanguage);
-            var ss = l1 + l2 + l3;
-            _notifyIcon.ShowBalloonTip(5000, "DriverWhiz", ss, ToolTipIcon.Info);
+            var detectedText = Language.translate.getLangString("Driver Whiz has detected that an ", AppLanguage);
+            var unknownText = Language.translate.getLangString("Unknown", AppLanguage);
+            var connectedText = Language.translate.getLangString(" USB device has been connected to your computer and is currently searching for the latest driver.", AppLanguage);
+            _notifyIcon.ShowBalloonTip(5000, "DriverWhiz", detectedText + unknownText + connectedText, ToolTipIcon.Info);
         }
 
         public void ShowInstallAvailable(Driver driver, Action<Driver> installClickedAction)
