@@ -814,9 +814,7 @@ namespace TordaVel.MVP
             {
                 if (mod.ModuleName.ToLower() == moduleName.ToLower())
                 {
-#pragma warning disable 168
-                    bool ret = FreeLibrary(mod.BaseAddress);
-#pragma warning restore 168
+                    FreeLibrary(mod.BaseAddress);
                 }
             }
         }

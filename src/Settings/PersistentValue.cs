@@ -58,8 +58,6 @@ namespace TordaVel.Settings
             {
                 Id = identifier;
                 Group = group == null ? "UserSettings" : group;
-                _value = "";
-
                 _value = _xmlHelper.GetElement(identifier, group);
 
                 if (_value == null && defaultValue != null)

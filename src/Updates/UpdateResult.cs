@@ -1,5 +1,4 @@
 using System;
-using TordaVel.Updates;
 
 namespace TordaVel.Updates
 {

@@ -81,7 +81,6 @@ namespace TordaVel.UserSettings {
             // The close behaviour arrives as a translated label, not a bool, so it is true only
             // when the text equals the translated "Minimize to system tray"; any other text gives
             // false.
-            this.MinimizeToTrayOnClose.Value = values["MinimizeToTrayOnClose"].ToString() == translate.getLangString("Minimize to system tray", oldLang);
             this.MinimizeToTrayOnClose.Value = values["MinimizeToTrayOnClose"].ToString().Trim() == translate.getLangString("Minimize to system tray", oldLang);
         }
         public string toJSON()
@@ -89,10 +88,9 @@ namespace TordaVel.UserSettings {
             string lang = GetInstance().Language.Value.ToString();
             // Writes the close behaviour as a translated label, which is the form parseJSON
             // compares against.
-            string mintotray = (this.MinimizeToTrayOnClose.Value == true) ? translate.getLangString("Minimize to system tray", lang) : translate.getLangString("Exit TordaVel", lang);
+            string mintotray = this.MinimizeToTrayOnClose.Value ? translate.getLangString("Minimize to system tray", lang) : translate.getLangString("Exit TordaVel", lang);
 
-            JObject package = new JObject();
-            package = new JObject(
+            JObject package = new JObject(
                 new JProperty("Language", this.Language.Value),
                 new JProperty("RunApplicationAtStartupAndStartScan", this.RunApplicationAtStartupAndStartScan.Value),
                 new JProperty("MinimizeToTrayOnClose", mintotray));

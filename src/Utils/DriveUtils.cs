@@ -35,7 +35,7 @@ namespace TordaVel.Utils
                     case DriveType.Unknown:return ValidDriveType.Invalid;
                     default:return ValidDriveType.Valid;
                 }
-            } catch (Exception ex) { Logger.Report_Error(ex, $"DriveUtils\nGetValidDriveType"); }
+            } catch (Exception ex) { Logger.Report_Error(ex, "DriveUtils\nGetValidDriveType"); }
             return ValidDriveType.Skip;
         }
 
@@ -103,7 +103,7 @@ namespace TordaVel.Utils
                         roots.Add(d.RootDirectory.Name);
                     }
                 }
-            } catch (Exception ex) { Logger.Report_Error(ex, $"DriveUtils\nGetDrivesRoots"); }
+            } catch (Exception ex) { Logger.Report_Error(ex, "DriveUtils\nGetDrivesRoots"); }
             return roots;
         }
     }

@@ -248,7 +248,7 @@ namespace TordaVel.Utils
             }
             catch (Exception ex)
             {
-                Logger.Report_Error(ex, $"FileSearcher\nThreadPoolCallback");
+                Logger.Report_Error(ex, "FileSearcher\nThreadPoolCallback");
             }
             finally
             {
@@ -536,7 +536,7 @@ namespace TordaVel.Utils
                         List<string> subRes = SearchFiles(subDir, patterns, getFirstOnly);
                         if (subRes != null && subRes.Count >= 1)
                         {
-                            ret.AddRange(subRes.ToArray());
+                            ret.AddRange(subRes);
                             if (getFirstOnly)
                             {
                                 return ret;

@@ -26,7 +26,7 @@ namespace TordaVel.Utils
             }
             else if (subkey.GetValue(exeName) == null)
             {
-                subkey.SetValue("TordaVel.exe", "8000", RegistryValueKind.DWord);
+                subkey.SetValue(exeName, "8000", RegistryValueKind.DWord);
                 subkey.Close();
             }
             else

@@ -178,7 +178,7 @@ namespace TordaVel.Utils
                         }
                         else if (idleTime < limit)
                         {
-                            if (isIdle == true)
+                            if (isIdle)
                             {
                                 Idle(new SystemIdleEventArg(SystemIdleMode.End));
                                 isIdle = false;
@@ -201,7 +201,7 @@ namespace TordaVel.Utils
             TimeSpan ts = TimeSpan.FromMilliseconds(0);
             LASTINPUTINFO lastInput = new LASTINPUTINFO();
             // cbSize must hold the struct size before the call, or the call fails.
-            lastInput.cbSize = Marshal.SizeOf(lastInput);
+            lastInput.cbSize = LASTINPUTINFO.SizeOf;
             lastInput.dwTime = 0;
 
             if (GetLastInputInfo(ref lastInput))

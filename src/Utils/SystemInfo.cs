@@ -132,8 +132,7 @@ namespace TordaVel.Utils
         private static string ReadServicePack()
         {
             string servicePack = ReadString(WindowsPath, "CSDVersion");
-            string number = servicePack.Length > 0 ? servicePack.Substring(servicePack.LastIndexOf(' ') + 1) : "0";
-            return number;
+            return servicePack.Length > 0 ? servicePack.Substring(servicePack.LastIndexOf(' ') + 1) : "0";
         }
 
         /// <summary>

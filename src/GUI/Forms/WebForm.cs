@@ -220,7 +220,7 @@ namespace TordaVel.GUI.Forms
                 return;
             }
 
-            if (e.Url.AbsolutePath != ((WebBrowser)sender).Url.AbsolutePath)
+            if (e.Url.AbsolutePath != webBrowser.Url.AbsolutePath)
             {
                 return;
             }
@@ -1082,9 +1082,7 @@ namespace TordaVel.GUI.Forms
                 // Unlike InvokeScriptMethod, this call is not marshalled to the UI thread. If the
                 // script returns nothing, ToString throws, so null stands both for a failure and
                 // for no result.
-                string s = webBrowser1.Document.InvokeScript(name, args).ToString();
-
-                return s;
+                return webBrowser1.Document.InvokeScript(name, args).ToString();
             }
             catch (Exception e)
             {
@@ -1142,7 +1140,7 @@ namespace TordaVel.GUI.Forms
         private void StartSprite(string spriteId, int progress, string direction)
         {
             // Progress is passed twice, filling both numeric arguments of setSprite.
-            InvokeScriptMethod("setSprite", new object[] { (spriteId), (progress), (progress), (direction) });
+            InvokeScriptMethod("setSprite", new object[] { spriteId, progress, progress, direction });
         }
 
         /// <summary>
@@ -1154,7 +1152,7 @@ namespace TordaVel.GUI.Forms
         {
             // The value is written as inner HTML, so text containing '<' or '&' is parsed as
             // markup. Callers rely on this for &nbsp; and <span>.
-            InvokeScriptMethod("SetElementInnerHtml", new object[] { (id), (value) });
+            InvokeScriptMethod("SetElementInnerHtml", new object[] { id, value });
         }
 
         /// <summary>
@@ -1167,12 +1165,12 @@ namespace TordaVel.GUI.Forms
         {
             // The value is passed in script-literal form rather than as plain text. Strings carry
             // their own single quotes, as in "'none'", and "''" is an empty, falsy value.
-            InvokeScriptMethod("SetElementProperty", new object[] { (id), (property), (value) });
+            InvokeScriptMethod("SetElementProperty", new object[] { id, property, value });
         }
 
         private void SetElementPropertyByClassName(string id, string property, string value)
         {
-            InvokeScriptMethod("SetElementPropertyByClassName", new object[] { (id), (property), (value) });
+            InvokeScriptMethod("SetElementPropertyByClassName", new object[] { id, property, value });
         }
 
 
@@ -1181,9 +1179,7 @@ namespace TordaVel.GUI.Forms
 
             // The script function behind the colour request is OverviewPageSync. Its return value,
             // or null on failure, goes back to the caller of UpdateProgressColor.
-            string s = InvokeScriptMethodWithReturnValue("OverviewPageSync", new object[] { (id), (type) });
-
-            return s;
+            return InvokeScriptMethodWithReturnValue("OverviewPageSync", new object[] { id, type });
         }
 
         #endregion

@@ -75,7 +75,7 @@ namespace TordaVel.UI.Pages
             {
                 IsRegistered = _license.Status == LicenseStatus.Valid,
                 ExpiryDate = _license.ExpirationDate.Date.ToString(),
-                SubscriptionType = _license.Type.ToString(),
+                SubscriptionType = _license.Type,
                 ProductVersion = Logger.ApplicationVersion
             };
             var json = JsonConvert.SerializeObject(data);

@@ -235,7 +235,7 @@ namespace TordaVel.UI.Pages
         {
             try
             {
-                switch ((Buttons)button)
+                switch (button)
                 {
                     case Buttons.Scan:
                         _presenter.StartButtonClicked();
@@ -287,8 +287,7 @@ namespace TordaVel.UI.Pages
         {
             try
             {
-                var selectedDevice = _scanner.DetectedDrivers[(DriverCategory)Convert.ToInt16(category)].Find(driver => driver.Name == deviceName);
-                LastClickedDriver = selectedDevice;
+                LastClickedDriver = _scanner.DetectedDrivers[(DriverCategory)Convert.ToInt16(category)].Find(driver => driver.Name == deviceName);
                 AutoSelectDriverInDriversView(LastClickedDriver);
                 if ((int)_license.Status != (int)LicenseStatus.Valid)
                 {

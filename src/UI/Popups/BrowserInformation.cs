@@ -84,9 +84,7 @@ namespace TordaVel.UI.Popups
             string localVersion = (string)Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Internet Explorer").GetValue("Version");
             Version v = new Version(localVersion);
             // For example, "8.0.7601.17514" compares below 9.0 and returns true.
-            bool isLessThen9 = (v < new Version("9.0"));
-
-            return isLessThen9;
+            return v < new Version("9.0");
         }
     }
 }

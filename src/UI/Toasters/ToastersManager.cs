@@ -156,7 +156,7 @@ namespace TordaVel.UI.Toasters
                 installAvailable.DismissClicked += (drv) =>
                 {
                     Dismissed.Instance.Dismiss(drv);
-                    SystemScan.IgnoreDriverClicked(drv.Name, drv.Category+"",false);
+                    SystemScan.IgnoreDriverClicked(drv.Name, drv.Category.ToString(),false);
                 };
                 installAvailable.InstallNowClicked += installClickedAction;
             }
