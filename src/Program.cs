@@ -117,8 +117,8 @@ namespace TordaVel
 
                     else if (arg == "/DumpConstants")
                     {
-                        var cla = new TordaVel.Updates.AppUpdate();
-                        cla.DumpConstants();
+                        var updater = new TordaVel.Updates.AppUpdate();
+                        updater.DumpConstants();
                         Environment.Exit(0);
                     }
 
